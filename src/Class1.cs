@@ -1,0 +1,9 @@
+namespace ValteVik
+{
+    /// <summary>
+    /// Declares no members, so it carries no state or behavior.
+    /// </summary>
+    public class Class1
+    {
+    }
+}

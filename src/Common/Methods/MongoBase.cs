@@ -1,0 +1,90 @@
+using System.Linq;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+using ValteVik.EMC.ECP.ECPConstants;
+using ValteVik.EMC.ECP.Models;
+using ECPLib.Common.Patient.Models;
+
+namespace Common.Methods
+{
+    public static partial class Patients
+    {
+        /// <summary>
+        /// Инициализация коллекции патиента. вспомогательная функция. После изменения моделей, нужно заново создавать коллекцию
+        /// </summary>
+        public static class MongoBase
+        {
+            /// <summary>
+            /// Переменная клиента mongo
+            /// </summary>
+            private static MongoClient _client;
+
+            /// <summary>
+            /// Функция инициализации коллекции!
+            /// </summary>
+            public static void Initialization()
+            {
+                // Reading DB forces the connection, class-map registration and collection or index
+                // creation once at start-up.
+                var x = DB;
+            }
+
+            /// <summary>
+            /// Функция чтения клиента БД
+            /// </summary>
+            /// <returns>Данные подключения</returns>
+            private static MongoClient Get()
+            {
+                // Lazy initialisation without locking; concurrent first calls may create more than
+                // one client, and only the last is kept.
+                if (_client != null)
+                    return _client;
+                _client = new MongoClient(DBConst.Patients_Connect);
+                return _client;
+            }
+
+            /// <summary>
+            /// Переменная подключения и валидации коллекции.
+            /// </summary>
+            private static IMongoDatabase _db = null;
+            /// <summary>
+            /// Свойство подключения и валидации коллекции.
+            /// </summary>
+            public static IMongoDatabase DB
+            {
+                get
+                {
+                    if (_db == null)
+                    {
+                        _db = Get().GetDatabase(DBConst.Patients_DataBase);
+                        //Метод регистрации карт класса. 
+                        if (!BsonClassMap.IsClassMapRegistered(typeof(Patient)))
+                        {
+                            BsonClassMap.RegisterClassMap<Patient>(cm =>
+                            {
+                                cm.AutoMap();
+                                cm.SetIgnoreExtraElements(true);
+                            });
+                        }
+
+                        //Если коллекция не была создана, выставляем индексы и создаем коллекцию
+                        if (!_db.ListCollections().ToList().Any(x => x.GetElement("name").Value.ToString() == DBConst.Patients_Collection))
+                        {
+                            _db.CreateCollection(DBConst.Patients_Collection);
+                            _db.GetCollection<Patient>(DBConst.Patients_Collection).Indexes.CreateMany(
+                                    new[]
+                                    {
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions {Unique = false}),
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions {Unique = false}),
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions {Unique = false}),
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Text(proto => proto.fio), new CreateIndexOptions {Unique = false}),
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Text(proto => proto.name), new CreateIndexOptions {Unique = false})
+                                    });
+                        }
+                    }
+                    return _db;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Generic;
+using ECPLib.ClinicalGuide.Models;
+using ValteVik.EMC.Requests;
+using ECPLib.Common.General.Models;
+
+namespace ValteVik.EMC.ClassLib
+{
+    public static class CRConverter
+    {
+        /// <summary>
+        /// Builds a StatusLocalis record and nests the Disease, CoDisease, AllergycStatus and
+        /// Antropometry records under it. The result is neither returned nor written here, and the
+        /// AC argument is not read.
+        /// </summary>
+        public static void DoConvertation(ECPLib.Common.Patient.Models.CheckLog CL, ECPLib.Common.Patient.Models.Patient Pat, UMKBRequests.Models.API.Codes.Permit permit, AnswerChecker AC)
+        {
+            // The doctor and patient ids must parse as numbers, because .Value throws on a null;
+            // the clinic id may fail and leave lpu null.
+            EMCProtoM MT = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("StatusLocalis"),
+                author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
+                lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
+                patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
+                time = DateTime.UtcNow
+            };
+            // GenerateId is called before the record is used as a parent, so the children attached
+            // below can refer to its id.
+            MT.GenerateId();
+            EMCProtoM Sym = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("Disease"),
+                author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
+                lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
+                patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
+                time = DateTime.UtcNow
+            };
+            foreach (Concept C in Pat.disease)
+            {
+                // ConceptToSubj returns null for a concept whose id is not numeric, and that null
+                // is still added to the list.
+                Sym.subjects.Add(ConceptToSubj(C, status: 1));
+            }
+            Sym.GenerateId();
+            EMCProtoM CoDis = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("CoDisease"),
+                author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
+                lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
+                patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
+                time = DateTime.UtcNow
+            };
+            foreach (Concept C in Pat.co_disease)
+            {
+                CoDis.subjects.Add(ConceptToSubj(C, status: 1));
+            }
+            CoDis.GenerateId();
+
+            EMCProtoM Alg = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("AllergycStatus"),
+                author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
+                lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
+                patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
+                time = DateTime.UtcNow
+            };
+            foreach (Concept C in Pat.allergy)
+            {
+                Alg.subjects.Add(ConceptToSubj(C, status: 1));
+            }
+            Alg.GenerateId();
+            EMCProtoM Anatr = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("Antropometry"),
+                author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
+                lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
+                patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
+                time = DateTime.UtcNow
+            };
+            // Replaces any subjects list the constructor made, so this record holds only the two
+            // anthropometry subjects.
+            Anatr.subjects = new List<EMCSubject>();
+            // Weight and height each go into their own subject and value table, told apart by the
+            // field name and the unit code.
+            var va = new EMCValTab
+            {
+                type = 0,
+                row = 0,
+                column = 0,
+                unit_1 = 0x14,
+                value_1 = Pat.weight,
+                field = "weight"
+            };
+            var vg = new EMCValTab
+            {
+                type = 0,
+                row = 0,
+                column = 0,
+                unit_1 = 0x31,
+                value_1 = Pat.growth,
+                field = "height"
+            };
+            Anatr.subjects.Add(new EMCSubject
+            {
+                id = 6830044,
+                level = 3004,
+                valueTable = new List<EMCValTab> { va }
+            });
+            Anatr.subjects.Add(new EMCSubject
+            {
+                id = 503044,
+                level = 3004,
+                valueTable = new List<EMCValTab> { vg }
+            });
+            // Every child is attached with "-1" for both arguments, and always in this same order.
+            MT.AddSubToParent(Sym, "-1", "-1");
+            MT.AddSubToParent(CoDis, "-1", "-1");
+            MT.AddSubToParent(Alg, "-1", "-1");
+            MT.AddSubToParent(Anatr, "-1", "-1");
+        }
+        /// <summary>
+        /// Packs the answer results into one "Other" record with two subjects: the checker items at
+        /// level levelEchecker and the guideline nodes at level levelENodes. LoadFromProto reads
+        /// them back by those levels.
+        /// </summary>
+        public static EMCProtoM SaveCRToProto(string idpat, string docid, string ClinicId, AnswerChecker AC, string paerntid = null)
+        {
+            var EMC = new EMCProtoM
+            {
+                id = CRCConstsLib.GetID("Other"),
+                author = CRCConstsLib.GetIdFromL(docid).Value,
+                lpu = CRCConstsLib.GetIdFromL(ClinicId),
+                patient = CRCConstsLib.GetIdFromL(idpat).Value,
+                time = DateTime.UtcNow
+            };
+            // When no parent id is given, the record's parent field stays as the constructor set
+            // it.
+            if (paerntid != null)
+                EMC.parent = paerntid;
+            var e = new EMCSubject
+            {
+                id = CRCConstsLib.EcheckerIdB,
+                level = CRCConstsLib.levelEchecker,
+                valueTable = new List<EMCValTab>(),
+                facts = new List<EMCFact>(),
+                status = 1
+            };
+            var en = new EMCSubject
+            {
+                id = CRCConstsLib.levelENodes,
+                level = CRCConstsLib.levelENodes,
+                valueTable = new List<EMCValTab>(),
+                facts = new List<EMCFact>(),
+                status = 1
+            };
+            foreach (var kvp in AC.checker)
+            {
+                e.facts.Add(PersonalizationItemToFuckt(kvp.Key, kvp.Value));
+            }
+            foreach (var kvp in AC.ClinRec)
+            {
+                en.facts.Add(ClinRecNodeToFuckt(kvp.Key, kvp.Value));
+            }
+            EMC.subjects = new List<EMCSubject>
+            {
+                e, en
+            };
+            return EMC;
+        }
+        /// <summary>
+        /// Rebuilds an AnswerChecker from every subject whose level matches. Dictionary.Add throws
+        /// when the same key turns up twice, even across separate subjects.
+        /// </summary>
+        public static AnswerChecker LoadFromProto(EMCProtoM EMP)
+        {
+            var aw = new AnswerChecker
+            {
+                checker = new Dictionary<string, PersonalizationItem>(),
+                ClinRec = new Dictionary<string, ClinRecNode>()
+            };
+            var subs = EMP.subjects.FindAll(x => x.level == CRCConstsLib.levelEchecker);
+            var subs2 = EMP.subjects.FindAll(x => x.level == CRCConstsLib.levelENodes);
+            foreach (var su in subs)
+            {
+                foreach (var fa in su.facts)
+                {
+                    var kv = FucktToPersonalizationItem(fa);
+                    // A fact with no value table yields a null item, which is still stored under
+                    // its key.
+                    aw.checker.Add(kv.key, kv.val);
+                }
+            }
+            foreach (var su in subs2)
+            {
+                foreach (var fa in su.facts)
+                {
+                    var kv = FucktToClinRecNode(fa);
+                    aw.ClinRec.Add(kv.idee, kv.node);
+                }
+            }
+            return aw;
+        }
+        /// <summary>
+        /// Efficiency, warning and trust go into value_a to value_c, and everything else is stored
+        /// as named values. FucktToClinRecNode reads the named values back but not value_a to
+        /// value_c.
+        /// </summary>
+        public static EMCFact ClinRecNodeToFuckt(string ss, ClinRecNode ii)
+        {
+            var tComF = new EMCFact
+            {
+                value_a = ii.efficiency,
+                value_b = ii.warning,
+                value_c = ii.trust
+            };
+            tComF.AddValue("key", ss);
+            tComF.AddValue("name", ii.name);
+            tComF.AddValue("parents", ii.parents);
+            // The child set is copied into a list before storing; it becomes a HashSet again on
+            // load, and a missing list leaves childs unset.
+            tComF.AddValue("childs", new List<string>(ii.childs));
+            tComF.AddValue("type", ii.type);
+            tComF.AddValue("comment", ii.comment);
+            tComF.AddValue("schedulepreset", ii.schedulepreset);
+            tComF.AddValue("intervalpreset", ii.intervalpreset);
+            return tComF;
+        }
+        public static (string idee, ClinRecNode node) FucktToClinRecNode(EMCFact EF)
+        {
+            string iP = EF.GetValue("key");
+            var JsP = new ClinRecNode
+            {
+                name = EF.GetValue("name"),
+                parents = EF.GetValue("parents"),
+                type = EF.GetValue("type"),
+                comment = EF.GetValue("comment"),
+                schedulepreset = EF.GetValues("schedulepreset"),
+                intervalpreset = EF.GetValues("intervalpreset")
+            };
+            var C = EF.GetValues("childs");
+            if (C != null)
+                JsP.childs = new HashSet<string>(C);
+            return (iP, JsP);
+        }
+        /// <summary>
+        /// The item's value and sort are stored twice: in value_a/value_b and again in the value
+        /// table. Loading reads value_a, and takes sort from the table row.
+        /// </summary>
+        public static EMCFact PersonalizationItemToFuckt(string ss, PersonalizationItem ii)
+        {
+            var tComF = new EMCFact
+            {
+                value_a = ii.value,
+                value_b = ii.sort
+            };
+            tComF.AddValue("key", ss);
+            if (ii.type != null)
+                tComF.AddValue("type", ii.type);
+            if (ii.parent != null)
+                tComF.AddValue("parent", ii.parent);
+            var tComP = new EMCValTab
+            {
+                unit_1 = ii.unitid,
+                value_1 = ii.value,
+                column = ii.page,
+                row = ii.sort,
+                field = ii.type
+            };
+            tComF.valueTable = new List<EMCValTab> { tComP };
+            return tComF;
+        }
+        public static EMCFact ConceptToFkd(Concept cc)
+        {
+            var fg = new EMCFact
+            {
+                levelb = cc.level
+            };
+            fg.AddValue("id", cc.id);
+            return fg;
+        }
+        public static (string key, PersonalizationItem val) FucktToPersonalizationItem(EMCFact EF)
+        {
+            string iP = EF.GetValue("key");
+            // Type, unit, page and sort exist only in the first value table entry, so without a
+            // table there is nothing to rebuild.
+            if (EF.valueTable != null && EF.valueTable.Count >= 1)
+            {
+                var JsP = new PersonalizationItem
+                {
+                    type = EF.valueTable[0].field,
+                    parent = EF.GetValue("parent"),
+                    value = EF.value_a,
+                    unitid = EF.valueTable[0].unit_1,
+                    page = EF.valueTable[0].column,
+                    sort = EF.valueTable[0].row
+                };
+                return (iP, JsP);
+            }
+            else
+                return (iP, null);
+        }
+        /// <summary>
+        /// The parent argument is never read. A non-numeric concept id gives null rather than
+        /// throwing.
+        /// </summary>
+        public static EMCSubject ConceptToSubj(Concept Hz, uint? parent = new uint?(), double? status = new double?())
+        {
+            EMCSubject Rzt = null;
+            ulong gh = 0;
+            if (ulong.TryParse(Hz.id, out gh))
+            {
+                Rzt = new EMCSubject
+                {
+                    id = gh,
+                    level = Hz.level,
+                    status = status
+                };
+                if (Hz.name != null && Hz.name != string.Empty)
+                {
+                    Rzt.AddValue("Disease", Hz.name);
+                }
+                // A non-numeric fpid makes .Value throw.
+                if (Hz.fpid != null && Hz.fpid != string.Empty)
+                {
+                    Rzt.facts.Add(new EMCFact
+                    {
+                        id = CRCConstsLib.GetIdFromS(Hz.fpid).Value,
+                        level = 3004
+                    });
+                }
+                return Rzt;
+            }
+            else
+                return null;
+        }
+        public static EMCProtoM DoConvertationV2(ECPLib.Common.Patient.Models.CheckLog MS)
+        {
+            var EMP = new EMCProtoM();
+
+            return EMP;
+        }
+    }
+}
