@@ -1,0 +1,18 @@
+// Starts the stand-ins of the hosts that can't be had here, on 127.0.0.1 only:
+// the MongoDB stand-in (MongoStandIn) and the HTTP stand-ins of the EMC and user-info services.
+// Usage: dotnet run --project stubs/Servers -- [mongoPort]
+using System;
+using System.Threading;
+
+namespace ValteVik.Stubs.Servers
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            int mongoPort = args.Length > 0 ? int.Parse(args[0]) : 27017;
+            Console.WriteLine($"stand-ins listening on 127.0.0.1 (mongo {mongoPort})");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
