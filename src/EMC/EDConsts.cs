@@ -224,3 +224,13 @@ namespace ValteVik.EMC {
         };
     }
 }
+
+namespace ValteVik.EMC {
+    /// <summary>
+    /// A library and a level of the knowledge base.
+    /// </summary>
+    public struct liblevel {
+        public ushort lib;
+        public ushort level;
+    }
+}

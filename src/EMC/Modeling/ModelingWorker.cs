@@ -103,7 +103,7 @@ namespace ValteVik.EMC.Modeling
         /// patient.fio are filled in place, and patient.id is set only when the core returns a
         /// usable lib 119 entry.
         /// </summary>
-        public static async Task<ValteVik.EMC.ECP.Models.IResult<Patient>> CreatePatient(Patient patient, ulong userId, ulong doctorId, ulong? clinicId, string doctorName)
+        public static async Task<IResult<Patient>> CreatePatient(Patient patient, ulong userId, ulong doctorId, ulong? clinicId, string doctorName)
         {
             FavouritesResult<Patient> result = new FavouritesResult<Patient>();
             result.Result = patient;
@@ -229,7 +229,7 @@ namespace ValteVik.EMC.Modeling
         /// Replaces the name, name parts, birth date, SNILS, full name and email of an existing
         /// patient in mode 3. Empty or null values are skipped rather than cleared.
         /// </summary>
-        public static async Task<ValteVik.EMC.ECP.Models.IResult<Patient>> RenamePatient(Patient patient, Int32 user, Boolean rebuldname=true)
+        public static async Task<IResult<Patient>> RenamePatient(Patient patient, Int32 user, Boolean rebuldname=true)
         {
             FavouritesResult<Patient> result = new FavouritesResult<Patient>();
 
@@ -307,7 +307,7 @@ namespace ValteVik.EMC.Modeling
         /// Adds one row per non-null doctor field to library 120, in mode 3. A null user is sent as
         /// 0.
         /// </summary>
-        public static ValteVik.EMC.ECP.Models.IResult<DoctorModel> EditDoc(DoctorModel doctor, Int32? user)
+        public static IResult<DoctorModel> EditDoc(DoctorModel doctor, Int32? user)
         {
             RequestModeling UDP = new RequestModeling
             {

@@ -10,7 +10,7 @@ namespace ValteVik.EMC.Requests
     /// <summary>
     /// Request body pairing a permit with documents; both fields are public and unset by default.
     /// </summary>
-    public class RequestAddDocumentsFreeTest
+    public class RequestAddDocumentsFree
     {
         public Permit permit;
 

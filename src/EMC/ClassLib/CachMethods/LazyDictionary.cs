@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ValteVik.EMC.ECP.CoreApi;
+using static ValteVik.EMC.ECP.CoreApi;
 using UMKBCoreAPI.Models.Api.Requests.Anj;
 using UMKBCoreAPI.Models.Api.Responses.Shared;
 using UMKBRequests;

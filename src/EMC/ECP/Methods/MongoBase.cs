@@ -3,7 +3,7 @@ using MongoDB.Driver;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static ValteVik.EMC.ECP.ECPConstants;
+using ValteVik.EMC.ECP.ECPConstants;
 
 namespace ValteVik.EMC.ECP.Methods
 {
@@ -16,12 +16,12 @@ namespace ValteVik.EMC.ECP.Methods
         private static Exception exception = null;
 
         /// <summary>
-        /// The Guid serializer with legacy C# byte order is registered once, before the driver
-        /// reads or writes anything.
+        /// The Guid serializer with legacy C# byte order is registered unless another one already is,
+        /// before the driver reads or writes anything.
         /// </summary>
         static MongoBase()
         {
-            MongoDB.Bson.Serialization.BsonSerializer.RegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy));
+            MongoDB.Bson.Serialization.BsonSerializer.TryRegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy));
         }
         public static Exception Exception => exception;
         public static void Initialization()

@@ -3,7 +3,7 @@ using System;
 using UMKBBilling;
 using UMKBBilling.Utils;
 
-namespace ValteVik.RENRILIO.ClassLib.CmmnMethods
+namespace ValteVik.EMC.ClassLib.CmmnMethods
 {
     /// <summary>
     /// Resolves an e-mail address to a user id through the user-info service; every failure comes

@@ -1,4 +1,4 @@
-namespace ValteVik.RENRILIO.ClassLib.CmmnMethods
+namespace ValteVik.EMC.ClassLib.CmmnMethods
 {
 	/// <summary>
 	/// Service key and endpoints for the user-info lookup; dev mirrors production.

@@ -1,8 +1,8 @@
 using ECPLib.Common.Drugs.Models;
 using ECPLib.Common.General.Models;
 using ECPLib.Common.Patient.Models;
-using ValteVik.RENRILIO.ECP.Models;
-using ValteVik.RENRILIO.ECP.Models.MIS;
+using ValteVik.EMC.ECP.Models;
+using ValteVik.EMC.ECP.Models.MIS;
 using SMCommonUtils;
 using System;
 using System.Collections.Generic;
@@ -18,9 +18,9 @@ using UMKBCoreAPI.Models.Api.Responses.Shared;
 using UMKBCoreAPI.Models.Api.Responses.Umkb;
 using UMKBCoreAPI.Models.Enums;
 using static ValteVik.RENRILIO.Constants;
-using static ValteVik.RENRILIO.ECP.ECPConstants.Enums;
+using ValteVik.EMC.ECP.ECPConstants.Enums;
 
-namespace ValteVik.RENRILIO.ECP.Methods
+namespace ValteVik.EMC.ECP.Methods
 {
     /// <summary>
     /// Общие методы

@@ -1011,7 +1011,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
             static MongoBase()
             {
                 _db = null;
-                BsonSerializer.RegisterSerializer(new GuidSerializer(GuidRepresentation.CSharpLegacy));
+                BsonSerializer.TryRegisterSerializer(new GuidSerializer(GuidRepresentation.CSharpLegacy));
             }
 
             /// <summary>

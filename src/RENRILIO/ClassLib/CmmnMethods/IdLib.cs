@@ -1,0 +1,15 @@
+using System;
+
+namespace ValteVik.EMC.ClassLib.CmmnMethods
+{
+    public static class IdLib
+    {
+        /// <summary>
+        /// Splits a combined identifier id * 10000 + lib into { lib, id }: 570119 gives { 119, 57 }.
+        /// </summary>
+        public static uint[] GetLibId(ulong IdLib)
+        {
+            return new uint[] { (uint)(IdLib % 10000ul), (uint)(IdLib / 10000ul) };
+        }
+    }
+}
