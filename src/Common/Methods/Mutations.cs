@@ -11,6 +11,7 @@ using UMKBRequests;
 using UMKBRequests.Models.API.MainMethods;
 using UMKBRequests.Models.API.Semantic;
 using Mutation = ECPLib.Common.Patient.Models.Mutation;
+using Patients = ValteVik.EMC.ECP.Methods.Patients.Patients;
 namespace Common.Methods
 {
     /// <summary>
@@ -243,6 +244,21 @@ namespace Common.Methods
                     Alert = new UMKBNeedStuff.Alert { code = "500", level = "error", message = "GetIdOfRS: " + ex.Message }
                 };
             }
+        }
+
+        public static async Task<ModelGetMutations> GetIdOfRSAsync(List<Mutation> mutations, string KeyFindBellon, string KeyConceptList)
+        {
+            return await Task.Run(() => { return GetIdOfRS(mutations, KeyFindBellon, KeyConceptList); });
+        }
+
+        /// <summary>
+        /// Merges MSet into the stored mutations as SetPatientMutations does; a failure comes back
+        /// as the exception, success as null.
+        /// </summary>
+        public static async Task<Exception> UpSertPatientMutationsAsync(ulong PatientId, Dictionary<string, Mutation> MSet)
+        {
+            var result = await Task.Run(() => { return SetPatientMutations(PatientId.ToString(), MSet); });
+            return result.Alert != null && result.Alert.Code != "200" ? new Exception(result.Alert.Message) : null;
         }
 
         public static ModelGetMutations GetPatientMutations(string PatientId)

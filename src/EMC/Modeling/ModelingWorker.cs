@@ -179,11 +179,11 @@ namespace ValteVik.EMC.Modeling
 
             if (patient.fio!=null && patient.fio != String.Empty)
                 UDP.Modeling.Add(ModelingHelper.AddNewVarcharTo(PatField, patient.fio,null, "full_name", 119));
-            if (patient.firstname != null && patient.fio != String.Empty)
+            if (patient.firstname != null && patient.firstname != String.Empty)
                 UDP.Modeling.Add(ModelingHelper.AddNewVarcharTo(PatField, patient.firstname,null, "firstname", 119));
-            if (patient.lastname != null && patient.fio != String.Empty)
+            if (patient.lastname != null && patient.lastname != String.Empty)
                 UDP.Modeling.Add(ModelingHelper.AddNewVarcharTo(PatField, patient.lastname,null, "lastname", 119));
-            if (patient.patronymic != null && patient.fio != String.Empty)
+            if (patient.patronymic != null && patient.patronymic != String.Empty)
                 UDP.Modeling.Add(ModelingHelper.AddNewVarcharTo(PatField, patient.patronymic,null, "patronymic", 119));
             if (patient.email != null && patient.email != String.Empty)
                 UDP.Modeling.Add(ModelingHelper.AddNewVarcharTo(PatField, patient.email,null, "email", 119));

@@ -41,7 +41,7 @@ namespace ValteVik.EMC.Requests
         /// необязательный при запросе документа
         /// </summary>
         [BsonElement, BsonIgnoreIfNull]
-        public List<string>? subproto { get; set; }
+        public List<string>? subproto { get; set; } = new List<string>();
 
         /// <summary>
         /// id протокола из библиотеки
@@ -102,7 +102,7 @@ namespace ValteVik.EMC.Requests
         /// разделы протокола
         /// </summary>
         [BsonElement, BsonIgnoreIfNull]
-        public List<EMCSubject> subjects { get; set; }
+        public List<EMCSubject> subjects { get; set; } = new List<EMCSubject>();
 
         /// <summary>
         /// The hash depends only on _id. _id must be set before this protocol goes into a hashed
@@ -219,7 +219,6 @@ namespace ValteVik.EMC.Requests
         /// <param name="Id"></param>
         public void AddSub(string Id)
         {
-            // subproto is not created by this class, so it must be assigned before calling this.
             subproto.Add(Id);
         }
 
@@ -233,7 +232,7 @@ namespace ValteVik.EMC.Requests
         {
             // Links both ways: this protocol's id goes into Parent.subproto and Parent's id into
             // parent. An existing _id always wins. ids and idp are used only when the matching _id
-            // is null and are not written back to _id. Parent.subproto must already exist.
+            // is null and are not written back to _id.
             if (_id != null)
                 Parent.subproto.Add(_id);
             else
@@ -253,8 +252,7 @@ namespace ValteVik.EMC.Requests
         /// <param name="ids"></param>
         public void MakeSubProto(EMCProtoM SupProto, string idp, string ids)
         {
-            // The mirror of AddSubToParent, seen from the parent's side. This protocol's subproto
-            // must already exist.
+            // The mirror of AddSubToParent, seen from the parent's side.
             if (SupProto._id != null)
                 subproto.Add(SupProto._id);
             else

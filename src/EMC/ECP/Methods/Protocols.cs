@@ -152,7 +152,7 @@ namespace ValteVik.EMC.ECP.Methods
             {
                 // $in matches any listed id; an empty ids list matches nothing, so the result is
                 // null.
-                var find = collection.Find(new BsonDocument("id", new BsonDocument("$in", new BsonArray(ids))));
+                var find = collection.Find(new BsonDocument("_id", new BsonDocument("$in", new BsonArray(ids))));
                 if (find.CountDocuments() > 0)
                     return find.ToList();
             }

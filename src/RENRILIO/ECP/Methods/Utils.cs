@@ -1028,11 +1028,11 @@ namespace ValteVik.EMC.ECP.Methods
                             }
                             if (SearchAfter.ContainsKey(iDrug.duration))
                             {
-                                SearchAfter[iDrug.duration].Add(counter);
+                                SearchAfter[iDrug.duration].Add(returning.drugs.Count);
                             }
                             else
                             {
-                                SearchAfter.Add(iDrug.duration, new List<int>() { counter });
+                                SearchAfter.Add(iDrug.duration, new List<int>() { returning.drugs.Count });
                             }
                         }
 

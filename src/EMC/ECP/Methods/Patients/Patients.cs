@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
 using ValteVik.EMC.ECP.Requests;
+using Mutations = Common.Methods.Mutations;
 
 namespace ValteVik.EMC.ECP.Methods.Patients
 {
@@ -493,7 +494,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                 //выбираем из базы каждую коллекцию и в нём выбираем id, что есть в списке item.Value
                 foreach (var item in patient.actualproto)
                 {
-                    var doc = MongoBase.DB.GetCollection<ECPLib.Common.Patient.Models.CheckLog>(item.Key);
+                    var doc = ValteVik.EMC.ECP.Methods.MongoBase.DB.GetCollection<ECPLib.Common.Patient.Models.CheckLog>(item.Key);
                     if (doc != null)
                     {
                         if (item.Value != null)
@@ -1065,8 +1066,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                                 new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions { Unique = false }),
                                 new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }),
                                 new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions { Unique = false }),
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio), new CreateIndexOptions { Unique = false }),
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
+                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
                             };
                             _db.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection).Indexes.CreateMany(indexes);
                         }
