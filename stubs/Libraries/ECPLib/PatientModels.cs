@@ -7,8 +7,7 @@ using MongoDB.Bson.Serialization.Attributes;
 
 namespace ECPLib.Common.Patient.Models
 {
-    // Stored with "id" as a plain field (the code filters on "id"); the server's _id is ignored.
-    [BsonNoId, BsonIgnoreExtraElements]
+    [BsonIgnoreExtraElements]
     public class Patient
     {
         public string id { get; set; }
