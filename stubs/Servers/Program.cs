@@ -11,6 +11,7 @@ namespace ValteVik.Stubs.Servers
         public static void Main(string[] args)
         {
             int mongoPort = args.Length > 0 ? int.Parse(args[0]) : 27017;
+            EmcServiceStandIn.Start(5080);
             Console.WriteLine($"stand-ins listening on 127.0.0.1 (mongo {mongoPort})");
             Thread.Sleep(Timeout.Infinite);
         }
