@@ -11,7 +11,8 @@ namespace ValteVik.Stubs.Servers
         public static void Main(string[] args)
         {
             int mongoPort = args.Length > 0 ? int.Parse(args[0]) : 27017;
-            Console.WriteLine($"stand-ins listening on 127.0.0.1 (mongo {mongoPort})");
+            var mongo = MongoStandIn.Start(mongoPort);
+            Console.WriteLine($"stand-ins listening on 127.0.0.1 (mongo {mongo.Port})");
             Thread.Sleep(Timeout.Infinite);
         }
     }
