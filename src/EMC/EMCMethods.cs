@@ -85,12 +85,11 @@ namespace ValteVik.EMC {
         /// <param name="StrList">Список id & headers.</param>
         /// <returns>Возвращает FilterDefinition типа EMCWay </returns>
         public static FilterDefinition<EMCProtoM> MakeFilterHeadersAndIds(List<string> StrList) {
-            // $all needs every listed value present in the field, so the list is matched as a
-            // whole rather than item by item. The _id and header tests are joined by $or, and an
-            // empty list matches nothing.
+            // A protocol matches when its _id or its header is one of the listed ids. The _id and
+            // header tests are joined by $or, and an empty list matches nothing.
             FilterDefinition<EMCProtoM> filter =
-                Builders<EMCProtoM>.Filter.All("_id", StrList)
-                | Builders<EMCProtoM>.Filter.All("header", StrList);
+                Builders<EMCProtoM>.Filter.In("_id", StrList)
+                | Builders<EMCProtoM>.Filter.In("header", StrList);
             return filter;
         }
     }
