@@ -1,4 +1,4 @@
-// Stand-in for the maker's UMKBRequests models: permits and the requests and answers of its older API.
+// Stand-in for the maker's UMKBRequests models: permits and the requests and answers of its older API that Mutations calls.
 using System.Collections.Generic;
 
 namespace UMKBRequests
@@ -21,30 +21,12 @@ namespace UMKBRequests.RequestContainer
         public ulong? userid { get; set; }
     }
 
-    public class ResultIdByCode
-    {
-        public List<List<Models.Protocols.Tables.LongIdRow>> LongIDs { get; set; }
-    }
 
-    public class ResultNameListDB
-    {
-        public Dictionary<ulong, string> result { get; set; }
-    }
 }
 
 namespace UMKBRequests.Models.Protocols.Tables
 {
-    public class LongIdRow
-    {
-        public ulong LongId { get; set; }
-    }
 
-    public class PlexRow
-    {
-        public ulong ida { get; set; }
-        public ulong idb { get; set; }
-        public ushort levelb { get; set; }
-    }
 
     public class ConceptRow
     {
@@ -53,64 +35,19 @@ namespace UMKBRequests.Models.Protocols.Tables
     }
 }
 
+
 namespace UMKBRequests.Models.API.Codes
 {
-    public enum EnumResponseIdType { bigint = 2 }
-
     public class Permit
     {
         public string key { get; set; }
-    }
-
-    public class CodesArgs
-    {
-        public Permit permit { get; set; }
-        public string locale { get; set; }
-        public bool isForcedDefaultLocale { get; set; }
-        public List<string> longids { get; set; }
-    }
-
-    public class FromCodesArgs
-    {
-        public Permit permit { get; set; }
-        public List<string> codes { get; set; }
-        public List<ushort> libs { get; set; }
-        public EnumResponseIdType responseIDType { get; set; }
     }
 }
 
 namespace UMKBRequests.Models.API.Semantic
 {
-    public class RequestAuth
-    {
-        public string key { get; set; }
-        public string authkey { get; set; }
-        public string gateway { get; set; }
-        public string login { get; set; }
-        public string application { get; set; }
-    }
 
-    public class RequestSemantic
-    {
-        public string key { get; set; }
-        public string locale { get; set; }
-        public bool isForcedDefaultLocale { get; set; }
-        public List<string> libid { get; set; }
-        public List<ushort> lib { get; set; }
-        public List<ushort> level { get; set; }
-        public HashSet<ushort> SelectLevelb { get; set; }
-        public int route { get; set; }
-        public int deep { get; set; }
-        public int binarization { get; set; }
-        public NextArm NextArm { get; set; }
-    }
 
-    public class ResultSemanticNewBigId
-    {
-        public Alert alerts { get; set; }
-        public List<Protocols.Tables.PlexRow> graph { get; set; }
-        public Dictionary<uint, string> names { get; set; }
-    }
 
     public class RequestConcepts
     {

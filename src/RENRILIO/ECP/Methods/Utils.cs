@@ -17,8 +17,11 @@ using UMKBCoreAPI.Models.Api.Responses.Pars;
 using UMKBCoreAPI.Models.Api.Responses.Shared;
 using UMKBCoreAPI.Models.Api.Responses.Umkb;
 using UMKBCoreAPI.Models.Enums;
-using static ValteVik.RENRILIO.Constants;
 using ValteVik.EMC.ECP.ECPConstants.Enums;
+using Drug = ECPLib.Common.Drugs.Models.Drug;
+using Patient = ECPLib.Common.Patient.Models.Patient;
+using Schedule = ECPLib.Common.Drugs.Models.Schedule;
+using Calc = ECPLib.Common.Drugs.Models.Calc;
 
 namespace ValteVik.EMC.ECP.Methods
 {

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
-using ValteVik.EMC.ECP.Requests;
 using Mutations = Common.Methods.Mutations;
 
 namespace ValteVik.EMC.ECP.Methods.Patients
