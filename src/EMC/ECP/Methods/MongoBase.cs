@@ -21,7 +21,7 @@ namespace ValteVik.EMC.ECP.Methods
         /// </summary>
         static MongoBase()
         {
-            MongoDB.Bson.Serialization.BsonSerializer.TryRegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy));
+            try { MongoDB.Bson.Serialization.BsonSerializer.TryRegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy)); } catch { }
         }
         public static Exception Exception => exception;
         public static void Initialization()
