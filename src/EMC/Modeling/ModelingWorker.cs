@@ -135,7 +135,7 @@ namespace ValteVik.EMC.Modeling
             // existing doctor, split by GetLibId, is linked to the patient.
             if (doctorId == 0)
             {
-                var doccreator = new FieldsUMKB { Lib = 120, Level = "952" };
+                var doccreator = new FieldsUMKB { Lib = 120, Level = "952", CsvId = (count++).ToString() };
                 var docName = ModelingHelper.CrChildName(doccreator, doctorName, "name", "ru");
                 var doctoUser = ModelingHelper.BelAddInverse(doccreator, idlibU[1], null, (ushort)idlibU[0], 920, 9112, ref count);
                 UDP.Modeling.AddRange(new List<FieldsUMKB> { doccreator, doctoUser, docName });

@@ -49,6 +49,7 @@ namespace ValteVik.EMC.ClassLib.CachMethods
                 // Any other code leaves the cache unchanged.
                 if (ConceptM.Alert.Code == "200")
                 {
+                    o.Ok();
                     // проработка каждого элемента в выдаче сервера
                     foreach (var item in ConceptM.Result)
                         if (item.Count > 1)
