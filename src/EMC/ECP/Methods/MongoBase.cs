@@ -21,7 +21,7 @@ namespace ValteVik.EMC.ECP.Methods
         /// </summary>
         static MongoBase()
         {
-            try { MongoDB.Bson.Serialization.BsonSerializer.TryRegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy)); } catch { }
+            try { MongoDB.Bson.Serialization.BsonSerializer.RegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy)); } catch { }
         }
         public static Exception Exception => exception;
         public static void Initialization()

@@ -1011,7 +1011,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
             static MongoBase()
             {
                 _db = null;
-                try { BsonSerializer.TryRegisterSerializer(new GuidSerializer(GuidRepresentation.CSharpLegacy)); } catch { }
+                try { BsonSerializer.RegisterSerializer(new GuidSerializer(GuidRepresentation.CSharpLegacy)); } catch { }
             }
 
             /// <summary>
