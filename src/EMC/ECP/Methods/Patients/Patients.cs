@@ -810,7 +810,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                     // A failed mutation lookup returns before anything is written.
                     if (mut.Alert != null && mut.Alert.Code != "200")
                         return new Exception(mut.Alert.Message);
-                    var mutresult = Mutations.UpSertPatientMutationsAsync(patientId, mut.ModelMutations.Mutations);
+                    var mutresult = await Mutations.UpSertPatientMutationsAsync(patientId, mut.ModelMutations.Mutations);
                     _patient.genpassport_exist = true;
                     // The mutations are written separately, so they are cleared from the patient
                     // document and only the genpassport_exist flag remains.
