@@ -13,8 +13,8 @@ namespace ValteVik.Tests
             EMC_instanse.Init(Hosts.Mongo.ConnectionString);
             Assert.NotNull(EMC_instanse.NC);
             Assert.Equal(Hosts.Mongo.ConnectionString, MngConsts.Patient.Connect);
-            EMC_instanse.MC2PP.CurrentPatClctn.InsertOne(new Patient { id = "70119", fio = "Start Test" });
-            Assert.Single(PatReader.CheckPatientsEmail(null).FindAll(p => p.id == "70119"));
+            EMC_instanse.MC2PP.CurrentPatClctn.InsertOne(new Patient { id = "90000000", fio = "Start Test" });
+            Assert.Single(PatReader.CheckPatientsEmail(null).FindAll(p => p.id == "90000000"));
             Assert.Equal(EMC_instanse.MC2PP.MakeNameYM(""), EMC_instanse.MC2PP.CurrentCollectionProto);
         }
     }
