@@ -301,7 +301,8 @@ namespace ValteVik.EMC
                 StringBuilder stringverrorsbuilder = new StringBuilder();
                 for (int x = 0; x < Req.documents.Count; x++)
                 {
-                    // Documents lacking misId or idInMIS are skipped and never reach prots.
+                    // Documents lacking misId or idInMIS, or left without a protocol, are skipped
+                    // and never reach prots.
                     // Indexes returned as failed therefore refer to positions in prots, not in
                     // Req.documents.
                     if (Req.documents[x].misId != null && Req.documents[x].idInMIS != null)
@@ -326,9 +327,10 @@ namespace ValteVik.EMC
                                 var prot = new EMCProtoM();
                                 prot.GenerateId();
 
-                                if (ValteVik.EMC.ClassLib.CachMethods.LazyDictionary.TryGetId(Req.documents[x].protocolName, out var id))
+                                if (ulong.TryParse(Req.documents[x].protocolName, out var id) || ValteVik.EMC.ClassLib.CachMethods.LazyDictionary.TryGetId(Req.documents[x].protocolName, out id))
                                 {
                                     prot.id = id;
+                                    if (Req.documents[x].patientId != null) prot.patient = Req.documents[x].patientId.Value;
                                     prot.AddValue("FreeText", Req.documents[x].text);
 
                            
@@ -357,7 +359,8 @@ namespace ValteVik.EMC
                         }
 
 
-                        prots.Add(Req.documents[x].protocol);
+                        if (Req.documents[x].protocol != null)
+                            prots.Add(Req.documents[x].protocol);
                     }
                 }
                 // With TrMode, any unknown protocol type rejects the request before anything is

@@ -166,8 +166,9 @@ namespace ValteVik.Tests
         public async Task J14_UpdateMainMergesWritesMutationsAndRenamesInTheKb()
         {
             Hosts.Up();
-            var patient = await InKbAndStored("Белов", "Илья", new List<Mutation> { new Mutation { code = "rs4244285", gene = "CYP2C19", allele1 = "G", allele2 = "a" } });
-            Assert.Null(await Patients.UpdateMainAsync(new Patient { id = patient.id, lastname = "Белова", phone = "+7 900 000 14 14" }, "mod", "bellon", "concepts"));
+            var patient = await InKbAndStored("Белов", "Илья", null);
+            var sent = new List<Mutation> { new Mutation { code = "rs4244285", gene = "CYP2C19", allele1 = "G", allele2 = "a" } };
+            Assert.Null(await Patients.UpdateMainAsync(new Patient { id = patient.id, lastname = "Белова", phone = "+7 900 000 14 14", mutations = sent }, "mod", "bellon", "concepts"));
             var mutation = Assert.Single(Mutations.GetPatientMutations(patient.id).ModelMutations.Mutations).Value;
             Assert.Equal(("10163", "rs4244285", "10161"), (mutation.id, mutation.code, mutation.idgene));
             Assert.Equal(new[] { "A", "G" }, mutation.alleles.OrderBy(a => a));

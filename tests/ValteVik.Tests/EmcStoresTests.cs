@@ -131,7 +131,7 @@ namespace ValteVik.Tests
             var ac = new AnswerChecker
             {
                 checker = new Dictionary<string, PersonalizationItem> { ["weight"] = new PersonalizationItem { type = "num", parent = "anthro", value = 72.5, unitid = 20, page = 2, sort = 3 } },
-                ClinRec = new Dictionary<string, ClinRecNode> { ["n1"] = new ClinRecNode { name = "Step 1", parents = "root", childs = new HashSet<string> { "n2", "n3" }, type = "drug", efficiency = 0.8, schedulepreset = new List<string> { "2x" } } }
+                ClinRec = new Dictionary<string, ClinRecNode> { ["n1"] = new ClinRecNode { name = "Step 1", parents = "root", childs = new HashSet<string> { "n2", "n3" }, type = "drug", efficiency = 0.8, warning = 0.1, trust = 0.9, schedulepreset = new List<string> { "2x" } } }
             };
             CRCGetter.UpLoadProto(CRConverter.SaveCRToProto("4370119", "510120", "610121", ac, ActiveCRs: new List<string> { "cr7" }));
             var found = Assert.Single(CRCGetter.FindClRcs(437, null));
@@ -141,7 +141,7 @@ namespace ValteVik.Tests
             var item = back.checker["weight"];
             Assert.Equal(("num", "anthro", (double?)72.5, (ulong?)20, 2, 3), (item.type, item.parent, item.value, item.unitid, item.page, item.sort));
             var node = back.ClinRec["n1"];
-            Assert.Equal(("Step 1", "root", "drug"), (node.name, node.parents, node.type));
+            Assert.Equal(("Step 1", "root", "drug", (double?)0.8, (double?)0.1, (double?)0.9), (node.name, node.parents, node.type, node.efficiency, node.warning, node.trust));
             Assert.Equal(new[] { "n2", "n3" }, node.childs.OrderBy(c => c));
             Assert.Equal(new[] { "2x" }, node.schedulepreset);
         }

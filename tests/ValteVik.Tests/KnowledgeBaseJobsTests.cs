@@ -211,15 +211,19 @@ namespace ValteVik.Tests
         {
             Hosts.Up();
             var writer = new ProtoWriter();
-            var known = new EMCFreeProtocolUnit { misId = 1, idInMIS = 11, protocolName = "Осмотр терапевта", text = "Жалоб нет" };
-            var (keys, failed, alert) = writer.WriteProtocolCommon(new RequestAddDocumentsFree { documents = new List<EMCFreeProtocolUnit> { known } }, "graph", "concepts");
+            var known = new EMCFreeProtocolUnit { misId = 1, idInMIS = 11, patientId = 4390119, protocolName = "Осмотр терапевта", text = "Жалоб нет" };
+            var numeric = new EMCFreeProtocolUnit { misId = 1, idInMIS = 13, protocolName = "100034", text = "Повторно" };
+            var (keys, failed, alert) = writer.WriteProtocolCommon(new RequestAddDocumentsFree { documents = new List<EMCFreeProtocolUnit> { known, numeric } }, "graph", "concepts");
             Assert.Equal((200, null), (((UMKBRequests.Models.API.Semantic.Alert)alert).code, failed));
-            var stored = EMC_instanse.MC2PP.CurrentProtoClctn.Find(p => p._id == keys.Single()).Single();
-            Assert.Equal((3360081ul, "Жалоб нет"), (stored.id, stored.GetValue("FreeText")));
+            var stored = keys.Select(k => EMC_instanse.MC2PP.CurrentProtoClctn.Find(p => p._id == k).Single()).ToList();
+            Assert.Equal(new[] { (3360081ul, 4390119ul, "Жалоб нет"), (100034ul, 0ul, "Повторно") }, stored.Select(p => (p.id, p.patient, p.GetValue("FreeText"))));
 
             var unknown = new EMCFreeProtocolUnit { misId = 1, idInMIS = 12, protocolName = "Неизвестный протокол", text = "?" };
             var refused = writer.WriteProtocolCommon(new RequestAddDocumentsFree { documents = new List<EMCFreeProtocolUnit> { unknown } }, "graph", "concepts");
             Assert.Null(refused.keys);
+            var again = new EMCFreeProtocolUnit { misId = 1, idInMIS = 14, protocolName = "Осмотр терапевта", text = "Снова" };
+            var partly = writer.WriteProtocolCommon(new RequestAddDocumentsFree { documents = new List<EMCFreeProtocolUnit> { unknown, again } }, "graph", "concepts", TrMode: false);
+            Assert.Equal("Снова", EMC_instanse.MC2PP.CurrentProtoClctn.Find(p => p._id == partly.keys.Single()).Single().GetValue("FreeText"));
         }
     }
 }

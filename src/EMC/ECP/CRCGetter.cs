@@ -190,7 +190,10 @@ namespace ValteVik.EMC.ECP
                 type = EF.GetValue("type"),
                 comment = EF.GetValue("comment"),
                 schedulepreset = EF.GetValues("schedulepreset"),
-                intervalpreset = EF.GetValues("intervalpreset")
+                intervalpreset = EF.GetValues("intervalpreset"),
+                efficiency = EF.value_a,
+                warning = EF.value_b,
+                trust = EF.value_c
             };
             // When no childs were stored, childs keeps the value ClinRecNode starts with.
             var CHDS = EF.GetValues("childs");

@@ -346,6 +346,8 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                 Target.sex = Source.sex;
             if (!string.IsNullOrEmpty(Source.snils))
                 Target.snils = Source.snils;
+            if (Source.mutations != null && Source.mutations.Count > 0)
+                Target.mutations = Source.mutations;
             // These plain values are always copied, so the caller can reset them.
             Target.gestation = Source.gestation;
             if (Source.growth != null)
@@ -796,9 +798,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
             try
             {
                 // A new record takes the incoming patient as is. An existing one is merged, with
-                // filled incoming fields taking priority. Because FillFeldsChecked does not copy
-                // mutations, for an existing record the mutations checked below are the stored
-                // ones.
+                // filled incoming fields taking priority.
                 var _patient = await GetPatientAsync(patient.id);
                 if (_patient == null)
                     _patient = patient;
