@@ -14,7 +14,7 @@ namespace ValteVik.Example
     {
         public static void Main(string[] args)
         {
-            string mongo = args.Length > 0 ? args[0] : "mongodb://127.0.0.1:27017";
+            string mongo = "mongodb://127.0.0.1:27017";
             EMC_instanse.InitBox(mongo, null);
             EMC_instanse.Init(mongo);
 

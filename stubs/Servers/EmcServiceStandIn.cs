@@ -133,9 +133,6 @@ namespace ValteVik.Stubs.Servers
                     ["snils"] = p["snils"],
                     ["birthdate"] = p["bdate"],
                 }, Permit(request)));
-                string email = Text(p["email"]);
-                if (!string.IsNullOrEmpty(email))
-                    area.Users[email.ToLowerInvariant()] = uint.TryParse(Text(p["userid"]), out uint user) ? user : n;
                 logs.Add(new JObject { ["Lib"] = 119, ["Id"] = n });
                 ids.Add(id);
             }

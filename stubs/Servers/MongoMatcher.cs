@@ -1,4 +1,4 @@
-// Stand-in for a MongoDB server's query engine: filters, sort, projection, updates and $group on BSON documents.
+// Stand-in for a MongoDB server's query engine: filters, $set updates and $group on BSON documents.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,12 +14,12 @@ namespace ValteVik.Stubs.Servers
         {
             foreach (var e in filter)
             {
-                if (e.Name == "$and" || e.Name == "$or" || e.Name == "$nor")
+                if (e.Name == "$and" || e.Name == "$or")
                 {
                     var parts = e.Value.AsBsonArray;
                     if (parts.Count == 0) throw new MongoError(2, $"{e.Name} must be a nonempty array");
                     int hits = parts.Count(f => Match(doc, f.AsBsonDocument));
-                    if (e.Name == "$and" ? hits < parts.Count : e.Name == "$or" ? hits == 0 : hits > 0) return false;
+                    if (e.Name == "$and" ? hits < parts.Count : hits == 0) return false;
                 }
                 else if (e.Name.StartsWith("$")) throw new MongoError(2, "unknown top level operator: " + e.Name);
                 else if (!MatchField(Resolve(doc, e.Name), e.Value)) return false;
@@ -54,7 +54,7 @@ namespace ValteVik.Stubs.Servers
             if (!IsOperators(cond)) return Eq(values, cond);
             var ops = cond.AsBsonDocument;
             foreach (var op in ops)
-                if (op.Name != "$options" && !MatchOp(values, op.Name, op.Value, ops)) return false;
+                if (!MatchOp(values, op.Name, op.Value)) return false;
             return true;
         }
 
@@ -65,32 +65,15 @@ namespace ValteVik.Stubs.Servers
             return values.SelectMany(Expand).Any(x => Compare(x, c) == 0);
         }
 
-        private static bool MatchOp(List<BsonValue> values, string op, BsonValue c, BsonDocument ops)
+        private static bool MatchOp(List<BsonValue> values, string op, BsonValue c)
         {
             switch (op)
             {
-                case "$eq": return Eq(values, c);
-                case "$ne": return !Eq(values, c);
                 case "$in": return c.AsBsonArray.Any(x => Eq(values, x));
-                case "$nin": return !c.AsBsonArray.Any(x => Eq(values, x));
-                case "$all": return c.AsBsonArray.Count > 0 && c.AsBsonArray.All(x => IsOperators(x) ? MatchField(values, x) : Eq(values, x));
-                case "$gt": return Ordered(values, c, r => r > 0);
                 case "$gte": return Ordered(values, c, r => r >= 0) || c.IsBsonNull && values.Count == 0;
                 case "$lt": return Ordered(values, c, r => r < 0);
                 case "$lte": return Ordered(values, c, r => r <= 0) || c.IsBsonNull && values.Count == 0;
-                case "$exists": return values.Count > 0 == c.ToBoolean();
-                case "$size": return values.Any(v => v is BsonArray a && a.Count == c.ToInt32());
-                case "$regex":
-                    var options = ops.GetValue("$options", c is BsonRegularExpression r ? r.Options : "").AsString;
-                    var re = new BsonRegularExpression(c is BsonRegularExpression r2 ? r2.Pattern : c.AsString, options);
-                    return values.SelectMany(Expand).Any(x => RegexMatch(x, re));
-                case "$not":
-                    if (!(c is BsonRegularExpression) && !IsOperators(c)) throw new MongoError(2, "$not needs a regex or a document");
-                    return !MatchField(values, c);
-                case "$elemMatch":
-                    var q = c.AsBsonDocument;
-                    bool onValues = IsOperators(q) && !new[] { "$and", "$or", "$nor" }.Contains(q.GetElement(0).Name);
-                    return values.OfType<BsonArray>().Any(a => a.Any(x => onValues ? MatchField(new List<BsonValue> { x }, q) : x is BsonDocument xd && Match(xd, q)));
+                case "$elemMatch": return values.OfType<BsonArray>().Any(a => a.Any(x => x is BsonDocument xd && Match(xd, c.AsBsonDocument)));
                 default: throw new MongoError(2, "unknown operator: " + op);
             }
         }
@@ -186,69 +169,6 @@ namespace ValteVik.Stubs.Servers
             catch (Exception e) when (e is OverflowException || e is InvalidCastException) { d = 0; return false; }
         }
 
-        public static List<BsonDocument> Sort(IEnumerable<BsonDocument> docs, BsonDocument sort)
-        {
-            if (sort == null || sort.ElementCount == 0) return docs.ToList();
-            if (sort.Values.Any(v => !v.IsNumeric)) throw new MongoError(2, "only numeric sort directions are supported");
-            return docs.OrderBy(d => d, Comparer<BsonDocument>.Create((x, y) =>
-            {
-                foreach (var e in sort)
-                {
-                    int dir = e.Value.ToDouble() < 0 ? -1 : 1;
-                    int c = Compare(SortKey(x, e.Name, dir), SortKey(y, e.Name, dir));
-                    if (c != 0) return dir * c;
-                }
-                return 0;
-            })).ToList();
-        }
-
-        private static BsonValue SortKey(BsonDocument doc, string path, int dir)
-        {
-            var keys = Resolve(doc, path).SelectMany(v => v is BsonArray a ? a.AsEnumerable() : new[] { v }).ToList();
-            if (keys.Count == 0) return BsonNull.Value;
-            keys.Sort(Compare);
-            return dir > 0 ? keys[0] : keys[keys.Count - 1];
-        }
-
-        public static BsonDocument Project(BsonDocument doc, BsonDocument projection)
-        {
-            if (projection.Values.Any(v => !v.IsNumeric && !v.IsBoolean)) throw new MongoError(2, "only inclusion and exclusion projections are supported");
-            bool include = projection.Any(e => e.Name != "_id" && e.Value.ToBoolean()) || projection.All(e => e.Name == "_id" && e.Value.ToBoolean());
-            var tree = new BsonDocument();
-            foreach (var e in projection.Where(e => e.Name != "_id" && e.Value.ToBoolean() == include)) AddPath(tree, e.Name);
-            if (projection.GetValue("_id", true).ToBoolean() == include) AddPath(tree, "_id");
-            return ProjectTree(doc, tree, include);
-        }
-
-        private static void AddPath(BsonDocument tree, string path)
-        {
-            var parts = path.Split('.');
-            for (int i = 0; i < parts.Length - 1; i++)
-            {
-                if (!(tree.GetValue(parts[i], null) is BsonDocument sub)) tree[parts[i]] = sub = new BsonDocument();
-                tree = sub;
-            }
-            tree[parts[parts.Length - 1]] = true;
-        }
-
-        private static BsonDocument ProjectTree(BsonDocument doc, BsonDocument tree, bool include)
-        {
-            var result = new BsonDocument();
-            foreach (var e in doc)
-            {
-                var node = tree.GetValue(e.Name, null);
-                if (node == null) { if (!include) result.Add(e); }
-                else if (node is BsonDocument sub)
-                {
-                    if (e.Value is BsonDocument d) result.Add(e.Name, ProjectTree(d, sub, include));
-                    else if (e.Value is BsonArray a) result.Add(e.Name, new BsonArray(a.Where(x => x is BsonDocument || !include).Select(x => x is BsonDocument xd ? ProjectTree(xd, sub, include) : x)));
-                    else if (!include) result.Add(e);
-                }
-                else if (include) result.Add(e);
-            }
-            return result;
-        }
-
         public static void IdFirst(BsonDocument doc)
         {
             var id = doc.GetValue("_id", null) ?? ObjectId.GenerateNewId();
@@ -265,7 +185,6 @@ namespace ValteVik.Stubs.Servers
                     foreach (BsonDocument f in e.Value.AsBsonArray) doc.Merge(Seed(f), true);
                 if (e.Name.StartsWith("$") || e.Value is BsonRegularExpression) continue;
                 if (!IsOperators(e.Value)) SetPath(doc, e.Name, e.Value);
-                else if (e.Value.AsBsonDocument.ElementCount == 1 && e.Value.AsBsonDocument.Contains("$eq")) SetPath(doc, e.Name, e.Value["$eq"]);
             }
             return doc;
         }
@@ -278,37 +197,13 @@ namespace ValteVik.Stubs.Servers
             return doc;
         }
 
-        public static BsonDocument ApplyUpdate(BsonDocument doc, BsonDocument update, bool inserting)
+        public static BsonDocument ApplyUpdate(BsonDocument doc, BsonDocument update)
         {
             foreach (var op in update)
                 foreach (var f in op.Value.AsBsonDocument)
                 {
-                    switch (op.Name)
-                    {
-                        case "$set": SetPath(doc, f.Name, f.Value); break;
-                        case "$setOnInsert": if (inserting) SetPath(doc, f.Name, f.Value); break;
-                        case "$unset": Unset(doc, f.Name); break;
-                        case "$inc":
-                            var current = GetPath(doc, f.Name);
-                            if (!f.Value.IsNumeric) throw new MongoError(14, "Cannot increment with non-numeric argument: " + f.Name);
-                            if (current != null && !current.IsNumeric) throw new MongoError(14, $"Cannot apply $inc to a value of non-numeric type. {{ {f.Name}: {current} }}");
-                            SetPath(doc, f.Name, current == null ? f.Value : Add(current, f.Value));
-                            break;
-                        case "$push":
-                        case "$addToSet":
-                            var array = ArrayAt(doc, f.Name, op.Name, true);
-                            var items = f.Value is BsonDocument each && each.Contains("$each") ? each["$each"].AsBsonArray : new BsonArray { f.Value };
-                            foreach (var item in items)
-                                if (op.Name == "$push" || !array.Any(x => Compare(x, item) == 0)) array.Add(item);
-                            break;
-                        case "$pull":
-                            var list = ArrayAt(doc, f.Name, op.Name, false);
-                            var gone = list?.Where(x => IsOperators(f.Value) ? MatchField(new List<BsonValue> { x }, f.Value)
-                                : f.Value is BsonDocument q ? x is BsonDocument xd && Match(xd, q) : Eq(new List<BsonValue> { x }, f.Value)).ToList();
-                            gone?.ForEach(x => list.Remove(x));
-                            break;
-                        default: throw new MongoError(9, $"Unknown modifier: {op.Name}. Expected a valid update modifier or pipeline-style update specified as an array");
-                    }
+                    if (op.Name != "$set") throw new MongoError(9, $"Unknown modifier: {op.Name}. Expected a valid update modifier or pipeline-style update specified as an array");
+                    SetPath(doc, f.Name, f.Value);
                 }
             return doc;
         }
@@ -321,29 +216,13 @@ namespace ValteVik.Stubs.Servers
             return a.IsInt32 && b.IsInt32 && sum >= int.MinValue && sum <= int.MaxValue ? (BsonValue)(int)sum : sum;
         }
 
-        private static BsonArray ArrayAt(BsonDocument doc, string path, string op, bool create)
-        {
-            var value = GetPath(doc, path);
-            if (value == null && create) SetPath(doc, path, value = new BsonArray());
-            if (value != null && !value.IsBsonArray) throw new MongoError(2, $"The field '{path}' must be an array for {op} but is of type {value.BsonType}");
-            return value?.AsBsonArray;
-        }
-
         private static BsonValue Child(BsonValue container, string key)
         {
             if (container is BsonDocument d) return d.GetValue(key, null);
             return container is BsonArray a && int.TryParse(key, out int k) && k >= 0 && k < a.Count ? a[k] : null;
         }
 
-        private static BsonValue GetPath(BsonDocument doc, string path)
-        {
-            BsonValue v = doc;
-            foreach (var part in path.Split('.'))
-                if ((v = Child(v, part)) == null) return null;
-            return v;
-        }
-
-        private static BsonValue Parent(BsonDocument doc, string path, bool create, out string last)
+        private static BsonValue Parent(BsonDocument doc, string path, out string last)
         {
             var parts = path.Split('.');
             if (parts.Any(p => p.StartsWith("$"))) throw new MongoError(2, "positional update operators are not supported: " + path);
@@ -354,15 +233,11 @@ namespace ValteVik.Stubs.Servers
                 var next = Child(v, parts[i]);
                 if (next == null)
                 {
-                    if (!create) return null;
                     if (!(v is BsonDocument vd)) throw new MongoError(28, $"Cannot create field '{parts[i]}' in element {v}");
                     vd[parts[i]] = next = new BsonDocument();
                 }
                 if (!next.IsBsonDocument && !next.IsBsonArray)
-                {
-                    if (!create) return null;
                     throw new MongoError(28, $"Cannot create field '{parts[i + 1]}' in element {{{parts[i]}: {next}}}");
-                }
                 v = next;
             }
             return v;
@@ -370,19 +245,12 @@ namespace ValteVik.Stubs.Servers
 
         private static void SetPath(BsonDocument doc, string path, BsonValue value)
         {
-            var parent = Parent(doc, path, true, out var last);
+            var parent = Parent(doc, path, out var last);
             if (parent is BsonDocument d) { d[last] = value; return; }
             var a = parent.AsBsonArray;
             if (!int.TryParse(last, out int k) || k < 0) throw new MongoError(28, $"Cannot create field '{last}' in element {a}");
             while (a.Count <= k) a.Add(BsonNull.Value);
             a[k] = value;
-        }
-
-        private static void Unset(BsonDocument doc, string path)
-        {
-            var parent = Parent(doc, path, false, out var last);
-            if (parent is BsonDocument d) d.Remove(last);
-            else if (parent is BsonArray a && int.TryParse(last, out int k) && k >= 0 && k < a.Count) a[k] = BsonNull.Value;
         }
 
         public static List<BsonDocument> Group(IEnumerable<BsonDocument> docs, BsonDocument spec)

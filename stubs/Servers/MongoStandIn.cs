@@ -210,41 +210,17 @@ namespace ValteVik.Stubs.Servers
                         { "localTime", DateTime.UtcNow }, { "logicalSessionTimeoutMinutes", 30 }, { "connectionId", connection },
                         { "minWireVersion", 0 }, { "maxWireVersion", 21 }, { "readOnly", false }
                     };
-                case "ping":
-                case "endSessions":
-                    return new BsonDocument();
-                case "buildInfo":
-                case "buildinfo":
-                    return new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "bits", 64 }, { "maxBsonObjectSize", 16777216 } };
                 case "find": return Find(db, cmd);
                 case "getMore": return GetMore(cmd);
                 case "killCursors": return KillCursors(cmd);
                 case "insert": return Insert(db, cmd);
                 case "update": return Update(db, cmd);
-                case "delete": return Delete(db, cmd);
                 case "aggregate": return Aggregate(db, cmd);
-                case "count":
-                    var counted = Matching(db, cmd["count"].AsString, cmd.GetValue("query", new BsonDocument()) as BsonDocument).Skip(cmd.GetValue("skip", 0).ToInt32());
-                    int countLimit = Math.Abs(cmd.GetValue("limit", 0).ToInt32());
-                    return new BsonDocument("n", (countLimit > 0 ? counted.Take(countLimit) : counted).Count());
                 case "createIndexes": return CreateIndexes(db, cmd);
-                case "listIndexes":
-                    var indexed = Get(db, cmd["listIndexes"].AsString) ?? throw new MongoError(26, $"ns does not exist: {db}.{cmd["listIndexes"]}");
-                    return CursorReply($"{db}.{cmd["listIndexes"]}", indexed.Indexes.ToList(), BatchSize(cmd), false);
                 case "listCollections": return ListCollections(db, cmd);
-                case "listDatabases": return ListDatabases(cmd);
                 case "create":
                     if (Get(db, cmd["create"].AsString) != null) throw new MongoError(48, $"Collection {db}.{cmd["create"]} already exists.");
                     GetOrCreate(db, cmd["create"].AsString, out _);
-                    return new BsonDocument();
-                case "drop":
-                    var dropped = Get(db, cmd["drop"].AsString);
-                    if (dropped == null) return new BsonDocument();
-                    _dbs[db].Remove(cmd["drop"].AsString);
-                    if (_dbs[db].Count == 0) _dbs.Remove(db);
-                    return new BsonDocument { { "ns", $"{db}.{cmd["drop"]}" }, { "nIndexesWas", dropped.Indexes.Count } };
-                case "dropDatabase":
-                    _dbs.Remove(db);
                     return new BsonDocument();
                 default:
                     throw new MongoError(59, $"no such command: '{name}'");
@@ -286,13 +262,10 @@ namespace ValteVik.Stubs.Servers
         private BsonDocument Find(string db, BsonDocument cmd)
         {
             var name = cmd["find"].AsString;
-            var docs = MongoMatcher.Sort(Matching(db, name, cmd.GetValue("filter", null) as BsonDocument), cmd.GetValue("sort", null) as BsonDocument)
-                .Skip(cmd.GetValue("skip", 0).ToInt32());
+            IEnumerable<BsonDocument> docs = Matching(db, name, cmd.GetValue("filter", null) as BsonDocument);
             int limit = cmd.GetValue("limit", 0).ToInt32();
             bool single = cmd.GetValue("singleBatch", false).ToBoolean() || limit < 0;
             if (limit != 0) docs = docs.Take(Math.Abs(limit));
-            var projection = cmd.GetValue("projection", null) as BsonDocument;
-            if (projection != null && projection.ElementCount > 0) docs = docs.Select(d => MongoMatcher.Project(d, projection));
             return CursorReply($"{db}.{name}", docs.ToList(), cmd.GetValue("batchSize", 101).ToInt32(), single);
         }
 
@@ -386,7 +359,7 @@ namespace ValteVik.Stubs.Servers
                     {
                         var seed = MongoMatcher.Seed(filter);
                         var doc = replacement ? MongoMatcher.Replace(seed.Contains("_id") ? new BsonDocument("_id", seed["_id"]) : new BsonDocument(), update)
-                            : MongoMatcher.ApplyUpdate(seed, update, true);
+                            : MongoMatcher.ApplyUpdate(seed, update);
                         MongoMatcher.IdFirst(doc);
                         coll = coll ?? GetOrCreate(db, name, out _);
                         CheckDuplicateId(ns, coll, doc);
@@ -397,7 +370,7 @@ namespace ValteVik.Stubs.Servers
                     }
                     foreach (var old in matched)
                     {
-                        var doc = replacement ? MongoMatcher.Replace(old, update) : MongoMatcher.ApplyUpdate(old.DeepClone().AsBsonDocument, update, false);
+                        var doc = replacement ? MongoMatcher.Replace(old, update) : MongoMatcher.ApplyUpdate(old.DeepClone().AsBsonDocument, update);
                         if (!doc.Contains("_id") || MongoMatcher.Compare(doc["_id"], old["_id"]) != 0)
                             throw new MongoError(66, "After applying the update, the (immutable) field '_id' was found to have been altered to _id: " + doc.GetValue("_id", BsonNull.Value));
                         n++;
@@ -418,21 +391,6 @@ namespace ValteVik.Stubs.Servers
             return reply;
         }
 
-        private BsonDocument Delete(string db, BsonDocument cmd)
-        {
-            var coll = Get(db, cmd["delete"].AsString);
-            int n = 0;
-            foreach (BsonDocument d in cmd["deletes"].AsBsonArray)
-            {
-                if (coll == null) break;
-                var filter = d["q"].AsBsonDocument;
-                var gone = coll.Docs.Where(x => MongoMatcher.Match(x, filter)).Take(d.GetValue("limit", 0).ToInt32() == 1 ? 1 : int.MaxValue).ToList();
-                foreach (var x in gone) coll.Docs.Remove(x);
-                n += gone.Count;
-            }
-            return new BsonDocument("n", n);
-        }
-
         private BsonDocument Aggregate(string db, BsonDocument cmd)
         {
             if (!cmd["aggregate"].IsString) throw new MongoError(2, "only collection aggregates are supported");
@@ -444,9 +402,6 @@ namespace ValteVik.Stubs.Servers
                 switch (stage.GetElement(0).Name)
                 {
                     case "$match": docs = docs.Where(d => MongoMatcher.Match(d, arg.AsBsonDocument)).ToList(); break;
-                    case "$skip": docs = docs.Skip(arg.ToInt32()).ToList(); break;
-                    case "$limit": docs = docs.Take(arg.ToInt32()).ToList(); break;
-                    case "$sort": docs = MongoMatcher.Sort(docs, arg.AsBsonDocument); break;
                     case "$group": docs = MongoMatcher.Group(docs, arg.AsBsonDocument); break;
                     default: throw new MongoError(40324, $"Unrecognized pipeline stage name: '{stage.GetElement(0).Name}'");
                 }
@@ -493,21 +448,6 @@ namespace ValteVik.Stubs.Servers
                     if (filter == null || MongoMatcher.Match(info, filter)) list.Add(info);
                 }
             return CursorReply($"{db}.$cmd.listCollections", list, BatchSize(cmd), false);
-        }
-
-        private BsonDocument ListDatabases(BsonDocument cmd)
-        {
-            var filter = cmd.GetValue("filter", null) as BsonDocument;
-            bool nameOnly = cmd.GetValue("nameOnly", false).ToBoolean();
-            var list = new BsonArray();
-            foreach (var db in _dbs.Keys)
-            {
-                var info = nameOnly ? new BsonDocument("name", db) : new BsonDocument { { "name", db }, { "sizeOnDisk", 0L }, { "empty", false } };
-                if (filter == null || MongoMatcher.Match(info, filter)) list.Add(info);
-            }
-            var reply = new BsonDocument("databases", list);
-            if (!nameOnly) reply["totalSize"] = 0L;
-            return reply;
         }
     }
 

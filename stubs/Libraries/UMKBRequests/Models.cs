@@ -1,11 +1,6 @@
 // Stand-in for the maker's UMKBRequests models: permits and the requests and answers of its older API that Mutations calls.
 using System.Collections.Generic;
 
-namespace UMKBRequests
-{
-    public enum NextArm { Right = 1 }
-}
-
 namespace UMKBRequests.DataContainer.Billing
 {
     public class Permit
@@ -17,8 +12,6 @@ namespace UMKBRequests.RequestContainer
 {
     public class ResultAuth
     {
-        public Models.API.Semantic.Alert alert { get; set; }
-        public ulong? userid { get; set; }
     }
 
 
