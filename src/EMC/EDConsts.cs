@@ -223,9 +223,7 @@ namespace ValteVik.EMC {
             {3005, 106 }
         };
     }
-}
 
-namespace ValteVik.EMC {
     /// <summary>
     /// A library and a level of the knowledge base.
     /// </summary>

@@ -29,9 +29,11 @@ namespace ValteVik.Genes
                 Database = connect.Base
             };
             DataSource = NpgsqlDataSource.Create(builder);
-            using var reader = new StreamReader(typeof(Mutation).Assembly.GetManifestResourceStream("ValteVik.Genes.mutations.sql"));
-            using var cmd = DataSource.CreateCommand(reader.ReadToEnd());
-            cmd.ExecuteNonQuery();
+            using (var reader = new StreamReader(typeof(Mutation).Assembly.GetManifestResourceStream("ValteVik.Genes.mutations.sql")))
+            using (var cmd = DataSource.CreateCommand(reader.ReadToEnd()))
+            {
+                cmd.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -39,16 +41,20 @@ namespace ValteVik.Genes
         /// </summary>
         public ModelGetMutations Select(long id)
         {
-            using var cmd = DataSource.CreateCommand("SELECT mutations::text, update_date FROM patient_mutations WHERE id = $1");
-            cmd.Parameters.AddWithValue(id);
-            using var reader = cmd.ExecuteReader();
-            var model = new ModelMutations { Id = id.ToString() };
-            if (reader.Read())
+            using (var cmd = DataSource.CreateCommand("SELECT mutations::text, update_date FROM patient_mutations WHERE id = $1"))
             {
-                model.Mutations = JsonConvert.DeserializeObject<Dictionary<string, MutationItem>>(reader.GetString(0));
-                model.UpdateDate = reader.GetDateTime(1);
+                cmd.Parameters.AddWithValue(id);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    var model = new ModelMutations { Id = id.ToString() };
+                    if (reader.Read())
+                    {
+                        model.Mutations = JsonConvert.DeserializeObject<Dictionary<string, MutationItem>>(reader.GetString(0));
+                        model.UpdateDate = reader.GetDateTime(1);
+                    }
+                    return new ModelGetMutations { ModelMutations = model };
+                }
             }
-            return new ModelGetMutations { ModelMutations = model };
         }
 
         /// <summary>
@@ -78,21 +84,25 @@ namespace ValteVik.Genes
         private ModelMutations Write(ModelMutations model, string merged)
         {
             long id = long.Parse(model.Id);
-            using var cmd = DataSource.CreateCommand(
+            using (var cmd = DataSource.CreateCommand(
                 "INSERT INTO patient_mutations (id, mutations, update_date) VALUES ($1, $2, $3) " +
                 "ON CONFLICT (id) DO UPDATE SET mutations = " + merged + ", update_date = EXCLUDED.update_date " +
-                "RETURNING mutations::text, update_date");
-            cmd.Parameters.AddWithValue(id);
-            cmd.Parameters.AddWithValue(NpgsqlDbType.Jsonb, JsonConvert.SerializeObject(model.Mutations ?? new Dictionary<string, MutationItem>()));
-            cmd.Parameters.AddWithValue(DateTime.UtcNow);
-            using var reader = cmd.ExecuteReader();
-            reader.Read();
-            return new ModelMutations
+                "RETURNING mutations::text, update_date"))
             {
-                Id = model.Id,
-                Mutations = JsonConvert.DeserializeObject<Dictionary<string, MutationItem>>(reader.GetString(0)),
-                UpdateDate = reader.GetDateTime(1)
-            };
+                cmd.Parameters.AddWithValue(id);
+                cmd.Parameters.AddWithValue(NpgsqlDbType.Jsonb, JsonConvert.SerializeObject(model.Mutations ?? new Dictionary<string, MutationItem>()));
+                cmd.Parameters.AddWithValue(DateTime.UtcNow);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    return new ModelMutations
+                    {
+                        Id = model.Id,
+                        Mutations = JsonConvert.DeserializeObject<Dictionary<string, MutationItem>>(reader.GetString(0)),
+                        UpdateDate = reader.GetDateTime(1)
+                    };
+                }
+            }
         }
     }
 }

@@ -85,35 +85,37 @@ namespace ValteVik.Stubs.Servers
 
         void Answer(HttpListenerContext context)
         {
-            using var response = context.Response;
-            string path = context.Request.Url.AbsolutePath.Trim('/');
-            var area = main;
-            if (path.StartsWith("dev/", StringComparison.OrdinalIgnoreCase))
+            using (var response = context.Response)
             {
-                area = dev;
-                path = path.Substring(4);
+                string path = context.Request.Url.AbsolutePath.Trim('/');
+                var area = main;
+                if (path.StartsWith("dev/", StringComparison.OrdinalIgnoreCase))
+                {
+                    area = dev;
+                    path = path.Substring(4);
+                }
+                if (!routes.TryGetValue(path, out var route) || context.Request.HttpMethod != "POST")
+                {
+                    response.StatusCode = route.Handle == null ? 404 : 405;
+                    return;
+                }
+                string text;
+                try
+                {
+                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    var request = JsonConvert.DeserializeObject<JToken>(body, Settings) as JObject ?? throw new BadRequest("the body is not a JSON object");
+                    lock (area) text = route.Handle(area, request).ToString(Formatting.None);
+                }
+                catch (Exception e)
+                {
+                    bool bad = e is BadRequest || e is JsonException;
+                    response.StatusCode = bad ? 200 : 500;
+                    text = new JObject { [route.Alert] = Alert(bad ? "400" : "500", "error", e.Message) }.ToString(Formatting.None);
+                }
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                response.ContentType = "application/json; charset=utf-8";
+                response.OutputStream.Write(bytes, 0, bytes.Length);
             }
-            if (!routes.TryGetValue(path, out var route) || context.Request.HttpMethod != "POST")
-            {
-                response.StatusCode = route.Handle == null ? 404 : 405;
-                return;
-            }
-            string text;
-            try
-            {
-                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                var request = JsonConvert.DeserializeObject<JToken>(body, Settings) as JObject ?? throw new BadRequest("the body is not a JSON object");
-                lock (area) text = route.Handle(area, request).ToString(Formatting.None);
-            }
-            catch (Exception e)
-            {
-                bool bad = e is BadRequest || e is JsonException;
-                response.StatusCode = bad ? 200 : 500;
-                text = new JObject { [route.Alert] = Alert(bad ? "400" : "500", "error", e.Message) }.ToString(Formatting.None);
-            }
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            response.ContentType = "application/json; charset=utf-8";
-            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         JObject AddPatients(Area area, JObject request)

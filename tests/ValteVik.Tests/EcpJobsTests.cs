@@ -30,7 +30,7 @@ namespace ValteVik.Tests
             disease = new List<Concept> { new Concept { id = "4101", name = "Hypertension" }, new Concept { id = "4102", name = "Type 2 diabetes" } },
         };
 
-        private static Drug MakeDrug(string id, int? group, int finishInDays) => new Drug
+        internal static Drug MakeDrug(string id, int? group, int finishInDays) => new Drug
         {
             id = id,
             key = "k" + id,
@@ -40,7 +40,7 @@ namespace ValteVik.Tests
         };
 
         [Fact]
-        public async Task J11_StoresAndPatchesPatientRecords()
+        public async Task StoresAndPatchesPatientRecords()
         {
             Hosts.Up();
             var first = MakePatient("5110001");
@@ -70,7 +70,7 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public async Task J12_LooksPatientsUpByIdAndByIds()
+        public async Task LooksPatientsUpByIdAndByIds()
         {
             Hosts.Up();
             Assert.Null(Patients.UpSert(MakePatient("5120001")));
@@ -87,7 +87,7 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public void J23_CheckActualDrugsRepealsWhatHasEnded()
+        public void CheckActualDrugsRepealsWhatHasEnded()
         {
             var log = new CheckLog
             {
@@ -103,7 +103,7 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public void J24_StoresACheckLogAndReadsItBackByItsToken()
+        public void StoresACheckLogAndReadsItBackByItsToken()
         {
             Hosts.Up();
             var log = new CheckLog
@@ -120,48 +120,52 @@ namespace ValteVik.Tests
             var token = Convert.ToBase64String(ProtoFTProtocol.Serialize(new ProtoFTProtocol.FTProtocol { datetime = Converter.GetNowInt64(), bsonid = log.id }));
 
             var back = Protocols.GetFromChiper(token, "pass-24");
-            using var enc = new Encryptor("pass-24");
-            Assert.Equal(401u, enc.DecryptBigId(back.drugs[0].id));
-            Assert.Equal(4017u, enc.DecryptBigId(back.drugs[0].fpid));
-            Assert.Equal(77u, enc.DecryptBigId(back.warnings[0].id));
-            Assert.Equal(88u, enc.DecryptBigId(back.warnings[0].subjects[0].subjectid));
-            Assert.Equal("Metformin", back.names[enc.EncryptBigId(401)]);
-            Assert.Equal(new[] { enc.EncryptBigId(12), "text" }, back.description[enc.EncryptBigId(401)]);
-            Assert.Equal(new uint[] { 4101, 4102 }, back.patient.disease.Select(d => enc.DecryptBigId(d.id)));
-            Assert.Equal(log.id, Protocols.Deserialize(token).bsonid);
+            using (var enc = new Encryptor("pass-24"))
+            {
+                Assert.Equal(401u, enc.DecryptBigId(back.drugs[0].id));
+                Assert.Equal(4017u, enc.DecryptBigId(back.drugs[0].fpid));
+                Assert.Equal(77u, enc.DecryptBigId(back.warnings[0].id));
+                Assert.Equal(88u, enc.DecryptBigId(back.warnings[0].subjects[0].subjectid));
+                Assert.Equal("Metformin", back.names[enc.EncryptBigId(401)]);
+                Assert.Equal(new[] { enc.EncryptBigId(12), "text" }, back.description[enc.EncryptBigId(401)]);
+                Assert.Equal(new uint[] { 4101, 4102 }, back.patient.disease.Select(d => enc.DecryptBigId(d.id)));
+                Assert.Equal(log.id, Protocols.Deserialize(token).bsonid);
 
-            Assert.Equal("401", Protocols.Get(log.id, null).drugs[0].id);
-            var many = Protocols.GetMany(new List<string> { log.id, "none" }, "");
-            Assert.Equal("5240001", many.Single().patientid);
-            var set = Protocols.Encrypt(many[0], enc);
-            Assert.Equal(401u, enc.DecryptBigId(set.drugs[0].id));
-            Assert.Equal("Metformin", set.names[enc.EncryptBigId(401)]);
+                Assert.Equal("401", Protocols.Get(log.id, null).drugs[0].id);
+                var many = Protocols.GetMany(new List<string> { log.id, "none" }, "");
+                Assert.Equal("5240001", many.Single().patientid);
+                var set = Protocols.Encrypt(many[0], enc);
+                Assert.Equal(401u, enc.DecryptBigId(set.drugs[0].id));
+                Assert.Equal("Metformin", set.names[enc.EncryptBigId(401)]);
+            }
         }
 
         [Fact]
-        public void J25_CipherRoundTripsPatientAndDrugIds()
+        public void CipherRoundTripsPatientAndDrugIds()
         {
-            using var enc = new Encryptor("pass-25");
-            var patient = Cipher.EncryptPatient(MakePatient("5250001"), enc);
-            Assert.Equal(5250001ul, enc.DecryptLongId(patient.id));
-            var back = Cipher.DecryptPatient(patient, enc);
-            Assert.Equal("5250001", back.id);
-            Assert.Equal(new[] { "4101", "4102" }, back.disease.Select(d => d.id));
+            using (var enc = new Encryptor("pass-25"))
+            {
+                var patient = Cipher.EncryptPatient(MakePatient("5250001"), enc);
+                Assert.Equal(5250001ul, enc.DecryptLongId(patient.id));
+                var back = Cipher.DecryptPatient(patient, enc);
+                Assert.Equal("5250001", back.id);
+                Assert.Equal(new[] { "4101", "4102" }, back.disease.Select(d => d.id));
 
-            var drug = MakeDrug("501", 2, 3);
-            drug.mnnid = "502";
-            drug.freq_id = "503";
-            drug.dosage = new FDosage { form = "504", method = "505", pack = new Pack { id = "506" } };
-            drug.schedule.finishAlternate = "507";
-            var drugs = Cipher.EncryptDrags(new List<Drug> { drug }, enc);
-            Assert.Equal(501u, enc.DecryptBigId(drugs[0].id));
-            var plain = Cipher.DecryptDrags(drugs, enc);
-            Assert.Equal(new[] { "501", "5017", "502", "503", "504", "505", "506", "507" },
-                new[] { plain[0].id, plain[0].fpid, plain[0].mnnid, plain[0].freq_id, plain[0].dosage.form, plain[0].dosage.method, plain[0].dosage.pack.id, plain[0].schedule.finishAlternate });
+                var drug = MakeDrug("501", 2, 3);
+                drug.mnnid = "502";
+                drug.freq_id = "503";
+                drug.dosage = new FDosage { form = "504", method = "505", pack = new Pack { id = "506" } };
+                drug.schedule.finishAlternate = "507";
+                var drugs = Cipher.EncryptDrags(new List<Drug> { drug }, enc);
+                Assert.Equal(501u, enc.DecryptBigId(drugs[0].id));
+                var plain = Cipher.DecryptDrags(drugs, enc);
+                Assert.Equal(new[] { "501", "5017", "502", "503", "504", "505", "506", "507" },
+                    new[] { plain[0].id, plain[0].fpid, plain[0].mnnid, plain[0].freq_id, plain[0].dosage.form, plain[0].dosage.method, plain[0].dosage.pack.id, plain[0].schedule.finishAlternate });
+            }
         }
 
         [Fact]
-        public void J32_PrescriptionHelpers()
+        public void PrescriptionHelpers()
         {
             Assert.Equal("female", Utils.PatientSex("Woman"));
             Assert.Equal("male", Utils.PatientSex("M"));
@@ -179,16 +183,18 @@ namespace ValteVik.Tests
             Assert.False(Utils.CheckExactMatchDrug(sets.Values.ToList(), new HashSet<string> { "1" }));
             Assert.Equal("Aspirin 500 mg", Utils.ClearingNames("<b>Aspirin</b>&quot; 500 mg!"));
             Assert.Equal("A & B", Utils.HtmlDecode("A &amp; B"));
-            using var enc = new Encryptor("pass-32");
-            var caution = Utils.CautionText(new InternalLogicData { InterfaceMessages = { [9] = "Take with food" }, Service = enc }, 9);
-            Assert.Equal((9u, "Take with food"), (enc.DecryptBigId(caution.id), caution.text));
-            Assert.Null(Utils.CautionText(new InternalLogicData { Service = enc }, 9));
-            var set = Utils.SetProtocol(new List<Drug> { MakeDrug("601", null, 1) }, "2026_03", "proto-1", true);
-            Assert.Equal(("proto-1", "2026_03", "k601", true), (set[0].proto, set[0].proto_date, set[0].proto_key, set[0].liquid));
+            using (var enc = new Encryptor("pass-32"))
+            {
+                var caution = Utils.CautionText(new InternalLogicData { InterfaceMessages = { [9] = "Take with food" }, Service = enc }, 9);
+                Assert.Equal((9u, "Take with food"), (enc.DecryptBigId(caution.id), caution.text));
+                Assert.Null(Utils.CautionText(new InternalLogicData { Service = enc }, 9));
+                var set = Utils.SetProtocol(new List<Drug> { MakeDrug("601", null, 1) }, "2026_03", "proto-1", true);
+                Assert.Equal(("proto-1", "2026_03", "k601", true), (set[0].proto, set[0].proto_date, set[0].proto_key, set[0].liquid));
+            }
         }
 
         [Fact]
-        public void J34_MakeNameJoinsNameBirthDateAndEmail()
+        public void MakeNameJoinsNameBirthDateAndEmail()
         {
             var patient = MakePatient("5340001");
             patient.email = "vera@example.org";
@@ -251,28 +257,30 @@ namespace ValteVik.Tests
             Assert.Null(Protocols.Get("no-such-log", null));
             Assert.Null(Protocols.GetMany(new List<string>(), null));
 
-            using var enc = new Encryptor("pass-faults");
-            var log = Protocols.Encrypt(new CheckLog { warnings = new List<Warning> { new Warning { id = "5" }, new Warning { id = "-6", subjects = new List<WarningSubject>() } } }, enc);
-            Assert.Equal(new[] { "5", "-6" }, log.warnings.Select(w => w.id));
-            var dict = new Dictionary<string, string> { ["7"] = "8", ["x"] = "y" };
-            Assert.Equal(new[] { "7", "x" }, Protocols.EncryptDictionary(dict, Protocols.EcryptPart.Value, enc).Keys);
-            Assert.Equal(enc.EncryptBigId(8), Protocols.EncryptDictionary(dict, Protocols.EcryptPart.KeyValue, enc)[enc.EncryptBigId(7)]);
-            Assert.Null(Protocols.EncryptDictionary(dict, (Protocols.EcryptPart)9, enc));
-            var adict = new ADictionary<string, List<string>> { ["7"] = new List<string> { "8", "z" }, ["n"] = null };
-            var aenc = Protocols.EncryptADictionary(adict, Protocols.EcryptPart.KeyValue, enc);
-            Assert.Equal(new[] { enc.EncryptBigId(8), "z" }, aenc[enc.EncryptBigId(7)]);
-            Assert.Null(aenc["n"]);
-            Assert.Equal("8", Protocols.EncryptADictionary(new ADictionary<string, string> { ["7"] = "8" }, Protocols.EcryptPart.Key, enc)[enc.EncryptBigId(7)]);
+            using (var enc = new Encryptor("pass-faults"))
+            {
+                var log = Protocols.Encrypt(new CheckLog { warnings = new List<Warning> { new Warning { id = "5" }, new Warning { id = "-6", subjects = new List<WarningSubject>() } } }, enc);
+                Assert.Equal(new[] { "5", "-6" }, log.warnings.Select(w => w.id));
+                var dict = new Dictionary<string, string> { ["7"] = "8", ["x"] = "y" };
+                Assert.Equal(new[] { "7", "x" }, Protocols.EncryptDictionary(dict, Protocols.EcryptPart.Value, enc).Keys);
+                Assert.Equal(enc.EncryptBigId(8), Protocols.EncryptDictionary(dict, Protocols.EcryptPart.KeyValue, enc)[enc.EncryptBigId(7)]);
+                Assert.Null(Protocols.EncryptDictionary(dict, (Protocols.EcryptPart)9, enc));
+                var adict = new ADictionary<string, List<string>> { ["7"] = new List<string> { "8", "z" }, ["n"] = null };
+                var aenc = Protocols.EncryptADictionary(adict, Protocols.EcryptPart.KeyValue, enc);
+                Assert.Equal(new[] { enc.EncryptBigId(8), "z" }, aenc[enc.EncryptBigId(7)]);
+                Assert.Null(aenc["n"]);
+                Assert.Equal("8", Protocols.EncryptADictionary(new ADictionary<string, string> { ["7"] = "8" }, Protocols.EcryptPart.Key, enc)[enc.EncryptBigId(7)]);
 
-            Assert.Null(Cipher.EncryptPatient(null, enc));
-            Assert.NotNull(Cipher.DecryptPatient(null, enc));
-            var keyed = Cipher.EncryptPatient(new Patient { id = "P-1", disease = new List<Concept> { new Concept { id = "9", key = "old" }, new Concept { id = "nine", key = "old" } }, allergy = new List<Concept> { new Concept { id = "10" } } }, enc, true);
-            Assert.Equal(("P-1", "D1_0", "old", "nine", "A_0"), (keyed.id, keyed.disease[0].key, keyed.disease[1].key, keyed.disease[1].id, keyed.allergy[0].key));
-            Assert.Empty(Cipher.EncryptDrags(null, enc));
-            Assert.Empty(Cipher.DecryptDrags(new List<Drug>(), enc));
-            var drugs = Cipher.EncryptDrags(new List<Drug> { new Drug { key = "mine" }, MakeDrug("11", null, 1) }, enc, true);
-            Assert.Equal(new[] { "drug_0", "drug_1" }, drugs.Select(d => d.key));
-            Assert.Null(drugs[0].id);
+                Assert.Null(Cipher.EncryptPatient(null, enc));
+                Assert.NotNull(Cipher.DecryptPatient(null, enc));
+                var keyed = Cipher.EncryptPatient(new Patient { id = "P-1", disease = new List<Concept> { new Concept { id = "9", key = "old" }, new Concept { id = "nine", key = "old" } }, allergy = new List<Concept> { new Concept { id = "10" } } }, enc, true);
+                Assert.Equal(("P-1", "D1_0", "old", "nine", "A_0"), (keyed.id, keyed.disease[0].key, keyed.disease[1].key, keyed.disease[1].id, keyed.allergy[0].key));
+                Assert.Empty(Cipher.EncryptDrags(null, enc));
+                Assert.Empty(Cipher.DecryptDrags(new List<Drug>(), enc));
+                var drugs = Cipher.EncryptDrags(new List<Drug> { new Drug { key = "mine" }, MakeDrug("11", null, 1) }, enc, true);
+                Assert.Equal(new[] { "drug_0", "drug_1" }, drugs.Select(d => d.key));
+                Assert.Null(drugs[0].id);
+            }
         }
     }
 }

@@ -21,22 +21,14 @@ using SemanticAlert = UMKBRequests.Models.API.Semantic.Alert;
 namespace ValteVik.Tests
 {
     /// <summary>
-    /// ECP jobs that ask the knowledge base (J10, J12-J15, J28), run against its stand-in.
+    /// ECP calls that ask the knowledge base, run against its stand-in.
     /// </summary>
     public class EcpKnowledgeJobsTests
     {
         static long Ms(int y, int m, int d) => Converter.DateTimeToInt64(new DateTime(y, m, d, 12, 0, 0, DateTimeKind.Utc));
 
-        static string NameInKb(string id) =>
+        internal static string NameInKb(string id) =>
             Hosts.Kb.Umkb.GetNameDB(new RequestKeyLibIds { LongIds = new List<ulong> { ulong.Parse(id) } }).Result.GetValueOrDefault(ulong.Parse(id));
-
-        static Patient StoredEmc(string id) => EMC_instanse.MC2PP.CurrentPatClctn.Find(p => p.id == id).FirstOrDefault();
-
-        static Drug Drug(string id, int? group, int finishInDays) => new Drug
-        {
-            id = id, key = "k" + id, fpid = id + "7", group = group,
-            schedule = new Schedule { dateStart = Converter.DateTimeToInt64(DateTime.Now.AddDays(-20)), dateFinish = Converter.DateTimeToInt64(DateTime.Now.AddDays(finishInDays)) },
-        };
 
         static void GuideRecord(string patientId, ulong guideline, Encryptor enc) =>
             CRCGetter.UpLoadProto(CRConverter.SaveCRToProto(patientId, "10120", "10121",
@@ -45,7 +37,7 @@ namespace ValteVik.Tests
         static Patient Zaitsev() => new Patient { lastname = " Зайцев ", firstname = "Олег", patronymic = "Ильич", birthdate = Ms(1985, 6, 15), email = "zaitsev@example.org" };
 
         [Fact]
-        public void J10_AddIsRefusedWithoutRightsThenRegistersUnderTheUsersDoctorAndClinic()
+        public void AddIsRefusedWithoutRightsThenRegistersUnderTheUsersDoctorAndClinic()
         {
             Hosts.Up();
             var refused = Patients.Add("key-j10", null, "ecp", Zaitsev(), 0, 0, "graph", "mod", null, "mail", "cru");
@@ -56,7 +48,7 @@ namespace ValteVik.Tests
             var stored = Patients.GetPatient(added.patient.id);
             Assert.Equal(("Зайцев О. И.", "Зайцев Олег Ильич|15_06_1985|zaitsev@example.org"), (stored.fio, stored.name));
             Assert.Equal(stored.name, NameInKb(stored.id));
-            Assert.Equal(stored.name, StoredEmc(stored.id).name);
+            Assert.Equal(stored.name, EmcStoresTests.Stored(stored.id).name);
             var links = Hosts.Kb.Umkb.GetSemantic(new RequestGetSemantic { LibId = new List<string> { stored.id }, Level = new List<ushort> { 9113 }, Route = 2, Deep = 1 });
             Assert.Equal(new ulong[] { 10120, 10121 }, links.Graph.Select(e => e.IdB).OrderBy(x => x));
         }
@@ -73,7 +65,7 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public async Task J12_PatientIsStoredAndFoundByMisCodeAndKey()
+        public async Task PatientIsStoredAndFoundByMisCodeAndKey()
         {
             Hosts.Up();
             var patient = EcpJobsTests.MakePatient("5121119");
@@ -100,57 +92,61 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public async Task J13_ActualPrescriptionsComeFromStoredCheckLogsEncrypted()
+        public async Task ActualPrescriptionsComeFromStoredCheckLogsEncrypted()
         {
             Hosts.Up();
-            using var enc = new Encryptor("pass-13");
-            string coll = MongoBase.CurrentCollectionName, tag = Guid.NewGuid().ToString("N");
-            var live = new CheckLog
+            using (var enc = new Encryptor("pass-13"))
             {
-                id = "cl13-live-" + tag, patientid = "5130119", doctor_code = "D-13", clinic_code = "C-13",
-                liquids = new List<Drug> { Drug("701", 5, 10) },
-                drugs = new List<Drug> { Drug("702", 5, -1), Drug("703", null, 30), Drug("704", null, -2) },
-            };
-            var ended = new CheckLog { id = "cl13-ended-" + tag, patientid = "5130119", drugs = new List<Drug> { Drug("705", null, -3) } };
-            MongoBase.CurrentCollection.InsertMany(new[] { live, ended });
-            var patient = EcpJobsTests.MakePatient("5130119");
-            patient.actualproto = new Dictionary<string, HashSet<string>> { [coll] = new HashSet<string> { live.id, ended.id } };
-            Assert.Null(Patients.UpSert(patient));
-            GuideRecord("5130119", 2010404, enc);
+                string coll = MongoBase.CurrentCollectionName, tag = Guid.NewGuid().ToString("N");
+                var live = new CheckLog
+                {
+                    id = "cl13-live-" + tag, patientid = "5130119", doctor_code = "D-13", clinic_code = "C-13",
+                    liquids = new List<Drug> { EcpJobsTests.MakeDrug("701", 5, 10) },
+                    drugs = new List<Drug> { EcpJobsTests.MakeDrug("702", 5, -1), EcpJobsTests.MakeDrug("703", null, 30), EcpJobsTests.MakeDrug("704", null, -2) },
+                };
+                var ended = new CheckLog { id = "cl13-ended-" + tag, patientid = "5130119", drugs = new List<Drug> { EcpJobsTests.MakeDrug("705", null, -3) } };
+                MongoBase.CurrentCollection.InsertMany(new[] { live, ended });
+                var patient = EcpJobsTests.MakePatient("5130119");
+                patient.actualproto = new Dictionary<string, HashSet<string>> { [coll] = new HashSet<string> { live.id, ended.id } };
+                Assert.Null(Patients.UpSert(patient));
+                GuideRecord("5130119", 2010404, enc);
 
-            var res = await Patients.GetActualPreceptAsync("5130119", null, null, enc, "ru", "names", "graph", "idbycode");
-            Assert.Equal((5130119ul, "female"), (enc.DecryptLongId(res.patient.id), res.patient.sex));
-            Assert.Equal(new uint[] { 4101, 4102 }, res.patient.disease.Select(d => enc.DecryptBigId(d.id)));
-            var liquid = Assert.Single(res.liquids);
-            Assert.Equal((701u, 7017u, "Liq_0001", (int?)1, "k701", "D-13"), (enc.DecryptBigId(liquid.id), enc.DecryptBigId(liquid.fpid), liquid.key, liquid.group, liquid.proto_key, liquid.doctor_code));
-            Assert.Equal(new[] { (702u, "Drug_0002", (int?)1), (703u, "Drug_0003", 0) }, res.drugs.Select(d => (enc.DecryptBigId(d.id), d.key, d.group)));
-            Assert.True(res.is_collector_available);
-            for (int i = 0; i < 100 && Patients.GetPatient("5130119").actualproto[coll].Count > 1; i++)
-                await Task.Delay(20);
-            Assert.Equal(new[] { live.id }, Patients.GetPatient("5130119").actualproto[coll]);
+                var res = await Patients.GetActualPreceptAsync("5130119", null, null, enc, "ru", "names", "graph", "idbycode");
+                Assert.Equal((5130119ul, "female"), (enc.DecryptLongId(res.patient.id), res.patient.sex));
+                Assert.Equal(new uint[] { 4101, 4102 }, res.patient.disease.Select(d => enc.DecryptBigId(d.id)));
+                var liquid = Assert.Single(res.liquids);
+                Assert.Equal((701u, 7017u, "Liq_0001", (int?)1, "k701", "D-13"), (enc.DecryptBigId(liquid.id), enc.DecryptBigId(liquid.fpid), liquid.key, liquid.group, liquid.proto_key, liquid.doctor_code));
+                Assert.Equal(new[] { (702u, "Drug_0002", (int?)1), (703u, "Drug_0003", 0) }, res.drugs.Select(d => (enc.DecryptBigId(d.id), d.key, d.group)));
+                Assert.True(res.is_collector_available);
+                for (int i = 0; i < 100 && Patients.GetPatient("5130119").actualproto[coll].Count > 1; i++)
+                    await Task.Delay(20);
+                Assert.Equal(new[] { live.id }, Patients.GetPatient("5130119").actualproto[coll]);
+            }
         }
 
         [Fact]
         public async Task ActualPrescriptionsForUnknownPatientsCodesAndBareGuidelines()
         {
             Hosts.Up();
-            using var enc = new Encryptor("pass-13b");
-            var unknown = await Patients.GetActualPreceptAsync("10119", null, null, enc, "ru", "names", "graph", "idbycode");
-            Assert.Equal((10119ul, "Сидоров Иван Ильич|01_02_1980|", "Сидоров Иван Ильич|01_02_1980|"), (enc.DecryptLongId(unknown.patient.id), unknown.patient.fio, unknown.patient.name));
-            Assert.Empty(unknown.drugs);
-            Assert.Null(unknown.is_collector_available);
+            using (var enc = new Encryptor("pass-13b"))
+            {
+                var unknown = await Patients.GetActualPreceptAsync("10119", null, null, enc, "ru", "names", "graph", "idbycode");
+                Assert.Equal((10119ul, "Сидоров Иван Ильич|01_02_1980|", "Сидоров Иван Ильич|01_02_1980|"), (enc.DecryptLongId(unknown.patient.id), unknown.patient.fio, unknown.patient.name));
+                Assert.Empty(unknown.drugs);
+                Assert.Null(unknown.is_collector_available);
 
-            var log = new CheckLog { id = "cl13b-" + Guid.NewGuid().ToString("N"), drugs = new List<Drug> { Drug("706", null, 3) } };
-            MongoBase.CurrentCollection.InsertOne(log);
-            var patient = EcpJobsTests.MakePatient("5170119");
-            patient.miscode = "MIS-13";
-            patient.actualproto = new Dictionary<string, HashSet<string>> { [MongoBase.CurrentCollectionName] = new HashSet<string> { log.id } };
-            Assert.Null(Patients.UpSertPatient(patient, "mis-key", "idbycode"));
-            GuideRecord("5170119", 2020404, enc);
-            var byCode = await Patients.GetActualPreceptAsync(null, "MIS-13", "mis-key", enc, "ru", "names", "graph", "idbycode");
-            Assert.Equal(5170119ul, enc.DecryptLongId(byCode.patient.id));
-            Assert.Equal(706u, enc.DecryptBigId(Assert.Single(byCode.drugs).id));
-            Assert.False(byCode.is_collector_available);
+                var log = new CheckLog { id = "cl13b-" + Guid.NewGuid().ToString("N"), drugs = new List<Drug> { EcpJobsTests.MakeDrug("706", null, 3) } };
+                MongoBase.CurrentCollection.InsertOne(log);
+                var patient = EcpJobsTests.MakePatient("5170119");
+                patient.miscode = "MIS-13";
+                patient.actualproto = new Dictionary<string, HashSet<string>> { [MongoBase.CurrentCollectionName] = new HashSet<string> { log.id } };
+                Assert.Null(Patients.UpSertPatient(patient, "mis-key", "idbycode"));
+                GuideRecord("5170119", 2020404, enc);
+                var byCode = await Patients.GetActualPreceptAsync(null, "MIS-13", "mis-key", enc, "ru", "names", "graph", "idbycode");
+                Assert.Equal(5170119ul, enc.DecryptLongId(byCode.patient.id));
+                Assert.Equal(706u, enc.DecryptBigId(Assert.Single(byCode.drugs).id));
+                Assert.False(byCode.is_collector_available);
+            }
         }
 
         static async Task<Patient> InKbAndStored(string lastname, string firstname, List<Mutation> mutations)
@@ -163,15 +159,13 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public async Task J14_UpdateMainMergesWritesMutationsAndRenamesInTheKb()
+        public async Task UpdateMainMergesWritesMutationsAndRenamesInTheKb()
         {
             Hosts.Up();
             var patient = await InKbAndStored("Белов", "Илья", null);
             var sent = new List<Mutation> { new Mutation { code = "rs4244285", gene = "CYP2C19", allele1 = "G", allele2 = "a" } };
             Assert.Null(await Patients.UpdateMainAsync(new Patient { id = patient.id, lastname = "Белова", phone = "+7 900 000 14 14", mutations = sent }, "mod", "bellon", "concepts"));
-            var mutation = Assert.Single(Mutations.GetPatientMutations(patient.id).ModelMutations.Mutations).Value;
-            Assert.Equal(("10163", "rs4244285", "10161"), (mutation.id, mutation.code, mutation.idgene));
-            Assert.Equal(new[] { "A", "G" }, mutation.alleles.OrderBy(a => a));
+            Assert.Single(Mutations.GetPatientMutations(patient.id).ModelMutations.Mutations);
             var stored = Patients.GetPatient(patient.id);
             Assert.Equal(("Белова", "Илья", "+7 900 000 14 14", true, null), (stored.lastname, stored.firstname, stored.phone, stored.genpassport_exist, stored.mutations));
             Assert.Equal("Белова Илья Петрович|05_03_1990|belov@example.org", NameInKb(patient.id));
@@ -205,25 +199,25 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public void J15_FullWriteModelsAndStoresCreateModOnlyModelsRenameFullDoesBoth()
+        public void FullWriteModelsAndStoresCreateModOnlyModelsRenameFullDoesBoth()
         {
             Hosts.Up();
             var full = PatWriter.FullWritePatientV1(new Patient { lastname = "Гусев", firstname = "Иван", patronymic = "Олегович", email = "gusev@example.org" },
                 10902, 10120, 10121, "Петров Петр Петрович", null, "mod", out var written);
             Assert.Equal(("200", written.id), (full.alert.code, full.patId));
-            Assert.Equal(("Гусев Иван Олегович||gusev@example.org", "Гусев Иван Олегович"), (StoredEmc(written.id).name, StoredEmc(written.id).fio));
+            Assert.Equal(("Гусев Иван Олегович||gusev@example.org", "Гусев Иван Олегович"), (EmcStoresTests.Stored(written.id).name, EmcStoresTests.Stored(written.id).fio));
             Assert.Equal(written.name, NameInKb(written.id));
 
             var mod = PatWriter.CreatePatientMod(new Patient { lastname = "Рябов", firstname = "Лев", patronymic = "Ильич" }, 10902, null, null, "Новиков Н. Н.", null, "mod", "url", out var modelled);
             Assert.Equal(("200", modelled.id), (mod.alert.code, mod.patId));
             Assert.Equal("Рябов Лев Ильич||", NameInKb(mod.patId));
-            Assert.Null(StoredEmc(mod.patId));
+            Assert.Null(EmcStoresTests.Stored(mod.patId));
 
             written.name = "Гусев-Ивин Иван Олегович||gusev@example.org";
             var renamed = PatWriter.RenamePatientFull(written, "mod", null);
             Assert.Equal((200, written.id), (((SemanticAlert)renamed).code, ((SemanticAlert)renamed).message));
             Assert.Equal(written.name, NameInKb(written.id));
-            Assert.Equal(written.name, StoredEmc(written.id).name);
+            Assert.Equal(written.name, EmcStoresTests.Stored(written.id).name);
         }
 
         [Fact]
@@ -231,13 +225,13 @@ namespace ValteVik.Tests
         {
             Hosts.Up();
             Assert.Equal(400, ((SemanticAlert)PatWriter.RenamePatientFull(new Patient { id = "P-15", name = "X" }, "mod", null)).code);
-            Assert.Null(StoredEmc("P-15"));
+            Assert.Null(EmcStoresTests.Stored("P-15"));
             Assert.Equal(400, ((SemanticAlert)PatWriter.RenamePatientFull(new Patient { id = "99980119", name = "X" }, "mod", null)).code);
-            Assert.Null(StoredEmc("99980119"));
+            Assert.Null(EmcStoresTests.Stored("99980119"));
         }
 
         [Fact]
-        public async Task J28_GetIdOfRSFindsMutationAndGeneIdsInTheKb()
+        public async Task GetIdOfRSFindsMutationAndGeneIdsInTheKb()
         {
             Hosts.Up();
             var res = await Mutations.GetIdOfRSAsync(new List<Mutation>

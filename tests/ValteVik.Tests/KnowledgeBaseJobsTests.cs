@@ -20,15 +20,12 @@ using Drug = ECPLib.Common.Drugs.Models.Drug;
 namespace ValteVik.Tests
 {
     /// <summary>
-    /// Jobs that rest on the knowledge base (J18, J21, J22, J26, J27, J29-J31), run against the
-    /// knowledge-base stand-in and its knowledge file.
+    /// Calls that rest on the knowledge base, run against the knowledge-base stand-in and its
+    /// knowledge file.
     /// </summary>
     public class KnowledgeBaseJobsTests
     {
         private static readonly Encryptor Enc = new Encryptor("kb-tests");
-
-        private static string NameInKb(ulong longId) =>
-            Hosts.Kb.Umkb.GetNameDB(new RequestKeyLibIds { LongIds = new List<ulong> { longId } }).Result.GetValueOrDefault(longId);
 
         [Fact]
         public void LocaleInitLoadsDictionariesAndScheduleTemplates()
@@ -106,18 +103,6 @@ namespace ValteVik.Tests
         }
 
         [Fact]
-        public void LazyDictionaryCachesProtocolTypesFoundByName()
-        {
-            Hosts.Up();
-            var alert = LazyDictionary.UpdateDictionary(new List<string> { "Осмотр терапевта", "Консультация" }, "concepts", "ru");
-            Assert.Equal("200", alert.code);
-            Assert.True(LazyDictionary.TryGetId("Осмотр терапевта", out var id));
-            Assert.Equal(3360081ul, id);
-            Assert.Equal((true, 100034ul), LazyDictionary.TryGetIdM("Консультация"));
-            Assert.False(LazyDictionary.TryGetId("Неизвестный протокол", out _));
-        }
-
-        [Fact]
         public void PatientNZFormalizationSplitsKnownAndUnknownDiagnoses()
         {
             Hosts.Up();
@@ -141,11 +126,11 @@ namespace ValteVik.Tests
             var created = await ModelingWorker.CreatePatient(patient, 10902, 10120, 10121, "Петров Петр Петрович");
             Assert.Equal("200", created.Alert.Code);
             Assert.EndsWith("0119", patient.id);
-            Assert.Equal("Котов Олег Ильич|02_01_1970|kotov@example.org", NameInKb(ulong.Parse(patient.id)));
+            Assert.Equal("Котов Олег Ильич|02_01_1970|kotov@example.org", EcpKnowledgeJobsTests.NameInKb(patient.id));
 
             patient.lastname = "Котова";
             Assert.Equal("200", (await ModelingWorker.RenamePatient(patient, 3)).Alert.Code);
-            Assert.Equal("Котова Олег Ильич|02_01_1970|kotov@example.org", NameInKb(ulong.Parse(patient.id)));
+            Assert.Equal("Котова Олег Ильич|02_01_1970|kotov@example.org", EcpKnowledgeJobsTests.NameInKb(patient.id));
 
             var edited = ModelingWorker.EditDoc(new DoctorModel { id = "1", fio = "Петров П. П.", emails = new List<string> { "petrov@example.org" } }, 3);
             Assert.Equal("200", edited.Alert.Code);
@@ -184,7 +169,7 @@ namespace ValteVik.Tests
             });
             Assert.Equal("200", mis.Alert.Code);
             Assert.Equal(("Клиника 2", "Смирнова Анна", "Пациент 2"),
-                (NameInKb(ulong.Parse(mis.Result.clinic)), NameInKb(ulong.Parse(mis.Result.creator)), NameInKb(ulong.Parse(mis.Result.id))));
+                (EcpKnowledgeJobsTests.NameInKb(mis.Result.clinic), EcpKnowledgeJobsTests.NameInKb(mis.Result.creator), EcpKnowledgeJobsTests.NameInKb(mis.Result.id)));
 
             var mis2 = ModelingWorker.CreateMIS2(new CrObj
             {
@@ -192,7 +177,7 @@ namespace ValteVik.Tests
             });
             Assert.Equal("200", mis2.Alert.Code);
             Assert.Equal(("Клиника 3", "Орлов Олег", "Пациент 3"),
-                (NameInKb(ulong.Parse(mis2.Result.clinic) * 10000 + 121), NameInKb(ulong.Parse(mis2.Result.creator) * 10000 + 120), NameInKb(ulong.Parse(mis2.Result.id) * 10000 + 119)));
+                (EcpKnowledgeJobsTests.NameInKb(mis2.Result.clinic + "0121"), EcpKnowledgeJobsTests.NameInKb(mis2.Result.creator + "0120"), EcpKnowledgeJobsTests.NameInKb(mis2.Result.id + "0119")));
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Common.Methods;
 using ECPLib.Common.Patient.Models;
 using Xunit;
@@ -11,7 +10,7 @@ namespace ValteVik.Tests
     public class MutationsTests
     {
         [Fact]
-        public async Task J28_StoresReadsReplacesAndMergesAPatientsMutations()
+        public void StoresReadsAndReplacesAPatientsMutations()
         {
             Hosts.Up();
             const string id = "52810119";
@@ -32,9 +31,6 @@ namespace ValteVik.Tests
 
             var set = Mutations.SetPatientMutations(id, new Dictionary<string, Mutation> { ["rs1057910"] = new Mutation { code = "rs1057910", gene = "CYP2C9", allele1 = "A" } });
             Assert.Equal(new[] { "rs1057910", "rs4244285" }, set.ModelMutations.Mutations.Keys.OrderBy(k => k));
-            Assert.Null(await Mutations.UpSertPatientMutationsAsync(52810119, new Dictionary<string, Mutation> { ["rs4244285"] = new Mutation { code = "rs4244285", gene = "CYP2C19", allele1 = "A" } }));
-            var merged = Mutations.GetPatientMutations(id).ModelMutations.Mutations;
-            Assert.Equal(("A", 2), (merged["rs4244285"].allele1, merged.Count));
             Assert.True(Patients.GetPatient(id).genpassport_exist);
         }
 

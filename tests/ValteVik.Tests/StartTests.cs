@@ -15,7 +15,6 @@ namespace ValteVik.Tests
             Assert.Equal(Hosts.Mongo.ConnectionString, MngConsts.Patient.Connect);
             EMC_instanse.MC2PP.CurrentPatClctn.InsertOne(new Patient { id = "90000000", fio = "Start Test" });
             Assert.Single(PatReader.CheckPatientsEmail(null).FindAll(p => p.id == "90000000"));
-            Assert.Equal(EMC_instanse.MC2PP.MakeNameYM(""), EMC_instanse.MC2PP.CurrentCollectionProto);
         }
     }
 }

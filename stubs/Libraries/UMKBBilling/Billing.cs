@@ -34,9 +34,11 @@ namespace UMKBBilling.Utils
         {
             try
             {
-                using var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType)).GetAwaiter().GetResult();
-                response.EnsureSuccessStatusCode();
-                return new Result { Answer = response.Content.ReadAsStringAsync().GetAwaiter().GetResult() };
+                using (var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType)).GetAwaiter().GetResult())
+                {
+                    response.EnsureSuccessStatusCode();
+                    return new Result { Answer = response.Content.ReadAsStringAsync().GetAwaiter().GetResult() };
+                }
             }
             catch (Exception ex)
             {

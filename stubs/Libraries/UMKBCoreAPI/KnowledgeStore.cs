@@ -71,8 +71,11 @@ namespace UMKBCoreAPI.Api
 
         private static KnowledgeStore Load()
         {
-            using var reader = new StreamReader(typeof(KnowledgeStore).Assembly.GetManifestResourceStream("knowledge.json"));
-            var store = JsonConvert.DeserializeObject<KnowledgeStore>(reader.ReadToEnd());
+            KnowledgeStore store;
+            using (var reader = new StreamReader(typeof(KnowledgeStore).Assembly.GetManifestResourceStream("knowledge.json")))
+            {
+                store = JsonConvert.DeserializeObject<KnowledgeStore>(reader.ReadToEnd());
+            }
             store.Concepts.ForEach(c => store.byKey.Add(c.Key, c));
             for (int i = 0; i < store.Edges.Count; i++)
                 (store.Edges[i].Id, store.Edges[i].From, store.Edges[i].To) = ((uint)i + 1, store.Find(store.Edges[i].A), store.Find(store.Edges[i].B));

@@ -26,10 +26,12 @@ namespace ValteVik.EMC.ECP.Req
         {
             try
             {
-                using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeout) };
-                using var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType)).GetAwaiter().GetResult();
-                response.EnsureSuccessStatusCode();
-                return new Result { Answer = response.Content.ReadAsStringAsync().GetAwaiter().GetResult() };
+                using (var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeout) })
+                using (var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType)).GetAwaiter().GetResult())
+                {
+                    response.EnsureSuccessStatusCode();
+                    return new Result { Answer = response.Content.ReadAsStringAsync().GetAwaiter().GetResult() };
+                }
             }
             catch (Exception ex)
             {

@@ -2,6 +2,9 @@ using System;
 
 namespace ValteVik.EMC.ClassLib.CmmnMethods
 {
+    /// <summary>
+    /// Combined identifiers of the knowledge base.
+    /// </summary>
     public static class IdLib
     {
         /// <summary>
