@@ -42,11 +42,12 @@ namespace ValteVik.Tests
             Assert.Equal("400", Mutations.AddPatientMutations("", new Dictionary<string, Mutation>()).Alert.Code);
             Assert.Equal("400", Mutations.SetPatientMutations("-5", new Dictionary<string, Mutation>()).Alert.Code);
 
-            // An empty stored set clears the passport flag on read.
+            // Replacing with an empty set raises no passport flag; an empty stored set clears it on read.
             const string id = "52820119";
             Assert.Null(Patients.UpSert(EcpJobsTests.MakePatient(id)));
             Mutations.AddPatientMutations(id, new Dictionary<string, Mutation>());
-            Assert.True(Patients.GetPatient(id).genpassport_exist);
+            Assert.False(Patients.GetPatient(id).genpassport_exist);
+            Assert.Null(Patients.UpdateGenpassportExist(id, true));
             Assert.Empty(Mutations.GetPatientMutations(id).ModelMutations.Mutations);
             Assert.False(Patients.GetPatient(id).genpassport_exist);
             Assert.Empty(Mutations.GetPatientMutations("99990119").ModelMutations.Mutations);

@@ -35,8 +35,7 @@ namespace Common.Methods
             /// <returns>Данные подключения</returns>
             private static MongoClient Get()
             {
-                // Lazy initialisation without locking; concurrent first calls may create more than
-                // one client, and only the last is kept.
+                // Lazy initialisation without its own lock; DB calls it under its lock.
                 if (_client != null)
                     return _client;
                 _client = new MongoClient(DBConst.Patients_Connect);
@@ -46,7 +45,11 @@ namespace Common.Methods
             /// <summary>
             /// Переменная подключения и валидации коллекции.
             /// </summary>
-            private static IMongoDatabase _db = null;
+            private static volatile IMongoDatabase _db = null;
+            /// <summary>
+            /// Блокировка первой инициализации DB.
+            /// </summary>
+            private static readonly object _dbLock = new object();
             /// <summary>
             /// Свойство подключения и валидации коллекции.
             /// </summary>
@@ -55,8 +58,12 @@ namespace Common.Methods
                 get
                 {
                     if (_db == null)
+                    lock (_dbLock)
+                    if (_db == null)
                     {
-                        _db = Get().GetDatabase(DBConst.Patients_DataBase);
+                        // _db is set only after the class map and indexes exist, so no reader
+                        // sees it half set up and a failed setup runs again on the next read.
+                        var db = Get().GetDatabase(DBConst.Patients_DataBase);
                         //Метод регистрации карт класса. 
                         if (!BsonClassMap.IsClassMapRegistered(typeof(Patient)))
                         {
@@ -68,19 +75,20 @@ namespace Common.Methods
                         }
 
                         //Если коллекция не была создана, выставляем индексы и создаем коллекцию
-                        if (!_db.ListCollections().ToList().Any(x => x.GetElement("name").Value.ToString() == DBConst.Patients_Collection))
+                        if (!db.ListCollections().ToList().Any(x => x.GetElement("name").Value.ToString() == DBConst.Patients_Collection))
                         {
-                            _db.CreateCollection(DBConst.Patients_Collection);
-                            _db.GetCollection<Patient>(DBConst.Patients_Collection).Indexes.CreateMany(
+                            db.CreateCollection(DBConst.Patients_Collection);
+                            db.GetCollection<Patient>(DBConst.Patients_Collection).Indexes.CreateMany(
                                     new[]
                                     {
                                         new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions {Unique = false}),
                                         new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions {Unique = false}),
                                         new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions {Unique = false}),
-                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Text(proto => proto.fio), new CreateIndexOptions {Unique = false}),
-                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Text(proto => proto.name), new CreateIndexOptions {Unique = false})
+                                        // A collection takes one text index, so fio and name share it.
+                                        new CreateIndexModel<Patient>(Builders<Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions {Unique = false})
                                     });
                         }
+                        _db = db;
                     }
                     return _db;
                 }

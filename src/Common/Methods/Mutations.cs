@@ -320,10 +320,11 @@ namespace Common.Methods
                 if (ulong.TryParse(PatientId, out id))
                 {
                     long id2 = (long)(id / 10000);
-                    // The whole set replaces what is stored. The passport flag is set to true even
-                    // if MSet is empty or the insert returned an error alert.
+                    // The whole set replaces what is stored. Once the insert succeeds, the passport
+                    // flag follows whether the stored set holds any mutation.
                     var result = DBMutation.InsertReplace(new ModelMutations { Id = id2.ToString(), Mutations = MSet });
-                    Patients.UpdateGenpassportExist(PatientId, true);
+                    if (result.Code == "200")
+                        Patients.UpdateGenpassportExist(PatientId, MSet != null && MSet.Count > 0);
                     return new ModelGetMutations { Alert = result };
                 }
                 else

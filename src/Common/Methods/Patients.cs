@@ -104,7 +104,7 @@ namespace Common.Methods
                         else patient.fio += $" {patient.patronymic[0]}.";
                     }
                 }
-                else patient.name = patient.fio.Trim();
+                else patient.fio = patient.fio.Trim();
                 if (patient.mutations == null) patient.mutations = new List<Mutation>();
                 var doctorName = string.Empty;
 
@@ -275,11 +275,10 @@ namespace Common.Methods
         /// Функция асинхронной загрузки пациента на сервер MongoDB
         /// </summary>
         /// <param name="patient">Данные пациента</param>
-        public static async Task UpSertAsync(Patient patient)
+        public static async Task<Exception> UpSertAsync(Patient patient)
         {
-            // Any exception from UpSert is returned as the task result and discarded here, so
-            // callers of this method never see a failure.
-            await Task.Factory.StartNew(() => UpSert(patient));
+            // Any exception from UpSert is returned as the task result, null on success.
+            return await Task.Factory.StartNew(() => UpSert(patient));
         }
 
         /// <summary>
@@ -306,7 +305,7 @@ namespace Common.Methods
                         }
                         // Only the actualproto field is rewritten, so other fields changed
                         // concurrently on the patient are not overwritten.
-                        await UpdatePatientPrescriptsAsync(PatientId, patient.actualproto);
+                        return await UpdatePatientPrescriptsAsync(PatientId, patient.actualproto);
                     }
                 }
                 return null;
@@ -574,11 +573,9 @@ namespace Common.Methods
                                 {
                                     if (!newGroups.ContainsKey(lstofront.group.Value))
                                         newGroups.Add(lstofront.group.Value, counterType);
-                                    // Every grouped liquid gets the current counterType as its
-                                    // group, but newGroups keeps only the first value for an
-                                    // original group. Drugs in that group therefore point at the
-                                    // first liquid's number.
-                                    lstofront.group = counterType;
+                                    // Every liquid of an original group gets the number of the
+                                    // group's first liquid, and drugs in that group point at it too.
+                                    lstofront.group = newGroups[lstofront.group.Value];
                                 }
 
                                     lstofront.proto_key = lstofront.key;
@@ -631,8 +628,13 @@ namespace Common.Methods
                     }
                 }
             }
+            // patient.id is set whether the patient was found by id or by code and key.
             if (diedprotocols.Count > 0)
-                ClearProtocolsAsync(patientId, diedprotocols);
+            {
+                var cleared = await ClearProtocolsAsync(patient.id, diedprotocols);
+                if (cleared != null)
+                    throw cleared;
+            }
 
             CRCGetter.InitMongo();
             // The patient id is divided by 10000, the reverse of the scaling used at registration,
