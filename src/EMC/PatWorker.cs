@@ -79,7 +79,7 @@ namespace ValteVik.EMC
                 var BelS = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Model = "bel", Mode = 0, Lib = 920, Level = "9112", LibB = "920", LibA = libId[0].ToString(), IdA = libId[1].ToString() };
                 Rm.Modeling.AddRange(new List<UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB>() { newNameObj, BelS, CObjNameChange });
             }
-            var ObjCreatorFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Model = "bel", Mode = 0, Lib = 119, Level = "3001" };
+            var ObjCreatorFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Model = "bel", Mode = 0, Lib = 119, Level = "3001", CsvId = (Key++).ToString() };
             if (Oo.bdate != null)
             {
                 var d1 = (long)Oo.bdate;
@@ -119,7 +119,7 @@ namespace ValteVik.EMC
             {
                 //Если уже есть - просто создаем имя и прикрепляем
                 BelCreatorFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Model = "bel", Mode = 0, Lib = 97, Level = "9113", LibB = ObjCreatorFields.Lib.ToString(), LibA = libIdU[0].ToString() };
-                BelCreatorFields.IdB = ObjCreatorFields.Id.ToString();
+                BelCreatorFields.CsvIdB = ObjCreatorFields.CsvId;
                 BelCreatorFields.CsvId = Key.ToString();
                 Key++;
                 BelCreatorFields.IdA = libIdU[1].ToString();
@@ -152,7 +152,7 @@ namespace ValteVik.EMC
                     Field = "full_name",
                     Lib = 119
                 };
-                FioOFields.MasterId = ObjCreatorFields.Id.ToString();
+                FioOFields.CsvMasterId = ObjCreatorFields.CsvId;
                 Rm.Modeling.Add(FioOFields);
             }
 
@@ -168,7 +168,7 @@ namespace ValteVik.EMC
                     Field = "email",
                     Lib = 119
                 };
-                EmailOFields.MasterId = ObjCreatorFields.Id.ToString();
+                EmailOFields.CsvMasterId = ObjCreatorFields.CsvId;
                 Rm.Modeling.Add(EmailOFields);
             }
 
@@ -184,7 +184,7 @@ namespace ValteVik.EMC
                     Field = "snils",
                     Lib = 119
                 };
-                EmailOFields.MasterId = ObjCreatorFields.Id.ToString();
+                EmailOFields.CsvMasterId = ObjCreatorFields.CsvId;
                 Rm.Modeling.Add(EmailOFields);
             }
 
@@ -212,7 +212,7 @@ namespace ValteVik.EMC
                                 LibB = ObjCreatorFields.Lib.ToString(),
                                 LibA = linkedI[0].ToString()
                             };
-                            PatLinkOFields.IdB = ObjCreatorFields.Id.ToString();
+                            PatLinkOFields.CsvIdB = ObjCreatorFields.CsvId;
                             PatLinkOFields.CsvId = Key.ToString();
                             Key++;
                             PatLinkOFields.IdA = linkedI[1].ToString();

@@ -181,6 +181,17 @@ namespace ValteVik.Tests
         }
 
         [Fact]
+        public void CreateMis2WithAnEmptyCreatorCodeCreatesNoDoctor()
+        {
+            Hosts.Up();
+            var mis = ModelingWorker.CreateMIS2(new CrObj { userid = "10902", clinicsCode = "CL-4", creatorsCode = "", code = "P-4", name = "Пациент 4" });
+            Assert.Equal(("200", null), (mis.Alert.Code, mis.Result.creator));
+            var atClinic = ModelingWorker.CreateMIS2(new CrObj { userid = "10902", clinic = mis.Result.clinic + "0121", creatorsCode = "", code = "P-5", name = "Пациент 5" });
+            Assert.Equal(("200", null), (atClinic.Alert.Code, atClinic.Result.creator));
+            Assert.Equal("Пациент 5", EcpKnowledgeJobsTests.NameInKb(atClinic.Result.id + "0119"));
+        }
+
+        [Fact]
         public void CreateMisRefusesBadIdsAndUnknownUsers()
         {
             Hosts.Up();

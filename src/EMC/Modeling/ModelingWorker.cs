@@ -512,14 +512,14 @@ namespace ValteVik.EMC.Modeling
                     }
                     var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 
-                    if (Cr.creator == null && Cr.creatorsCode != null)
-						Cr.creator = L.Result.Logs.Find(x => x.Lib == 120).Id.ToString();
+                    if (Cr.creator == null && !string.IsNullOrEmpty(Cr.creatorsCode))
+						Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
 
 					if (Cr.clinic == null)
-                        Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
+                        Cr.clinic = L.Result?.Logs.Find(x => x.Lib == 121)?.Id.ToString();
                    
                     ComboMis aa = new ComboMis(Cr);
-                    aa.id =L.Result.Logs.Find(x => x.Lib == 119).Id.ToString();
+                    aa.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                     var response = JsonConvert.SerializeObject(L);
                     if (L.Result != null)
                     {
@@ -592,9 +592,9 @@ namespace ValteVik.EMC.Modeling
                             }
 
                             var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                            var idpat = L.Result.Logs.Find(x => x.Lib == 119).Id.ToString();
-                            if (Cr.creator == null && Cr.creatorsCode != null)
-                                Cr.creator = L.Result.Logs.Find(x => x.Lib == 120).Id.ToString(); 
+                            var idpat = L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                            if (Cr.creator == null && !string.IsNullOrEmpty(Cr.creatorsCode))
+                                Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString(); 
                             if (Cr.clinic == null)
                                 Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
                             ComboMis aa = new ComboMis(Cr);
@@ -652,12 +652,12 @@ namespace ValteVik.EMC.Modeling
                                     }
 
                                 var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                                var idpat1 = L.Result.Logs.Find(x => x != null && x.Lib == 119);
+                                var idpat1 = L.Result?.Logs.Find(x => x != null && x.Lib == 119);
                                 // No patient row is sent in this branch, so when the logs hold no
                                 // lib 119 entry, the id falls back to the caller's Cr.id.
                                 string id = idpat1 != null ? idpat1.Id.ToString() : Cr.id;
                                 if (Cr.creator == null && Cr.creatorsCode!=null)
-                                    Cr.creator = L.Result.Logs.Find(x => x.Lib == 120).Id.ToString();
+                                    Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
                                 if (Cr.clinic == null)
                                     Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
 
@@ -722,7 +722,7 @@ namespace ValteVik.EMC.Modeling
                             }
 
                             var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                            var idpat = L.Result.Logs.Find(x => x.Lib == 119).Id.ToString();
+                            var idpat = L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                             if (Cr.creator == null && Cr.creatorsCode != null)
                                 Cr.creator = L.Result.Logs.Find(x => x.Lib == 120).Id.ToString();
                             if (Cr.clinic == null)
@@ -903,9 +903,9 @@ namespace ValteVik.EMC.Modeling
                 // New identifiers are combined with their lib number through IdConverter before
                 // being written back into Cr. ComboMis(Cr) therefore returns the ids of existing
                 // and new records in one form.
-                if (createpatient) Cr.id = IdConverter.GetUlongId(119,L.Result.Logs.Find(x => x.Lib == 119).Id).ToString();
-                if (createdoctor) Cr.creator = IdConverter.GetUlongId(120, L.Result.Logs.Find(x => x.Lib == 120).Id).ToString();
-                if (createclinic) Cr.clinic = IdConverter.GetUlongId(121, L.Result.Logs.Find(x => x.Lib == 121).Id).ToString();
+                if (createpatient && L.Result?.Logs.Find(x => x.Lib == 119) is LogReport newpat) Cr.id = IdConverter.GetUlongId(119,newpat.Id).ToString();
+                if (createdoctor && L.Result?.Logs.Find(x => x.Lib == 120) is LogReport newdoc) Cr.creator = IdConverter.GetUlongId(120, newdoc.Id).ToString();
+                if (createclinic && L.Result?.Logs.Find(x => x.Lib == 121) is LogReport newclin) Cr.clinic = IdConverter.GetUlongId(121, newclin.Id).ToString();
 
                 if (L.Result != null)
                 {
