@@ -120,7 +120,7 @@ namespace ValteVik.EMC
             Connect = mConnect;
             DataBase = mDB;
             Collection = mCoollection;
-            ptype = "mType";
+            ptype = mType?.Name;
             // Stores the caller's list by reference, so later edits to that list show up here.
             IndexList = mIndexList;
         }

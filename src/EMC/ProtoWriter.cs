@@ -15,8 +15,9 @@ namespace ValteVik.EMC
         /// <summary>
         /// Resolves positional links and upserts the batch. Returns the ids in input order with
         /// failed null, or null keys with the indexes of records that have a parent but no header.
-        /// Nothing is written if any record fails that check. If the collection cannot be
-        /// initialised, it returns two empty lists.
+        /// Nothing is written if any record fails that check. Records whose monthly collection is
+        /// missing or whose bulk write fails are listed by index in failed, beside the keys. If
+        /// the collection cannot be initialised, it returns two empty lists.
         /// </summary>
         public (List<string> keys, List<int> failed) WriteProtocolsSP(List<EMCProtoM> protocols)
         {
@@ -123,7 +124,7 @@ namespace ValteVik.EMC
                             }
                             catch (Exception)
                             {
-
+                                foreach (ReplaceOneModel<EMCProtoM> m in item.Value) failedList.Add(protocols.IndexOf(m.Replacement));
                             }
                             
                         }
@@ -139,12 +140,12 @@ namespace ValteVik.EMC
                             }
                             catch (Exception)
                             { 
-                                
+                                foreach (ReplaceOneModel<EMCProtoM> m in item.Value) failedList.Add(protocols.IndexOf(m.Replacement));
                             }
                         }
                     }
 
-                    return (res, null);
+                    return (res, failedList.Count > 0 ? failedList : null);
                 }
                 else
                 {

@@ -124,8 +124,7 @@ namespace ValteVik.Tests
             };
             Assert.All(alerts, a => Assert.Equal(("0", "ARGS MUST BE NOT NULL"), (a.code, a.message)));
             Assert.Equal("0", CheckEmailPatient.Get(null).alert.code);
-            Assert.Null(GetULDP.Get(null).userobjs);
-            Assert.Null(GetULDP.GetDev(null).userobjs);
+            Assert.All(new[] { GetULDP.Get(null), GetULDP.GetDev(null) }, r => Assert.Equal(("500", null), (r.alerts.code, r.userobjs)));
         }
 
         [Fact]

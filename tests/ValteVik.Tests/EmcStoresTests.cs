@@ -112,6 +112,9 @@ namespace ValteVik.Tests
             string march = ObjectId.GenerateNewId(new DateTime(2024, 3, 5, 0, 0, 0, DateTimeKind.Utc)).ToString();
             (keys, failed) = pw.WriteProtocolsSP(new List<EMCProtoM> { new EMCProtoM { _id = march, patient = 435 }, new EMCProtoM { patient = 435, parent = "0", header = "0" } });
             Assert.Equal(2, db.GetCollection<EMCProtoM>("2024_03").CountDocuments(Builders<EMCProtoM>.Filter.In(x => x._id, keys)));
+            string noMonth = ObjectId.GenerateNewId(new DateTime(2001, 1, 5, 0, 0, 0, DateTimeKind.Utc)).ToString();
+            (keys, failed) = pw.WriteProtocolsSP(new List<EMCProtoM> { new EMCProtoM { _id = noMonth, patient = 441 }, new EMCProtoM { patient = 441 } });
+            Assert.Equal(new[] { 0 }, failed);
 
             var tst = pw.WriteProtocolsSPTst(new List<EMCProtoM> { new EMCProtoM { patient = 436, time = DateTime.UtcNow }, new EMCProtoM { patient = 436, parent = "0", subproto = new List<string> { "5" }, time = DateTime.UtcNow } });
             var kid = EMC_instanse.MC2PP.CurrentProtoClctn.Find(x => x._id == tst[1]).Single();
@@ -140,6 +143,10 @@ namespace ValteVik.Tests
             Assert.Equal(("Step 1", "root", "drug", (double?)0.8, (double?)0.1, (double?)0.9), (node.name, node.parents, node.type, node.efficiency, node.warning, node.trust));
             Assert.Equal(new[] { "n2", "n3" }, node.childs.OrderBy(c => c));
             Assert.Equal(new[] { "2x" }, node.schedulepreset);
+            var older = ValteVik.EMC.ClassLib.CRConverter.SaveCRToProto("4370119", "510120", "610121", ac);
+            Assert.Equal(new ulong[] { 1110404, 1120404 }, older.subjects.Select(s => s.id));
+            var olderNode = ValteVik.EMC.ClassLib.CRConverter.LoadFromProto(older).ClinRec["n1"];
+            Assert.Equal(((double?)0.8, (double?)0.1, (double?)0.9), (olderNode.efficiency, olderNode.warning, olderNode.trust));
         }
 
         [Fact]

@@ -38,9 +38,9 @@ namespace ValteVik.EMC.ClassLib
             };
             foreach (Concept C in Pat.disease)
             {
-                // ConceptToSubj returns null for a concept whose id is not numeric, and that null
-                // is still added to the list.
-                Sym.subjects.Add(ConceptToSubj(C, status: 1));
+                // ConceptToSubj returns null for a concept whose id is not numeric, and that
+                // concept is left out of the list.
+                if (ConceptToSubj(C, status: 1) is EMCSubject s) Sym.subjects.Add(s);
             }
             Sym.GenerateId();
             EMCProtoM CoDis = new EMCProtoM
@@ -53,7 +53,7 @@ namespace ValteVik.EMC.ClassLib
             };
             foreach (Concept C in Pat.co_disease)
             {
-                CoDis.subjects.Add(ConceptToSubj(C, status: 1));
+                if (ConceptToSubj(C, status: 1) is EMCSubject s) CoDis.subjects.Add(s);
             }
             CoDis.GenerateId();
 
@@ -67,7 +67,7 @@ namespace ValteVik.EMC.ClassLib
             };
             foreach (Concept C in Pat.allergy)
             {
-                Alg.subjects.Add(ConceptToSubj(C, status: 1));
+                if (ConceptToSubj(C, status: 1) is EMCSubject s) Alg.subjects.Add(s);
             }
             Alg.GenerateId();
             EMCProtoM Anatr = new EMCProtoM
@@ -148,7 +148,7 @@ namespace ValteVik.EMC.ClassLib
             };
             var en = new EMCSubject
             {
-                id = CRCConstsLib.levelENodes,
+                id = CRCConstsLib.EnodesIdB,
                 level = CRCConstsLib.levelENodes,
                 valueTable = new List<EMCValTab>(),
                 facts = new List<EMCFact>(),
@@ -203,8 +203,7 @@ namespace ValteVik.EMC.ClassLib
         }
         /// <summary>
         /// Efficiency, warning and trust go into value_a to value_c, and everything else is stored
-        /// as named values. FucktToClinRecNode reads the named values back but not value_a to
-        /// value_c.
+        /// as named values. FucktToClinRecNode reads both back.
         /// </summary>
         public static EMCFact ClinRecNodeToFuckt(string ss, ClinRecNode ii)
         {
@@ -236,7 +235,10 @@ namespace ValteVik.EMC.ClassLib
                 type = EF.GetValue("type"),
                 comment = EF.GetValue("comment"),
                 schedulepreset = EF.GetValues("schedulepreset"),
-                intervalpreset = EF.GetValues("intervalpreset")
+                intervalpreset = EF.GetValues("intervalpreset"),
+                efficiency = EF.value_a,
+                warning = EF.value_b,
+                trust = EF.value_c
             };
             var C = EF.GetValues("childs");
             if (C != null)

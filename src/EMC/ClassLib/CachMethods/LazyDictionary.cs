@@ -77,10 +77,10 @@ namespace ValteVik.EMC.ClassLib.CachMethods
                             if (!SingleCach.ContainsKey(k[0].NameSearch))
                                 SingleCach.Add(k[0].NameSearch, (ulong)(k[0].Id * 10000u + k[0].Lib));
                             // This assumes Result[i] answers diff[i], so the requested name itself
-                            // also maps to a concept. An empty result list leaves that name
-                            // uncached, and the next call requests it again.
+                            // also maps to the same sorted pick. An empty result list leaves that
+                            // name uncached, and the next call requests it again.
                             if (!SingleCach.ContainsKey(diff[i]))
-                                SingleCach.Add(diff[i], (ulong)(ConceptM.Result[i][0].Id * 10000u + ConceptM.Result[i][0].Lib));
+                                SingleCach.Add(diff[i], (ulong)(k[0].Id * 10000u + k[0].Lib));
                         } else if (ConceptM.Result[i].Count == 1)
                         {
                             if (!SingleCach.ContainsKey(ConceptM.Result[i][0].NameSearch))
