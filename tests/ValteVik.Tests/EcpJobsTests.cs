@@ -214,6 +214,7 @@ namespace ValteVik.Tests
             Assert.Null(await Patients.GetPatientAsync("5190119"));
             Assert.Empty((await Patients.GetPatientAsync(new string[0])).patients);
             Assert.Contains("miscode&key", Patients.UpSertPatient(MakePatient("5190119"), "key", "kb-key").Message);
+            Assert.NotNull(await Patients.UpSertAsync(null));
             Assert.Throws<Exception>(() => Patients.KeyId("", "A1", "kb-key"));
             Assert.Throws<Exception>(() => Utils.KeyUlongId(null, 905, "kb-key"));
 

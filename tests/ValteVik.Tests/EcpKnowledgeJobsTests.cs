@@ -118,8 +118,6 @@ namespace ValteVik.Tests
                 Assert.Equal((701u, 7017u, "Liq_0001", (int?)1, "k701", "D-13"), (enc.DecryptBigId(liquid.id), enc.DecryptBigId(liquid.fpid), liquid.key, liquid.group, liquid.proto_key, liquid.doctor_code));
                 Assert.Equal(new[] { (702u, "Drug_0002", (int?)1), (703u, "Drug_0003", 0) }, res.drugs.Select(d => (enc.DecryptBigId(d.id), d.key, d.group)));
                 Assert.True(res.is_collector_available);
-                for (int i = 0; i < 100 && Patients.GetPatient("5130119").actualproto[coll].Count > 1; i++)
-                    await Task.Delay(20);
                 Assert.Equal(new[] { live.id }, Patients.GetPatient("5130119").actualproto[coll]);
             }
         }
@@ -136,15 +134,19 @@ namespace ValteVik.Tests
                 Assert.Null(unknown.is_collector_available);
 
                 var log = new CheckLog { id = "cl13b-" + Guid.NewGuid().ToString("N"), drugs = new List<Drug> { EcpJobsTests.MakeDrug("706", null, 3) } };
-                MongoBase.CurrentCollection.InsertOne(log);
+                log.liquids = new List<Drug> { EcpJobsTests.MakeDrug("708", 3, 3), EcpJobsTests.MakeDrug("709", 3, 3) };
+                var ended = new CheckLog { id = "cl13b-ended-" + Guid.NewGuid().ToString("N"), drugs = new List<Drug> { EcpJobsTests.MakeDrug("707", null, -3) } };
+                MongoBase.CurrentCollection.InsertMany(new[] { log, ended });
                 var patient = EcpJobsTests.MakePatient("5170119");
                 patient.miscode = "MIS-13";
-                patient.actualproto = new Dictionary<string, HashSet<string>> { [MongoBase.CurrentCollectionName] = new HashSet<string> { log.id } };
+                patient.actualproto = new Dictionary<string, HashSet<string>> { [MongoBase.CurrentCollectionName] = new HashSet<string> { log.id, ended.id } };
                 Assert.Null(Patients.UpSertPatient(patient, "mis-key", "idbycode"));
                 GuideRecord("5170119", 2020404, enc);
                 var byCode = await Patients.GetActualPreceptAsync(null, "MIS-13", "mis-key", enc, "ru", "names", "graph", "idbycode");
                 Assert.Equal(5170119ul, enc.DecryptLongId(byCode.patient.id));
                 Assert.Equal(706u, enc.DecryptBigId(Assert.Single(byCode.drugs).id));
+                Assert.Equal(new int?[] { 1, 1 }, byCode.liquids.Select(l => l.group));
+                Assert.Equal(new[] { log.id }, Patients.GetPatient("5170119").actualproto[MongoBase.CurrentCollectionName]);
                 Assert.False(byCode.is_collector_available);
             }
         }

@@ -51,7 +51,7 @@ namespace ValteVik.EMC.ECP.Methods
         /// </summary>
         public static string CurrentCollectionName => DateTime.Now.ToString("yyyy_MM");
 
-        public static IMongoCollection<CheckLog> CurrentCollection => DB.GetCollection<CheckLog>(CurrentCollectionName);
+        public static IMongoCollection<CheckLog> CurrentCollection => DB?.GetCollection<CheckLog>(CurrentCollectionName);
         public static IMongoDatabase DB
         {
             get
@@ -59,48 +59,62 @@ namespace ValteVik.EMC.ECP.Methods
                 try
                 {
                     var current = CurrentCollectionName;
-                    // The server's collection list is fetched only on first use; after that only
-                    // the cached set is updated.
+                    // The server's collection list is fetched only on first use, under the write
+                    // lock; after that only the cached set is updated. _db is set once the list is
+                    // loaded, so a failed setup runs again on the next call.
                     if (_db == null)
                     {
-                        _db = Get().GetDatabase(DBConst.Protocols_DataBase);
-
-                        // The class map must exist before CheckLog is first serialized; extra
-                        // elements are ignored so stored fields the model lacks do not fail the
-                        // read.
-                        if (!MongoDB.Bson.Serialization.BsonClassMap.IsClassMapRegistered(typeof(CheckLog)))
-                        {
-                            MongoDB.Bson.Serialization.BsonClassMap.RegisterClassMap<CheckLog>((cm) =>
-                            {
-                                cm.AutoMap();
-                                cm.SetIgnoreExtraElements(true);
-                            });
-                        }
                         locker.EnterWriteLock();
-                        collectionNames.UnionWith(_db.ListCollectionNames().ToList());
-                        locker.ExitWriteLock();
+                        try
+                        {
+                            if (_db == null)
+                            {
+                                var db = Get().GetDatabase(DBConst.Protocols_DataBase);
+
+                                // The class map must exist before CheckLog is first serialized;
+                                // extra elements are ignored so stored fields the model lacks do
+                                // not fail the read.
+                                if (!MongoDB.Bson.Serialization.BsonClassMap.IsClassMapRegistered(typeof(CheckLog)))
+                                {
+                                    MongoDB.Bson.Serialization.BsonClassMap.RegisterClassMap<CheckLog>((cm) =>
+                                    {
+                                        cm.AutoMap();
+                                        cm.SetIgnoreExtraElements(true);
+                                    });
+                                }
+                                collectionNames.UnionWith(db.ListCollectionNames().ToList());
+                                _db = db;
+                            }
+                        }
+                        finally { locker.ExitWriteLock(); }
                     }
                     locker.EnterReadLock();
                     var contains = collectionNames.Contains(current);
                     locker.ExitReadLock();
 
-                    // For a month not seen yet, create the collection and its indexes, then cache
-                    // the name so this runs once per month per process.
+                    // For a month not seen yet, create the collection and cache its name under the
+                    // write lock, then its indexes, so this runs once per month per process.
                     if (!contains)
                     {
-                        _db.CreateCollection(current);
-                        var list = new List<CreateIndexModel<CheckLog>>();
-                        // The hashed indexes serve equality lookups on each id; date gets an
-                        // ascending index for ranges. None are unique, since many records share an
-                        // id.
-                        list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }));
-                        list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.userid), new CreateIndexOptions { Unique = false }));
-                        list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.patientid), new CreateIndexOptions { Unique = false }));
-                        list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Ascending(proto => proto.date), new CreateIndexOptions { Unique = false }));
-                        _db.GetCollection<CheckLog>(current).Indexes.CreateMany(list);
                         locker.EnterWriteLock();
-                        collectionNames.Add(current);
-                        locker.ExitWriteLock();
+                        try
+                        {
+                            if (!collectionNames.Contains(current))
+                            {
+                                _db.CreateCollection(current);
+                                collectionNames.Add(current);
+                                var list = new List<CreateIndexModel<CheckLog>>();
+                                // The hashed indexes serve equality lookups on each id; date gets
+                                // an ascending index for ranges. None are unique, since many
+                                // records share an id.
+                                list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }));
+                                list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.userid), new CreateIndexOptions { Unique = false }));
+                                list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Hashed(proto => proto.patientid), new CreateIndexOptions { Unique = false }));
+                                list.Add(new CreateIndexModel<CheckLog>(Builders<CheckLog>.IndexKeys.Ascending(proto => proto.date), new CreateIndexOptions { Unique = false }));
+                                _db.GetCollection<CheckLog>(current).Indexes.CreateMany(list);
+                            }
+                        }
+                        finally { locker.ExitWriteLock(); }
                     }
                     return _db;
                 }

@@ -278,9 +278,9 @@ namespace ValteVik.EMC.ECP.Methods.Patients
         /// <summary>
         /// UpSertAsync пациента
         /// </summary>
-        public static async Task UpSertAsync(ECPLib.Common.Patient.Models.Patient patient)
+        public static async Task<Exception> UpSertAsync(ECPLib.Common.Patient.Models.Patient patient)
         {
-            await Task.Factory.StartNew(() => UpSert(patient));
+            return await Task.Factory.StartNew(() => UpSert(patient));
         }
         /// <summary>
         /// Обнуление ПОДСТРАХОВОЧНОЙ выгрузки пациентов от назначений (UpdatePatientPrescriptsAsync)
@@ -306,7 +306,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                                     patient.actualproto.Remove(item.Key);
                             }
                         }
-                        await UpdatePatientPrescriptsAsync(PatientId, patient.actualproto);
+                        return await UpdatePatientPrescriptsAsync(PatientId, patient.actualproto);
                     }
                 }
                 return null;
@@ -561,15 +561,15 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                                 var lstofront = ls;
 
                                 #region Собрать на сегмент
-                                // Each liquid gets its own counterType as its new group number.
-                                // The map keeps only the first liquid's number for each original
-                                // group value. For example, if the first liquid with group 5 gets
+                                // The first liquid of each original group gives the group its new
+                                // number, its counterType, and later liquids of that group share
+                                // it. For example, if the first liquid with group 5 gets
                                 // counterType 3, the map holds 5 -> 3.
                                 if (lstofront.group.HasValue && lstofront.group.Value > 0)
                                 {
                                     if (!newGroups.ContainsKey(lstofront.group.Value))
                                         newGroups.Add(lstofront.group.Value, counterType);
-                                    lstofront.group = counterType;
+                                    lstofront.group = newGroups[lstofront.group.Value];
                                 }
                                 #endregion
                                 lstofront.proto_key = lstofront.key;
@@ -624,10 +624,10 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                     }
                 }
             }
-            // The died ids are removed from the stored actualproto. When the patient was found by
-            // code, patientId is empty and ClearProtocolsAsync leaves the record unchanged.
+            // The died ids are removed from the stored actualproto of the patient found, by id or
+            // by code.
             if (diedprotocols.Count > 0)
-                ClearProtocolsAsync(patientId, diedprotocols);
+                await ClearProtocolsAsync(patient.id, diedprotocols);
             //Виден ли collector
             CRCGetter.InitMongo();
             // Dividing by 10000 undoes the packing used in Add, so id 420902 gives 42.
@@ -807,10 +807,13 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                 if (_patient.mutations != null && _patient.mutations.Count > 0)
                 {
                     var mut = await Mutations.GetIdOfRSAsync(_patient.mutations, KeyFindBellon, KeyConceptList);
-                    // A failed mutation lookup returns before anything is written.
+                    // A failed mutation lookup returns before anything is written, a failed
+                    // mutation write before the patient is.
                     if (mut.Alert != null && mut.Alert.Code != "200")
                         return new Exception(mut.Alert.Message);
                     var mutresult = await Mutations.UpSertPatientMutationsAsync(patientId, mut.ModelMutations.Mutations);
+                    if (mutresult != null)
+                        return mutresult;
                     _patient.genpassport_exist = true;
                     // The mutations are written separately, so they are cleared from the patient
                     // document and only the genpassport_exist flag remains.
@@ -1001,12 +1004,13 @@ namespace ValteVik.EMC.ECP.Methods.Patients
         }
 
         /// <summary>
-        /// Holds the patient database, created lazily on first access through DB.
+        /// Holds the patient database, created lazily on first access through DB, under a lock.
         /// </summary>
         public static class MongoBase
         {
             private static MongoClient _client;
             private static IMongoDatabase _db;
+            private static readonly object locker = new object();
 
             static MongoBase()
             {
@@ -1039,38 +1043,41 @@ namespace ValteVik.EMC.ECP.Methods.Patients
             {
                 get
                 {
-                    if (_db == null)
+                    lock (locker)
                     {
-                        _db = Get().GetDatabase(ECPConstants.DBConst.Patients_DataBase);
-                        // The class map ignores stored elements unknown to Patient, so older or
-                        // extra fields do not break deserialization. Every collection access
-                        // passes through this getter, so the map is registered before the first
-                        // read.
-                        if (!BsonClassMap.IsClassMapRegistered(typeof(ECPLib.Common.Patient.Models.Patient)))
+                        if (_db == null)
                         {
-                            BsonClassMap.RegisterClassMap<ECPLib.Common.Patient.Models.Patient>(cm =>
+                            _db = Get().GetDatabase(ECPConstants.DBConst.Patients_DataBase);
+                            // The class map ignores stored elements unknown to Patient, so older
+                            // or extra fields do not break deserialization. Every collection
+                            // access passes through this getter, so the map is registered before
+                            // the first read.
+                            if (!BsonClassMap.IsClassMapRegistered(typeof(ECPLib.Common.Patient.Models.Patient)))
                             {
-                                cm.AutoMap();
-                                cm.SetIgnoreExtraElements(true);
-                            });
-                        }
-                        // The collection and its indexes are created only when the collection is
-                        // missing. An existing collection's indexes are left untouched.
-                        var collections = _db.ListCollections().ToList();
-                        if (!collections.Any(x => x.GetElement("name").Value.ToString() == ECPConstants.DBConst.Patients_Collection))
-                        {
-                            _db.CreateCollection(ECPConstants.DBConst.Patients_Collection);
-                            var indexes = new List<CreateIndexModel<ECPLib.Common.Patient.Models.Patient>>
+                                BsonClassMap.RegisterClassMap<ECPLib.Common.Patient.Models.Patient>(cm =>
+                                {
+                                    cm.AutoMap();
+                                    cm.SetIgnoreExtraElements(true);
+                                });
+                            }
+                            // The collection and its indexes are created only when the collection
+                            // is missing. An existing collection's indexes are left untouched.
+                            var collections = _db.ListCollections().ToList();
+                            if (!collections.Any(x => x.GetElement("name").Value.ToString() == ECPConstants.DBConst.Patients_Collection))
                             {
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions { Unique = false }),
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }),
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions { Unique = false }),
-                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
-                            };
-                            _db.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection).Indexes.CreateMany(indexes);
+                                _db.CreateCollection(ECPConstants.DBConst.Patients_Collection);
+                                var indexes = new List<CreateIndexModel<ECPLib.Common.Patient.Models.Patient>>
+                                {
+                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions { Unique = false }),
+                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }),
+                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions { Unique = false }),
+                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
+                                };
+                                _db.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection).Indexes.CreateMany(indexes);
+                            }
                         }
+                        return _db;
                     }
-                    return _db;
                 }
             }
         }
