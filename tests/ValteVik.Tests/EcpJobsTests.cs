@@ -128,6 +128,9 @@ namespace ValteVik.Tests
                 Assert.Equal(88u, enc.DecryptBigId(back.warnings[0].subjects[0].subjectid));
                 Assert.Equal("Metformin", back.names[enc.EncryptBigId(401)]);
                 Assert.Equal(new[] { enc.EncryptBigId(12), "text" }, back.description[enc.EncryptBigId(401)]);
+                var tokenBytes = ProtoFTProtocol.Serialize(new ProtoFTProtocol.FTProtocol { datetime = Converter.GetNowInt64(), bsonid = "cl-24-none" });
+                Assert.Null(Protocols.GetFromChiper(Convert.ToBase64String(tokenBytes), "pass-24"));
+                Assert.Null(Protocols.GetFromChiper(Convert.ToBase64String(tokenBytes[..^3]), "pass-24"));
                 Assert.Equal(new uint[] { 4101, 4102 }, back.patient.disease.Select(d => enc.DecryptBigId(d.id)));
                 Assert.Equal(log.id, Protocols.Deserialize(token).bsonid);
 
@@ -156,11 +159,14 @@ namespace ValteVik.Tests
                 drug.freq_id = "503";
                 drug.dosage = new FDosage { form = "504", method = "505", pack = new Pack { id = "506" } };
                 drug.schedule.finishAlternate = "507";
-                var drugs = Cipher.EncryptDrags(new List<Drug> { drug }, enc);
+                var untilWell = MakeDrug("508", null, 3);
+                untilWell.schedule.finishAlternate = "until recovery";
+                var drugs = Cipher.EncryptDrags(new List<Drug> { drug, untilWell }, enc);
                 Assert.Equal(501u, enc.DecryptBigId(drugs[0].id));
                 var plain = Cipher.DecryptDrags(drugs, enc);
                 Assert.Equal(new[] { "501", "5017", "502", "503", "504", "505", "506", "507" },
                     new[] { plain[0].id, plain[0].fpid, plain[0].mnnid, plain[0].freq_id, plain[0].dosage.form, plain[0].dosage.method, plain[0].dosage.pack.id, plain[0].schedule.finishAlternate });
+                Assert.Equal("until recovery", plain[1].schedule.finishAlternate);
             }
         }
 
@@ -280,6 +286,7 @@ namespace ValteVik.Tests
                 var drugs = Cipher.EncryptDrags(new List<Drug> { new Drug { key = "mine" }, MakeDrug("11", null, 1) }, enc, true);
                 Assert.Equal(new[] { "drug_0", "drug_1" }, drugs.Select(d => d.key));
                 Assert.Null(drugs[0].id);
+                Assert.Equal("k12", Cipher.EncryptDrags(new List<Drug> { MakeDrug("12", null, 1) }, enc, false)[0].key);
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ECPLib.ClinicalGuide.Models;
+using ECPLib.Common.General.Models;
 using ECPLib.Common.Patient.Models;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -140,6 +141,7 @@ namespace ValteVik.Tests
             Assert.Equal(("Step 1", "root", "drug", (double?)0.8, (double?)0.1, (double?)0.9), (node.name, node.parents, node.type, node.efficiency, node.warning, node.trust));
             Assert.Equal(new[] { "n2", "n3" }, node.childs.OrderBy(c => c));
             Assert.Equal(new[] { "2x" }, node.schedulepreset);
+            Assert.Equal(CRCConstsLib.EnodesIdB, found.subjects.Single(s => s.level == CRCConstsLib.levelENodes).id);
         }
 
         [Fact]
@@ -156,6 +158,13 @@ namespace ValteVik.Tests
             Assert.Equal(new[] { newer._id }, CRCGetter.FindClRcs(438, 61).Select(p => p._id));
             Assert.Empty(CRCGetter.FindClRcs(438, null, 20034));
             Assert.Null(CRConverter.LoadFromProto(newer).Item2);
+
+            var none = new List<Concept>();
+            CRConverter.DoConvertation(new CheckLog { doctor_id = "510120", clinic_id = "610121" }, new Patient { id = "4410119", disease = new List<Concept> { new Concept { id = "4101" } }, co_disease = none, allergy = none, weight = 70 }, null);
+            var head = Assert.Single(CRCGetter.FindClRcs(441, 61, CRCConstsLib.GetID("StatusLocalis")));
+            var disease = Assert.Single(CRCGetter.FindClRcs(441, 61, CRCConstsLib.GetID("Disease")));
+            Assert.Equal((head._id, head._id, 4101ul), (disease.parent, disease.header, disease.subjects.Single().id));
+            Assert.Equal(4, head.subproto.Count);
         }
 
         static List<string> WriteFilterFixture()

@@ -63,14 +63,14 @@ namespace ValteVik.EMC.ECP
 
             /// <summary>
             /// Builds a StatusLocalis head with disease, co-disease, allergy and anthropometry
-            /// protocols attached as children. A non-numeric doctor or patient id throws on .Value,
-            /// while the clinic id stays nullable.
+            /// protocols attached as children, and writes the five as one batch. A non-numeric
+            /// doctor or patient id throws on .Value, while the clinic id stays nullable.
             /// </summary>
             public static void DoConvertation(CheckLog CL, Patient Pat, AnswerChecker AC, HashSet<string> ActiveCRs = null)
             { 
                 EMCProtoM Head = new EMCProtoM { id = CRCConstsLib.GetID("StatusLocalis"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 Head.GenerateId();
-                EMCProtoM Disease = new EMCProtoM { id = CRCConstsLib.GetID("Disease"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
+                EMCProtoM Disease = new EMCProtoM { id = CRCConstsLib.GetID("Disease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.disease)
                 {
                     // ConceptToSubj returns null for a non-numeric concept id, and that null is
@@ -78,14 +78,14 @@ namespace ValteVik.EMC.ECP
                     Disease.subjects.Add(ConceptToSubj(Hz,status: 1.0) );
                 }
             Disease.GenerateId();
-                EMCProtoM CoDisease = new EMCProtoM { id = CRCConstsLib.GetID("CoDisease"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
+                EMCProtoM CoDisease = new EMCProtoM { id = CRCConstsLib.GetID("CoDisease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.co_disease)
                 {
                     CoDisease.subjects.Add(ConceptToSubj(Hz, status: 1.0));
                 }
             CoDisease.GenerateId();
 
-                EMCProtoM Allergy = new EMCProtoM { id = CRCConstsLib.GetID("AllergycStatus"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
+                EMCProtoM Allergy = new EMCProtoM { id = CRCConstsLib.GetID("AllergycStatus"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.allergy)
                 {
                     Allergy.subjects.Add(ConceptToSubj(Hz, status: 1.0));
@@ -94,17 +94,19 @@ namespace ValteVik.EMC.ECP
 
 
 
-            EMCProtoM Antr = new EMCProtoM { id = CRCConstsLib.GetID("Antropometry"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
+            EMCProtoM Antr = new EMCProtoM { id = CRCConstsLib.GetID("Antropometry"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
             Antr.subjects = new List<EMCSubject>();
                 var wg = new EMCValTab { type = 0, row = 0, column = 0, unit_1 = 20, value_1 = Pat.weight, field = "weight" };
                 // The patient's growth is stored under the field name "height".
                 var gr = new EMCValTab { type = 0, row = 0, column = 0, unit_1 = 49, value_1 = Pat.growth, field = "height" };
                 Antr.subjects.Add(new EMCSubject { id = 6830044, level = 3004, valueTable = new List<EMCValTab> { wg } });
                 Antr.subjects.Add(new EMCSubject { id = 503044, level = 3004, valueTable = new List<EMCValTab> { gr } });
-                Head.AddSubToParent(Disease, "-1", "-1");
-                Head.AddSubToParent(CoDisease, "-1", "-1");
-                Head.AddSubToParent(Allergy, "-1", "-1");
-                Head.AddSubToParent(Antr, "-1", "-1");
+            Antr.GenerateId();
+                Disease.AddSubToParent(Head, "-1", "-1");
+                CoDisease.AddSubToParent(Head, "-1", "-1");
+                Allergy.AddSubToParent(Head, "-1", "-1");
+                Antr.AddSubToParent(Head, "-1", "-1");
+                new ProtoWriter().WriteProtocolsSP(new List<EMCProtoM> { Head, Disease, CoDisease, Allergy, Antr });
         }
         /// <summary>
         /// Builds an "Other" protocol with two subjects, checker items as facts and
@@ -121,7 +123,7 @@ namespace ValteVik.EMC.ECP
             EMCSubject CHK = new EMCSubject {id=CRCConstsLib.EcheckerIdB,level=CRCConstsLib.levelEchecker,status=1,valueTable=new List<EMCValTab>(),facts=new List<EMCFact>() };
             // Reading back finds subjects by level only, so this id is never used to locate the
             // node subject.
-            EMCSubject NODE = new EMCSubject { id = CRCConstsLib.levelENodes, level = CRCConstsLib.levelENodes, status = 1, valueTable = new List<EMCValTab>(), facts = new List<EMCFact>() };
+            EMCSubject NODE = new EMCSubject { id = CRCConstsLib.EnodesIdB, level = CRCConstsLib.levelENodes, status = 1, valueTable = new List<EMCValTab>(), facts = new List<EMCFact>() };
             foreach(var KVP in AC.checker)
             { CHK.facts.Add(PersonalizationItemToFuckt(KVP.Key, KVP.Value)); }
             foreach (var KVP in AC.ClinRec)

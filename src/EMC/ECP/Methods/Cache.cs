@@ -233,7 +233,7 @@ namespace ValteVik.EMC.ECP.Methods
                         Locale = locale,
                         Key = KeyNameList
                     });
-                    if (nameResult.Alert != null && nameResult.Alert.Code == "200")
+                    if (nameResult.Alert == null || nameResult.Alert.Code == "200")
                     {
                         if (nameResult != null)
                         {
@@ -1123,15 +1123,15 @@ namespace ValteVik.EMC.ECP.Methods
         public static ResponseName GetLF(uint BigId, string locale)
         {
             ResponseName alertObj = new ResponseName();
-            // An unknown non-empty locale returns an empty response with neither value nor alert,
-            // unlike the other getters, which fall back to "ru".
-            if (!string.IsNullOrEmpty(locale) && !_locales.ContainsKey(locale))
-            {
-                return alertObj;
-            }
             locker.EnterReadLock();
             try
             {
+                // An unknown non-empty locale returns an empty response with neither value nor
+                // alert, unlike the other getters, which fall back to "ru".
+                if (!string.IsNullOrEmpty(locale) && !_locales.ContainsKey(locale))
+                {
+                    return alertObj;
+                }
                 if (string.IsNullOrEmpty(locale) || !_locales.ContainsKey(locale))
                 {
                     locale = "ru";

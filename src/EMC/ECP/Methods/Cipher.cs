@@ -224,8 +224,8 @@ namespace ValteVik.EMC.ECP.Methods
                         drugs[i].dosage.pack.id = service.EncryptBigId(drugs[i].dosage.pack.id);
                 }
 
-                // finishAlternate is encrypted only when it parses as uint, while decryption takes
-                // any non-empty value.
+                // finishAlternate is encrypted only when it parses as uint; decryption leaves a
+                // value that does not decrypt as it is.
                 if (drugs[i].schedule != null && uint.TryParse(drugs[i].schedule.finishAlternate, out var u))
                 {
                     drugs[i].schedule.finishAlternate = service.EncryptBigId(u);
@@ -248,9 +248,10 @@ namespace ValteVik.EMC.ECP.Methods
 
             for (var i = 0; i < drugs.Count; i++)
             {
-                // Every drug gets a key from its position, even one with no identifiers, and any
-                // key it already carried is overwritten.
-                drugs[i].key = $"drug_{i}";
+                // With generateKeys, every drug gets a key from its position, even one with no
+                // identifiers, and any key it already carried is overwritten.
+                if (generateKeys)
+                    drugs[i].key = $"drug_{i}";
 
                 if (!string.IsNullOrEmpty(drugs[i].fpid))
                 {
@@ -384,11 +385,17 @@ namespace ValteVik.EMC.ECP.Methods
                         drugs[i].dosage.pack.id = service.DecryptBigId(drugs[i].dosage.pack.id).ToString();
                 }
 
-                // Any non-empty finishAlternate is decrypted, although encryption only handled
-                // values that parsed as uint.
+                // Encryption only handled values that parsed as uint, so a value that fails to
+                // decrypt was left plain and stays as it is.
                 if (drugs[i].schedule != null && !string.IsNullOrEmpty(drugs[i].schedule.finishAlternate))
                 {
-                    drugs[i].schedule.finishAlternate = service.DecryptBigId(drugs[i].schedule.finishAlternate).ToString();
+                    try
+                    {
+                        drugs[i].schedule.finishAlternate = service.DecryptBigId(drugs[i].schedule.finishAlternate).ToString();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             return drugs;

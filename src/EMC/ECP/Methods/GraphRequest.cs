@@ -457,8 +457,7 @@ namespace ValteVik.EMC.ECP.Methods
 		}
 
 		/// <summary>
-		/// Unlike the four-argument DV_TN, this overload sets neither SelectLevelB nor Text, so
-		/// both keep the request's own initial values.
+		/// The four-argument DV_TN with the caller's depth.
 		/// </summary>
 		public static RequestGetSemanticBigId DV_TN(IEnumerable<string> libid, Route route, short deep, string lang, string KeyGraph)
 		{
@@ -473,7 +472,9 @@ namespace ValteVik.EMC.ECP.Methods
 				Level = new List<ushort> { 1600 },
 				LibId = new List<string>(libid),
 				Route = (short)route,
-				Deep = deep
+				Deep = deep,
+				Text = string.Empty,
+				SelectLevelB = new HashSet<ushort> { 241, 246, 248, 254, 249, 239, 240, 343, 342, 341, 340 }
 			};
 		}
 

@@ -103,18 +103,21 @@ namespace ValteVik.EMC.ECP.Methods
         /// <summary>
         /// arg is Base64 of a length-prefixed FTProtocol; its datetime selects the monthly
         /// collection and bsonid the record. Ids in the record are encrypted with an Encryptor
-        /// built from pass, which is disposed on return.
+        /// built from pass, which is disposed on return. A token that does not read or names no
+        /// stored record gives null.
         /// </summary>
         public static ECPLib.Common.Patient.Models.CheckLog GetFromChiper(string arg, string pass = null)
         {
             var proto = ProtoFTProtocol.Deserialize(Convert.FromBase64String(arg));
+            if (proto == null)
+                return null;
             // Must match MongoBase.CurrentCollectionName's "yyyy_MM" format to find the collection
             // the record was written to.
             var date = Converter.Int64ToDateTime(proto.datetime).ToString("yyyy_MM");
             using (var encryptor = new Encryptor(pass))
             {
                 var info = Get(proto.bsonid, date);
-                return Encrypt(Get(proto.bsonid, date), encryptor);
+                return info == null ? null : Encrypt(info, encryptor);
             }
         }
 
