@@ -105,6 +105,7 @@ namespace ValteVik.Tests
             Hosts.Emc.AddUser("mila.j9@example.org", 4242);
             Assert.Equal(4242u, CheckEmailPatient.CheckEmailByUser("mila.j9@example.org", "key"));
             Assert.Equal(0u, CheckEmailPatient.CheckEmailByUser("nobody.j9@example.org", "key"));
+            Assert.Equal(4242u, CheckEmailPatient.CheckEmailByUser("mila.j9@example.org"));
             var dev = CheckEmailPatient.Get(new KeyEmailParameter { email = "mila.j9@example.org" }, true);
             Assert.Equal("404", dev.alert.code);
             Assert.Null(dev.userInfo);

@@ -27,11 +27,11 @@ namespace ValteVik.EMC.ClassLib.CmmnMethods
         }
 
         /// <summary>
-        /// The result is discarded, so this overload only issues the request.
+        /// Checks the address with the service's own key.
         /// </summary>
-        public static void CheckEmailByUser(string Email)
+        public static uint CheckEmailByUser(string Email)
         {
-			CheckEmailByUser(Email, ConstsBilly.KeyCM);
+			return CheckEmailByUser(Email, ConstsBilly.KeyCM);
 		}
 
         /// <summary>
