@@ -167,7 +167,7 @@ namespace ValteVik.Tests
             Assert.Null(CRConverter.LoadFromProto(newer).Item2);
 
             var none = new List<Concept>();
-            CRConverter.DoConvertation(new CheckLog { doctor_id = "510120", clinic_id = "610121" }, new Patient { id = "4410119", disease = new List<Concept> { new Concept { id = "4101" } }, co_disease = none, allergy = none, weight = 70 }, null);
+            CRConverter.DoConvertation(new CheckLog { doctor_id = "510120", clinic_id = "610121" }, new Patient { id = "4410119", disease = new List<Concept> { new Concept { id = "4101" }, new Concept { id = "x" } }, co_disease = none, allergy = none, weight = 70 }, null);
             var head = Assert.Single(CRCGetter.FindClRcs(441, 61, CRCConstsLib.GetID("StatusLocalis")));
             var disease = Assert.Single(CRCGetter.FindClRcs(441, 61, CRCConstsLib.GetID("Disease")));
             Assert.Equal((head._id, head._id, 4101ul), (disease.parent, disease.header, disease.subjects.Single().id));

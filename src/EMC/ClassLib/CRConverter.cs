@@ -10,8 +10,8 @@ namespace ValteVik.EMC.ClassLib
     {
         /// <summary>
         /// Builds a StatusLocalis record and nests the Disease, CoDisease, AllergycStatus and
-        /// Antropometry records under it. The result is neither returned nor written here, and the
-        /// AC argument is not read.
+        /// Antropometry records under it and writes the five as one batch. The AC argument is not
+        /// read.
         /// </summary>
         public static void DoConvertation(ECPLib.Common.Patient.Models.CheckLog CL, ECPLib.Common.Patient.Models.Patient Pat, UMKBRequests.Models.API.Codes.Permit permit, AnswerChecker AC)
         {
@@ -31,6 +31,7 @@ namespace ValteVik.EMC.ClassLib
             EMCProtoM Sym = new EMCProtoM
             {
                 id = CRCConstsLib.GetID("Disease"),
+                header = MT._id,
                 author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
                 lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
                 patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
@@ -46,6 +47,7 @@ namespace ValteVik.EMC.ClassLib
             EMCProtoM CoDis = new EMCProtoM
             {
                 id = CRCConstsLib.GetID("CoDisease"),
+                header = MT._id,
                 author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
                 lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
                 patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
@@ -60,6 +62,7 @@ namespace ValteVik.EMC.ClassLib
             EMCProtoM Alg = new EMCProtoM
             {
                 id = CRCConstsLib.GetID("AllergycStatus"),
+                header = MT._id,
                 author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
                 lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
                 patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
@@ -73,6 +76,7 @@ namespace ValteVik.EMC.ClassLib
             EMCProtoM Anatr = new EMCProtoM
             {
                 id = CRCConstsLib.GetID("Antropometry"),
+                header = MT._id,
                 author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value,
                 lpu = CRCConstsLib.GetIdFromL(CL.clinic_id),
                 patient = CRCConstsLib.GetIdFromL(Pat.id).Value,
@@ -113,11 +117,13 @@ namespace ValteVik.EMC.ClassLib
                 level = 3004,
                 valueTable = new List<EMCValTab> { vg }
             });
+            Anatr.GenerateId();
             // Every child is attached with "-1" for both arguments, and always in this same order.
-            MT.AddSubToParent(Sym, "-1", "-1");
-            MT.AddSubToParent(CoDis, "-1", "-1");
-            MT.AddSubToParent(Alg, "-1", "-1");
-            MT.AddSubToParent(Anatr, "-1", "-1");
+            Sym.AddSubToParent(MT, "-1", "-1");
+            CoDis.AddSubToParent(MT, "-1", "-1");
+            Alg.AddSubToParent(MT, "-1", "-1");
+            Anatr.AddSubToParent(MT, "-1", "-1");
+            new ProtoWriter().WriteProtocolsSP(new List<EMCProtoM> { MT, Sym, CoDis, Alg, Anatr });
         }
         /// <summary>
         /// Packs the answer results into one "Other" record with two subjects: the checker items at

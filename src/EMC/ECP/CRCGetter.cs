@@ -73,22 +73,22 @@ namespace ValteVik.EMC.ECP
                 EMCProtoM Disease = new EMCProtoM { id = CRCConstsLib.GetID("Disease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.disease)
                 {
-                    // ConceptToSubj returns null for a non-numeric concept id, and that null is
-                    // still added to subjects.
-                    Disease.subjects.Add(ConceptToSubj(Hz,status: 1.0) );
+                    // ConceptToSubj returns null for a non-numeric concept id, and that concept is
+                    // left out of subjects.
+                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) Disease.subjects.Add(s);
                 }
             Disease.GenerateId();
                 EMCProtoM CoDisease = new EMCProtoM { id = CRCConstsLib.GetID("CoDisease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.co_disease)
                 {
-                    CoDisease.subjects.Add(ConceptToSubj(Hz, status: 1.0));
+                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) CoDisease.subjects.Add(s);
                 }
             CoDisease.GenerateId();
 
                 EMCProtoM Allergy = new EMCProtoM { id = CRCConstsLib.GetID("AllergycStatus"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 foreach (var Hz in Pat.allergy)
                 {
-                    Allergy.subjects.Add(ConceptToSubj(Hz, status: 1.0));
+                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) Allergy.subjects.Add(s);
                 }
             Allergy.GenerateId();
 
