@@ -134,7 +134,7 @@ namespace ValteVik.EMC.ECP.Methods
         {
             if (string.IsNullOrEmpty(CollectionName))
                 CollectionName = MongoBase.CurrentCollectionName;
-            var collection = MongoBase.DB.GetCollection<CheckLog>(CollectionName);
+            var collection = MongoBase.DB?.GetCollection<CheckLog>(CollectionName);
             if (collection != null)
             {
                 var find = collection.Find(Builders<CheckLog>.Filter.Eq("id", id));
@@ -150,7 +150,7 @@ namespace ValteVik.EMC.ECP.Methods
         {
             if (string.IsNullOrEmpty(CollectionName))
                 CollectionName = MongoBase.CurrentCollectionName;
-            var collection = MongoBase.DB.GetCollection<SetInfoPreparations>(CollectionName);
+            var collection = MongoBase.DB?.GetCollection<SetInfoPreparations>(CollectionName);
             if (collection != null)
             {
                 // $in matches any listed id; an empty ids list matches nothing, so the result is

@@ -868,7 +868,8 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                     if (newmut.Count > 0)
                     {
                         result = await Mutations.UpSertPatientMutationsAsync(patientId, newmut);
-                        _patient.genpassport_exist = true;
+                        if (result == null)
+                            _patient.genpassport_exist = true;
                     }
                 }
                 var doc = MongoBase.DB.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection);
