@@ -122,10 +122,12 @@ namespace ValteVik.Tests
                 AddProtoCommon.GetToUMKBDev(null).alerts, GetProtoCmmnM.Get(null).alert, GetProtoCmmnM.GetDev(null).alert,
                 GetProtoCmmnMFilter.Get(null).alert, GetProtoCmmnMFilter.GetDev(null).alert,
                 GetProtoCmmnMTimeFilter.Get(null).alert, GetProtoCmmnMTimeFilter.GetDev(null).alert,
+                GetULDP.Get(null).alerts, GetULDP.GetDev(null).alerts,
             };
             Assert.All(alerts, a => Assert.Equal(("0", "ARGS MUST BE NOT NULL"), (a.code, a.message)));
             Assert.Equal("0", CheckEmailPatient.Get(null).alert.code);
-            Assert.All(new[] { GetULDP.Get(null), GetULDP.GetDev(null) }, r => Assert.Equal(("500", null), (r.alerts.code, r.userobjs)));
+            Assert.Null(GetULDP.Get(null).userobjs);
+            Assert.Null(GetULDP.GetDev(null).userobjs);
         }
 
         [Fact]

@@ -630,11 +630,7 @@ namespace Common.Methods
             }
             // patient.id is set whether the patient was found by id or by code and key.
             if (diedprotocols.Count > 0)
-            {
-                var cleared = await ClearProtocolsAsync(patient.id, diedprotocols);
-                if (cleared != null)
-                    throw cleared;
-            }
+                await ClearProtocolsAsync(patient.id, diedprotocols);
 
             CRCGetter.InitMongo();
             // The patient id is divided by 10000, the reverse of the scaling used at registration,

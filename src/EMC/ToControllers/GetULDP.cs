@@ -20,8 +20,8 @@ namespace ValteVik.EMC.ToControllers
         /// <returns></returns>
         public static ResponseListULDP Get(ListRequest args)
         {
-            // A null request is reported with code "500" and the text "ARGS MUST BE NOT NULL",
-            // like the other failures here.
+            // A null request is reported with code "0" and the text "ARGS MUST BE NOT NULL", as
+            // the other controllers do.
             if (args == null)
             {
                 ResponseListULDP ResponseArgsError = new()
@@ -29,7 +29,7 @@ namespace ValteVik.EMC.ToControllers
                     alerts = new()
                     {
                         message = "ARGS MUST BE NOT NULL",
-                        code = "500"
+                        code = "0"
                     }
                 };
                 return ResponseArgsError;
@@ -87,7 +87,7 @@ namespace ValteVik.EMC.ToControllers
 		/// <returns></returns>
 		public static ResponseListULDP GetDev(ListRequest args)
         {
-            // Mirrors Get against EMCConsts.GetAllByUserDev, including the code "500" for a null
+            // Mirrors Get against EMCConsts.GetAllByUserDev, including the code "0" for a null
             // request.
             if (args == null)
             {
@@ -96,7 +96,7 @@ namespace ValteVik.EMC.ToControllers
                     alerts = new()
                     {
                         message = "ARGS MUST BE NOT NULL",
-                        code = "500"
+                        code = "0"
                     }
                 };
                 return ResponseArgsError;

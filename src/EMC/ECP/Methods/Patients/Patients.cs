@@ -1045,40 +1045,38 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                 get
                 {
                     lock (locker)
+                    if (_db == null)
                     {
-                        if (_db == null)
+                        _db = Get().GetDatabase(ECPConstants.DBConst.Patients_DataBase);
+                        // The class map ignores stored elements unknown to Patient, so older or
+                        // extra fields do not break deserialization. Every collection access
+                        // passes through this getter, so the map is registered before the first
+                        // read.
+                        if (!BsonClassMap.IsClassMapRegistered(typeof(ECPLib.Common.Patient.Models.Patient)))
                         {
-                            _db = Get().GetDatabase(ECPConstants.DBConst.Patients_DataBase);
-                            // The class map ignores stored elements unknown to Patient, so older
-                            // or extra fields do not break deserialization. Every collection
-                            // access passes through this getter, so the map is registered before
-                            // the first read.
-                            if (!BsonClassMap.IsClassMapRegistered(typeof(ECPLib.Common.Patient.Models.Patient)))
+                            BsonClassMap.RegisterClassMap<ECPLib.Common.Patient.Models.Patient>(cm =>
                             {
-                                BsonClassMap.RegisterClassMap<ECPLib.Common.Patient.Models.Patient>(cm =>
-                                {
-                                    cm.AutoMap();
-                                    cm.SetIgnoreExtraElements(true);
-                                });
-                            }
-                            // The collection and its indexes are created only when the collection
-                            // is missing. An existing collection's indexes are left untouched.
-                            var collections = _db.ListCollections().ToList();
-                            if (!collections.Any(x => x.GetElement("name").Value.ToString() == ECPConstants.DBConst.Patients_Collection))
-                            {
-                                _db.CreateCollection(ECPConstants.DBConst.Patients_Collection);
-                                var indexes = new List<CreateIndexModel<ECPLib.Common.Patient.Models.Patient>>
-                                {
-                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions { Unique = false }),
-                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }),
-                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions { Unique = false }),
-                                    new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
-                                };
-                                _db.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection).Indexes.CreateMany(indexes);
-                            }
+                                cm.AutoMap();
+                                cm.SetIgnoreExtraElements(true);
+                            });
                         }
-                        return _db;
+                        // The collection and its indexes are created only when the collection is
+                        // missing. An existing collection's indexes are left untouched.
+                        var collections = _db.ListCollections().ToList();
+                        if (!collections.Any(x => x.GetElement("name").Value.ToString() == ECPConstants.DBConst.Patients_Collection))
+                        {
+                            _db.CreateCollection(ECPConstants.DBConst.Patients_Collection);
+                            var indexes = new List<CreateIndexModel<ECPLib.Common.Patient.Models.Patient>>
+                            {
+                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.miscode), new CreateIndexOptions { Unique = false }),
+                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.misid), new CreateIndexOptions { Unique = false }),
+                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Hashed(proto => proto.email), new CreateIndexOptions { Unique = false }),
+                                new CreateIndexModel<ECPLib.Common.Patient.Models.Patient>(Builders<ECPLib.Common.Patient.Models.Patient>.IndexKeys.Text(proto => proto.fio).Text(proto => proto.name), new CreateIndexOptions { Unique = false }),
+                            };
+                            _db.GetCollection<ECPLib.Common.Patient.Models.Patient>(ECPConstants.DBConst.Patients_Collection).Indexes.CreateMany(indexes);
+                        }
                     }
+                    return _db;
                 }
             }
         }
