@@ -161,14 +161,14 @@ namespace ValteVik.EMC.ECP.Methods
             // Values are assigned as the getters return them, with no deep copy.
             Type objectType = myobj.GetType();
             Type target = typeof(T);
-            var x = Activator.CreateInstance(target, false);
-            var z = from source in objectType.GetMembers().ToList()
+            var instance = Activator.CreateInstance(target, false);
+            var sourceProperties = from source in objectType.GetMembers().ToList()
                     where source.MemberType == System.Reflection.MemberTypes.Property
                     select source;
-            var d = from source in target.GetMembers().ToList()
+            var targetProperties = from source in target.GetMembers().ToList()
                     where source.MemberType == System.Reflection.MemberTypes.Property
                     select source;
-            var members = d.Where(memberInfo => z.Select(c => c.Name)
+            var members = targetProperties.Where(memberInfo => sourceProperties.Select(c => c.Name)
                .ToList().Contains(memberInfo.Name)).ToList();
             System.Reflection.PropertyInfo propertyInfo;
             object value;
@@ -176,10 +176,10 @@ namespace ValteVik.EMC.ECP.Methods
             {
                 propertyInfo = typeof(T).GetProperty(memberInfo.Name);
                 value = myobj.GetType().GetProperty(memberInfo.Name).GetValue(myobj, null);
-                propertyInfo.SetValue(x, value, null);
+                propertyInfo.SetValue(instance, value, null);
             }
 
-            return (T)x;
+            return (T)instance;
         }
 
         /// <summary>
