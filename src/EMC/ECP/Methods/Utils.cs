@@ -807,7 +807,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     // Unit ids are kept as the bare code below Libs._Base, not
                                     // encrypted. Their names are keyed the same way, and the final
                                     // name load relies on this.
-                                    dosageUnitCounter = ((uint)(mo.Id % (uint)Libs._Base)).ToString();
+                                    dosageUnitCounter = (mo.Id % (uint)Libs._Base).ToString();
                                     guids.Add(mo.Id);
                                     if (!returning.names.ContainsKey(dosageUnitCounter))
                                     {
@@ -821,7 +821,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     break;
 
                                 case "UseDoseUnit":
-                                    iDrug.calc.countBaseUnit = ((uint)(mo.Id % (uint)Libs._Base)).ToString();
+                                    iDrug.calc.countBaseUnit = (mo.Id % (uint)Libs._Base).ToString();
                                     guids.Add(mo.Id);
                                     if (!returning.names.ContainsKey(iDrug.calc.countBaseUnit))
                                     {
@@ -945,7 +945,7 @@ namespace ValteVik.EMC.ECP.Methods
                                 // original unit code as base unit.
                                 foreach (var one_d in iDrug.calc.dosage)
                                 {
-                                    var res = UtilsCalc.Convert.ToPrimary((double)one_d * conversion, iDrug.calc.dosageUnit);
+                                    var res = UtilsCalc.Convert.ToPrimary(one_d * conversion, iDrug.calc.dosageUnit);
                                     if (res == null || !res.value.HasValue)
                                     {
                                         dosageBaseUnit = null;
@@ -953,7 +953,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     }
                                     else
                                     {
-                                        old.Add((double)res.value.Value);
+                                        old.Add(res.value.Value);
                                         dosageBaseUnit = res.id;
                                     }
                                 }
@@ -979,7 +979,7 @@ namespace ValteVik.EMC.ECP.Methods
                         if (string.IsNullOrEmpty(iDrug.calc.countBaseUnit) && !string.IsNullOrEmpty(iDrug.calc.dosageBaseUnit))
                         {
                             if (!iDrug.calc.count.HasValue)
-                                iDrug.calc.count = (double)1;
+                                iDrug.calc.count = 1;
 
                             if (dosageUnitCounter == "99")
                             {
@@ -1013,7 +1013,7 @@ namespace ValteVik.EMC.ECP.Methods
                             var res = UtilsCalc.Convert.ToPrimary((double)iDrug.calc.count, iDrug.calc.countBaseUnit);
                             if (res != null && res.value.HasValue)
                             {
-                                iDrug.calc.count = (double)res.value;
+                                iDrug.calc.count = res.value;
                                 iDrug.calc.countUnit = iDrug.calc.countBaseUnit;
                                 iDrug.calc.countBaseUnit = res.id;
                                 if (ulong.TryParse(res.id, out ulong db)) guids.Add((uint)db + (uint)Libs.BaseLib);
@@ -1136,14 +1136,14 @@ namespace ValteVik.EMC.ECP.Methods
                                 for (int i = 0; i < resNames.NamesShort.Count; i++)
                                 {
                                     uint guid = namesForLoad[i];
-                                    uint pref = (uint)(guid / (uint)Libs._Base);
+                                    uint pref = guid / (uint)Libs._Base;
                                     string id;
                                     // Unit ids are keyed by their bare code and all others by
                                     // encrypted id, matching the keys given to names earlier in
                                     // this method.
                                     if (pref == (uint)Libs.Keem_Dim)
                                     {
-                                        id = ((uint)(guid % (uint)Libs._Base)).ToString();
+                                        id = (guid % (uint)Libs._Base).ToString();
                                     }
                                     else
                                     {
@@ -1286,7 +1286,7 @@ namespace ValteVik.EMC.ECP.Methods
                     result = new DateTime(DateStart.Year, DateStart.Month, DateStart.Day, 0, 0, 0, 0);
                     // From the 10th at 14:30 with a value of 7, the end is the 17th at
                     // 23:59:59.999.
-                    result = result.AddDays((double)(Convert.ToInt32(Duration.value) + 1));
+                    result = result.AddDays(Convert.ToInt32(Duration.value) + 1);
                     return result.AddMilliseconds(-1);
                 case 78: // года
                     result = new DateTime(DateStart.Year, DateStart.Month, DateStart.Day, 0, 0, 0, 0);
@@ -1320,7 +1320,7 @@ namespace ValteVik.EMC.ECP.Methods
                     return result.AddMilliseconds(-1);
                 case 77: // дни
                     result = new DateTime(DateStart.Year, DateStart.Month, DateStart.Day, 0, 0, 0, 0);
-                    result = result.AddDays((double)(value + 1));
+                    result = result.AddDays(value + 1);
                     return result.AddMilliseconds(-1);
                 case 78: // года
                     result = new DateTime(DateStart.Year, DateStart.Month, DateStart.Day, 0, 0, 0, 0);
