@@ -484,7 +484,7 @@ namespace ValteVik.EMC.ECP.Methods
 
                 // The library is the id's prefix above seven decimal digits, e.g. 520001234 /
                 // 10000000 = 52. Only ids whose prefix equals Libs.TN take the extra TN to DV hop.
-                uint lib = drugId / 10000000;
+                uint lib = drugId / (uint)Libs._Base;
                 if ((uint)Libs.TN == lib)
                     tns.Add(drugId.ToString());
             }
@@ -764,7 +764,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     iDrug.name = mo.Name;
                                     // This uses the same seven-digit prefix rule as the MNN
                                     // lookup. An id from any other library leaves type null.
-                                    uint lib = mo.Id / 10000000;
+                                    uint lib = mo.Id / (uint)Libs._Base;
                                     if (lib == (uint)Libs.DV)
                                         iDrug.type = Libs.DV.ToString();
                                     else if (lib == (uint)Libs.TN)
