@@ -280,8 +280,8 @@ namespace Common.Methods
                 // to form the storage key. For example, "1234560001" becomes 123456.
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
-                    var result = DBMutation.Select(id2);
+                    long storageId = (long)(id / 10000);
+                    var result = DBMutation.Select(storageId);
                     // No stored mutations clears the genetic-passport flag as a side effect of
                     // this read.
                     if (result.ModelMutations.Mutations.Count < 1)
@@ -319,10 +319,10 @@ namespace Common.Methods
                 ulong id;
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
+                    long storageId = (long)(id / 10000);
                     // The whole set replaces what is stored. Once the insert succeeds, the passport
                     // flag follows whether the stored set holds any mutation.
-                    var result = DBMutation.InsertReplace(new ModelMutations { Id = id2.ToString(), Mutations = MSet });
+                    var result = DBMutation.InsertReplace(new ModelMutations { Id = storageId.ToString(), Mutations = MSet });
                     if (result.Code == "200")
                         Patients.UpdateGenpassportExist(PatientId, MSet != null && MSet.Count > 0);
                     return new ModelGetMutations { Alert = result };
@@ -350,8 +350,8 @@ namespace Common.Methods
                 ulong id;
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
-                    var Model = new ModelMutations { Id = id2.ToString(), Mutations = MSet };
+                    long storageId = (long)(id / 10000);
+                    var Model = new ModelMutations { Id = storageId.ToString(), Mutations = MSet };
                     // The flag follows the mutation count that the database returns after the
                     // merge, not the count sent in MSet.
                     var result = DBMutation.InsertUpdate(Model);
