@@ -105,8 +105,8 @@ namespace Common.Methods
                             alls.Add(mutation.allele2.ToUpper());
                         // Если мутации указаны не согласно стандарту, а как отдельное свойство, то они теперь будут в общем списке
                         if (mutation.alleles != null && mutation.alleles.Count > 0)
-                            foreach (string fnd in mutation.alleles)
-                                alls.Add(fnd.ToUpper());
+                            foreach (string allele in mutation.alleles)
+                                alls.Add(allele.ToUpper());
 
                         // Several entries with the same code merge into one, and their alleles are
                         // united. Gene and reference come from the first entry only.
@@ -169,7 +169,7 @@ namespace Common.Methods
                             }
 
                 // Links mutation ids to gene ids. An empty id set still sends the request.
-                RequestGetBelWhere req2 = new RequestGetBelWhere
+                RequestGetBelWhere linkReq = new RequestGetBelWhere
                 {
                     Key = KeyFindBellon,
                     Lib = 157,
@@ -183,14 +183,14 @@ namespace Common.Methods
                 };
 
                 // Функция получения элементов из связок concept_bel
-                ResponseGetBelWhere res2 = GetBelWhere.Get(req2);
+                ResponseGetBelWhere linkRes = GetBelWhere.Get(linkReq);
 
-                if (res2.Alert.code != "200")
-                    throw new Exception("UMKB.GetBelWhere: " + res2.Alert.message);
+                if (linkRes.Alert.code != "200")
+                    throw new Exception("UMKB.GetBelWhere: " + linkRes.Alert.message);
 
                 // Заполняем связки между мутацией и геном
-                if (res2.Result != null && res2.Result.Count > 0)
-                    foreach (fieldsBel fld in res2.Result)
+                if (linkRes.Result != null && linkRes.Result.Count > 0)
+                    foreach (fieldsBel fld in linkRes.Result)
                         if (!string.IsNullOrEmpty(fld.id_b) && fld.id_b != "0")
                             if (mutationFind.ContainsKey(fld.id_a + "0163"))
                                 foreach (IdGenes oneGene in idGenes)
