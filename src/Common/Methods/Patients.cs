@@ -252,17 +252,17 @@ namespace Common.Methods
         {
             try
             {
-                var Protocols = MongoBase.DB.GetCollection<Patient>(DBConst.Patients_Collection);
+                var collection = MongoBase.DB.GetCollection<Patient>(DBConst.Patients_Collection);
                 var filter = Builders<Patient>.Filter.Eq("id", patient.id);
                 // Find and write are separate calls, so two concurrent upserts for a new id can
                 // both insert.
-                var count = Protocols.Find(filter).ToList();
-                if (count.Count > 0)
+                var items = collection.Find(filter).ToList();
+                if (items.Count > 0)
                 {
-                    patient.actualproto = count[0].actualproto;
-                    Protocols.ReplaceOne(filter, patient);
+                    patient.actualproto = items[0].actualproto;
+                    collection.ReplaceOne(filter, patient);
                 }
-                else Protocols.InsertOne(patient);
+                else collection.InsertOne(patient);
                 return null;
             }
             catch (Exception e)
@@ -799,12 +799,12 @@ namespace Common.Methods
         {
             try
             {
-                var Protocols = MongoBase.DB.GetCollection<Patient>(DBConst.Patients_Collection);
+                var collection = MongoBase.DB.GetCollection<Patient>(DBConst.Patients_Collection);
                 var filter = Builders<Patient>.Filter.Eq("id", patient.id);
-                var count = Protocols.Find(filter).ToList();
+                var items = collection.Find(filter).ToList();
                 // Unlike UpSert, this replace does not keep the stored actualproto.
-                if (count.Count > 0) Protocols.ReplaceOne(filter, patient);
-                else Protocols.InsertOne(patient);
+                if (items.Count > 0) collection.ReplaceOne(filter, patient);
+                else collection.InsertOne(patient);
                 return null;
             }
             catch (Exception e)
@@ -868,12 +868,12 @@ namespace Common.Methods
                     }
                 };
 
-                var Protocols = MongoBase.DB.GetCollection<Patient>(collname);
-                var count = Protocols.Find(filter).ToList();
+                var collection = MongoBase.DB.GetCollection<Patient>(collname);
+                var items = collection.Find(filter).ToList();
                 // Matches by miscode and keyid instead of id, and stores the resolved keyid on the
                 // patient before writing.
-                if (count.Count > 0) Protocols.ReplaceOne(filter, patient);
-                else Protocols.InsertOne(patient);
+                if (items.Count > 0) collection.ReplaceOne(filter, patient);
+                else collection.InsertOne(patient);
                 return null;
             }
             catch (Exception e)
@@ -889,7 +889,7 @@ namespace Common.Methods
                 var doc = MongoBase.DB.GetCollection<Patient>(collRcName);
                 var filter = Builders<Patient>.Filter.Eq("id", patient);
                 var update = Builders<Patient>.Update.Set("genpassport_exist", exist);
-                var count = doc.Find(filter).ToList();
+                var items = doc.Find(filter).ToList();
                 // The update runs only when the document exists, so a missing patient is silently
                 // ignored rather than created.
                 if (doc.Find(filter).CountDocuments() > 0)
