@@ -105,8 +105,8 @@ namespace Common.Methods
                             alls.Add(mutation.allele2.ToUpper());
                         // Если мутации указаны не согласно стандарту, а как отдельное свойство, то они теперь будут в общем списке
                         if (mutation.alleles != null && mutation.alleles.Count > 0)
-                            foreach (string fnd in mutation.alleles)
-                                alls.Add(fnd.ToUpper());
+                            foreach (string allele in mutation.alleles)
+                                alls.Add(allele.ToUpper());
 
                         // Several entries with the same code merge into one, and their alleles are
                         // united. Gene and reference come from the first entry only.
@@ -169,7 +169,7 @@ namespace Common.Methods
                             }
 
                 // Links mutation ids to gene ids. An empty id set still sends the request.
-                RequestGetBelWhere req2 = new RequestGetBelWhere
+                RequestGetBelWhere linkReq = new RequestGetBelWhere
                 {
                     Key = KeyFindBellon,
                     Lib = 157,
@@ -183,14 +183,14 @@ namespace Common.Methods
                 };
 
                 // Функция получения элементов из связок concept_bel
-                ResponseGetBelWhere res2 = GetBelWhere.Get(req2);
+                ResponseGetBelWhere linkRes = GetBelWhere.Get(linkReq);
 
-                if (res2.Alert.code != "200")
-                    throw new Exception("UMKB.GetBelWhere: " + res2.Alert.message);
+                if (linkRes.Alert.code != "200")
+                    throw new Exception("UMKB.GetBelWhere: " + linkRes.Alert.message);
 
                 // Заполняем связки между мутацией и геном
-                if (res2.Result != null && res2.Result.Count > 0)
-                    foreach (fieldsBel fld in res2.Result)
+                if (linkRes.Result != null && linkRes.Result.Count > 0)
+                    foreach (fieldsBel fld in linkRes.Result)
                         if (!string.IsNullOrEmpty(fld.id_b) && fld.id_b != "0")
                             if (mutationFind.ContainsKey(fld.id_a + "0163"))
                                 foreach (IdGenes oneGene in idGenes)
@@ -280,8 +280,8 @@ namespace Common.Methods
                 // to form the storage key. For example, "1234560001" becomes 123456.
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
-                    var result = DBMutation.Select(id2);
+                    long storageId = (long)(id / 10000);
+                    var result = DBMutation.Select(storageId);
                     // No stored mutations clears the genetic-passport flag as a side effect of
                     // this read.
                     if (result.ModelMutations.Mutations.Count < 1)
@@ -319,10 +319,10 @@ namespace Common.Methods
                 ulong id;
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
+                    long storageId = (long)(id / 10000);
                     // The whole set replaces what is stored. Once the insert succeeds, the passport
                     // flag follows whether the stored set holds any mutation.
-                    var result = DBMutation.InsertReplace(new ModelMutations { Id = id2.ToString(), Mutations = MSet });
+                    var result = DBMutation.InsertReplace(new ModelMutations { Id = storageId.ToString(), Mutations = MSet });
                     if (result.Code == "200")
                         Patients.UpdateGenpassportExist(PatientId, MSet != null && MSet.Count > 0);
                     return new ModelGetMutations { Alert = result };
@@ -350,8 +350,8 @@ namespace Common.Methods
                 ulong id;
                 if (ulong.TryParse(PatientId, out id))
                 {
-                    long id2 = (long)(id / 10000);
-                    var Model = new ModelMutations { Id = id2.ToString(), Mutations = MSet };
+                    long storageId = (long)(id / 10000);
+                    var Model = new ModelMutations { Id = storageId.ToString(), Mutations = MSet };
                     // The flag follows the mutation count that the database returns after the
                     // merge, not the count sent in MSet.
                     var result = DBMutation.InsertUpdate(Model);
