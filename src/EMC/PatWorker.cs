@@ -376,7 +376,7 @@ namespace ValteVik.EMC
                     Codes = new List<string>() { key },
                     Libs = new List<ushort>() { 905 },
                     Key = KeyidByCode,
-                    ResponseIDType = (UMKBCoreAPI.Models.Enums.ResponseTypeID)2
+                    ResponseIDType = UMKBCoreAPI.Models.Enums.ResponseTypeID.LongId
                 });
                 // Any empty level of the lookup result means the key has no id, and nothing is
                 // written.

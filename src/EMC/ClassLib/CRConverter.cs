@@ -312,7 +312,7 @@ namespace ValteVik.EMC.ClassLib
         /// The parent argument is never read. A non-numeric concept id gives null rather than
         /// throwing.
         /// </summary>
-        public static EMCSubject ConceptToSubj(Concept Hz, uint? parent = new uint?(), double? status = new double?())
+        public static EMCSubject ConceptToSubj(Concept Hz, uint? parent = null, double? status = null)
         {
             EMCSubject Rzt = null;
             ulong gh = 0;
