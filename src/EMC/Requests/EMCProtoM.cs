@@ -130,9 +130,9 @@ namespace ValteVik.EMC.Requests
             }
             else
             {
-                if (values.TryGetValue(valname, out var patients))
+                if (values.TryGetValue(valname, out var valueList))
                 {
-                    patients.Add(value);
+                    valueList.Add(value);
                 }
                 else
                 {
@@ -157,9 +157,9 @@ namespace ValteVik.EMC.Requests
             }
             else
             {
-                if (values.TryGetValue(valname, out var patients))
+                if (values.TryGetValue(valname, out var valueList))
                 {
-                    patients.AddRange(value);
+                    valueList.AddRange(value);
                 }
                 else
                 {
@@ -179,9 +179,9 @@ namespace ValteVik.EMC.Requests
             // the name is absent.
             if (values != null)
             {
-                values.TryGetValue(valname, out var patients);
+                values.TryGetValue(valname, out var valueList);
 
-                return patients;
+                return valueList;
             }
             return null;
         }
@@ -197,9 +197,9 @@ namespace ValteVik.EMC.Requests
             // several values.
             if (values != null)
             {
-                values.TryGetValue(valname, out var patients);
-                if (patients != null && patients.Count > 0)
-                    return patients[0];
+                values.TryGetValue(valname, out var valueList);
+                if (valueList != null && valueList.Count > 0)
+                    return valueList[0];
             }
             return null;
         }

@@ -134,9 +134,9 @@ namespace ValteVik.EMC.Requests
             }
             else
             {
-                if (values.TryGetValue(valname, out var patients))
+                if (values.TryGetValue(valname, out var valueList))
                 {
-                    patients.Add(value);
+                    valueList.Add(value);
                 }
                 else
                 {
@@ -162,9 +162,9 @@ namespace ValteVik.EMC.Requests
             }
             else
             {
-                if (values.TryGetValue(valname, out var patients))
+                if (values.TryGetValue(valname, out var valueList))
                 {
-                    patients.AddRange(value);
+                    valueList.AddRange(value);
                 }
                 else
                 {
@@ -184,9 +184,9 @@ namespace ValteVik.EMC.Requests
             // values is unset or the name is missing.
             if (values == null)
                 return null;
-            values.TryGetValue(valname, out var patients);
+            values.TryGetValue(valname, out var valueList);
 
-            return patients;
+            return valueList;
         }
 
         /// <summary>
@@ -199,9 +199,9 @@ namespace ValteVik.EMC.Requests
             // Only the first value is returned, and an empty list counts as missing.
             if (values == null)
                 return null;
-            values.TryGetValue(valname, out var patients);
-            if (patients != null && patients.Count > 0)
-                return patients[0];
+            values.TryGetValue(valname, out var valueList);
+            if (valueList != null && valueList.Count > 0)
+                return valueList[0];
             else
                 return null;
         }
