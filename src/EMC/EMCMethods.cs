@@ -26,16 +26,14 @@ namespace ValteVik.EMC {
             // must check for it. An empty list gives {ColName: {$in: []}}, which matches no
             // document.
             if (StrList == null) return null;
-            var kk = ColName;
             var bsonFilters = new List<BsonDocument>();
             foreach (var variable in StrList) {
-                bsonFilters.Add(new BsonDocument(kk, variable));
+                bsonFilters.Add(new BsonDocument(ColName, variable));
             }
             // Values come back out as strings, so the filter matches only string fields. For
             // example, ["5","7"] with "id" gives { id: { $in: ["5","7"] } }.
-            var listMfId = bsonFilters.Select(x => x[kk].ToString()).ToList();
-            var filter = new BsonDocument(kk, new BsonDocument("$in", new BsonArray(listMfId)));
-            return filter;
+            var listMfId = bsonFilters.Select(x => x[ColName].ToString()).ToList();
+            return new BsonDocument(ColName, new BsonDocument("$in", new BsonArray(listMfId)));
         }
 
         /// <summary>
@@ -47,16 +45,14 @@ namespace ValteVik.EMC {
         /// <returns>Возвращает BSONDocument </returns>
         public static BsonDocument MakeMultiFilter(List<long> StrList, string ColName) {
             if (StrList == null) return null;
-            var kk = ColName;
             var bsonFilters = new List<BsonDocument>();
             foreach (var variable in StrList) {
-                bsonFilters.Add(new BsonDocument(kk, variable));
+                bsonFilters.Add(new BsonDocument(ColName, variable));
             }
             // Values stay Int64 here, and MongoDB compares $in by type, so this form does not
             // match ids stored as strings.
-            var listMfId = bsonFilters.Select(x => x[kk]).ToList();
-            var filter = new BsonDocument(kk, new BsonDocument("$in", new BsonArray(listMfId)));
-            return filter;
+            var listMfId = bsonFilters.Select(x => x[ColName]).ToList();
+            return new BsonDocument(ColName, new BsonDocument("$in", new BsonArray(listMfId)));
         }
 
         /// <summary>
@@ -68,15 +64,13 @@ namespace ValteVik.EMC {
         /// <returns>Возвращает BSONDocument </returns>
         public static BsonDocument MakeMultiFilter(List<EMCProtoM> PrtList, string ColName) {
             if (PrtList == null) return null;
-            var kk = ColName;
             var bsonFilters = new List<BsonDocument>();
             foreach (var variable in PrtList) {
-                bsonFilters.Add(new BsonDocument(kk, variable._id));
+                bsonFilters.Add(new BsonDocument(ColName, variable._id));
             }
             // Each _id is turned into its string form before the $in, as in the string overload.
-            var listMfId = bsonFilters.Select(x => x[kk].ToString()).ToList();
-            var filter = new BsonDocument(kk, new BsonDocument("$in", new BsonArray(listMfId)));
-            return filter;
+            var listMfId = bsonFilters.Select(x => x[ColName].ToString()).ToList();
+            return new BsonDocument(ColName, new BsonDocument("$in", new BsonArray(listMfId)));
         }
 
         /// <summary>

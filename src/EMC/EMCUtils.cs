@@ -9,8 +9,7 @@ namespace ValteVik.EMC
             // Overwrites Pat.name as well as returning it.
             if (Pat.birthdate != null)
             {
-                var convert = Pat.birthdate.Value;
-                var birth = SMCommonUtils.Converter.Int64ToDateTime(convert);
+                var birth = SMCommonUtils.Converter.Int64ToDateTime(Pat.birthdate.Value);
                 // Gives "Last First Patronymic|05_03_1990|email".
                 Pat.name = Pat.lastname + " " + Pat.firstname + " " + Pat.patronymic + "|" + birth.ToString("dd_MM_yyyy") + "|" + Pat.email;
             }
@@ -28,10 +27,7 @@ namespace ValteVik.EMC
 
         public static string MakeName(string firstname, string secondname, string patronymic, DateTime bdate, string email)
         {
-            string inserter;
-            var convert = bdate.ToString("dd_MM_yyyy");
-            inserter = firstname + " " + secondname + " " + patronymic + "|" + convert + "|" + email;
-            return inserter;
+            return firstname + " " + secondname + " " + patronymic + "|" + bdate.ToString("dd_MM_yyyy") + "|" + email;
         }
     }
 }

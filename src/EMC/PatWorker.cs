@@ -576,7 +576,6 @@ namespace ValteVik.EMC
         /// <returns>Найденный пациент</returns>
         public static List<ECPLib.Common.Patient.Models.Patient> TryFindPat(ValteVik.EMC.ECP.Req.ReqPatientM Req)
         {
-            List<ECPLib.Common.Patient.Models.Patient> Plist = new List<ECPLib.Common.Patient.Models.Patient>();
             var PatM = Req.currentPat;
             // Each non-null field adds an AND condition to an empty filter. If every field is
             // null, the query matches all patients.
@@ -588,8 +587,7 @@ namespace ValteVik.EMC
             // whole address ignoring case.
             if (PatM.email != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Regex(u => u.email, new BsonRegularExpression("/^" + System.Text.RegularExpressions.Regex.Escape(PatM.email) + "$/i"));
             if (PatM.snils != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Eq("snils", PatM.snils);
-            Plist = EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
-            return Plist;
+            return EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
         }
 
         /// <summary>
@@ -599,14 +597,11 @@ namespace ValteVik.EMC
         /// <returns>Найденный пациент</returns>
         public static List<ECPLib.Common.Patient.Models.Patient> CheckPatientsEmail(string Email)
         {
-            List<ECPLib.Common.Patient.Models.Patient> Plist = new List<ECPLib.Common.Patient.Models.Patient>();
-
             var filter = Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Empty;
             // A null Email leaves the filter empty and returns every patient. A non-null one is
             // matched whole and ignoring case.
             if (Email != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Regex(u => u.email, new BsonRegularExpression("/^" + System.Text.RegularExpressions.Regex.Escape(Email) + "$/i"));
-            Plist = EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
-            return Plist;
+            return EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
         }
     }
 }

@@ -264,9 +264,7 @@ namespace ValteVik.EMC
         }
         public string WriteProtocolCmmn(ReqProtoCommon req, string Keygraph, string KeyDescm, string varchar, string Double, string ValTab, string Date)
         {
-            string savevalue = "";
-
-            return savevalue;
+            return "";
         }
         /// <summary>
         /// Falled протоколы могут записаться или их можно выбросить, только вначале писать header потом метаданные потом парента

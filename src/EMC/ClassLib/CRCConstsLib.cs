@@ -45,8 +45,7 @@ namespace ValteVik.EMC.ClassLib
             if(ulong.TryParse(val, out cb))
             {
                 // Keeps only the last seven decimal digits, so 123456789 becomes 3456789.
-                ulong dnb = cb % 10000000;
-                return dnb;
+                return cb % 10000000;
             }
             return null;
         }
@@ -57,8 +56,7 @@ namespace ValteVik.EMC.ClassLib
             {
                 // Drops the last four decimal digits, so 123456789 becomes 12345. Any value below
                 // 10000 becomes 0.
-                ulong dnb = (cb - (cb % 10000))/10000;
-                return dnb;
+                return (cb - (cb % 10000))/10000;
             }
             return null;
         }

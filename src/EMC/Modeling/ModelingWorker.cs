@@ -500,15 +500,11 @@ namespace ValteVik.EMC.Modeling
                     }
                     if (Cr.clinicsName != null)
                     {
-                        var res = ModelingHelper.CrChildName(frclinic, Cr.clinicsName, "name", "ru");
-
-                        UDP.Modeling.Add(res);
+                        UDP.Modeling.Add(ModelingHelper.CrChildName(frclinic, Cr.clinicsName, "name", "ru"));
                     }
                     if (Cr.name != null)
                     {
-                        var res = ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru");
-
-                        UDP.Modeling.Add(res);
+                        UDP.Modeling.Add(ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru"));
                     }
                     var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 
@@ -548,8 +544,7 @@ namespace ValteVik.EMC.Modeling
                         }
                         L.Alert.InternalError("ModError", true);
                     }
-                    var crt = new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
-                    return crt;
+                    return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
 
                 }
                 else
@@ -946,8 +941,7 @@ namespace ValteVik.EMC.Modeling
                     }
                     L.Alert.InternalError("ModError", true);
                 }
-                var crt = new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
-                return crt;
+                return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
             }
             else
             {

@@ -271,8 +271,7 @@ namespace ValteVik.EMC.Requests
         {
             // Always replaces any existing _id with a new ObjectId string of 24 hex characters,
             // which also changes GetHashCode.
-            string Id = _id = ObjectId.GenerateNewId().ToString();
-            return Id;
+            return _id = ObjectId.GenerateNewId().ToString();
         }
 
         /// <summary>
