@@ -32,40 +32,40 @@ namespace ValteVik.EMC.ClassLib
         /// </summary>
         public static ulong GetID(string Key)
         {
-            if (HZ.TryGetValue(Key, out ulong Rzt))
+            if (HZ.TryGetValue(Key, out ulong id))
             {
-                return Rzt;
+                return id;
             }
             else
                 return 0;
         }
         public static ulong? GetIdFromLold(string val)
         {
-            ulong cb;
-            if(ulong.TryParse(val, out cb))
+            ulong parsed;
+            if(ulong.TryParse(val, out parsed))
             {
                 // Keeps only the last seven decimal digits, so 123456789 becomes 3456789.
-                return cb % 10000000;
+                return parsed % 10000000;
             }
             return null;
         }
         public static ulong? GetIdFromL(string val)
         {
-            ulong cb;
-            if (ulong.TryParse(val, out cb))
+            ulong parsed;
+            if (ulong.TryParse(val, out parsed))
             {
                 // Drops the last four decimal digits, so 123456789 becomes 12345. Any value below
                 // 10000 becomes 0.
-                return (cb - (cb % 10000))/10000;
+                return (parsed - (parsed % 10000))/10000;
             }
             return null;
         }
         public static ulong? GetIdFromS(string val)
         {
-            ulong cb;
-            if (ulong.TryParse(val, out cb))
+            ulong parsed;
+            if (ulong.TryParse(val, out parsed))
             {
-                return cb;
+                return parsed;
             }
             return null;
         }

@@ -31,11 +31,11 @@ namespace ValteVik.EMC.ClassLib
             if (idlpu.HasValue)
                 Filter &= Builders<EMCProtoM>.Filter.Eq("lpu", idlpu);
             Filter &= Builders<EMCProtoM>.Filter.Eq("patient", idpat);
-            var BTS = ProtoReader.GetSomeDocTSTAP(Filter);
+            var protoList = ProtoReader.GetSomeDocTSTAP(Filter);
             // Sorts in memory by time, so an empty result gives an empty list and equal times keep
             // no guaranteed order.
-            BTS.Sort((x, y) => x.time.CompareTo(y.time));
-            return BTS;
+            protoList.Sort((x, y) => x.time.CompareTo(y.time));
+            return protoList;
         }
     }
 }

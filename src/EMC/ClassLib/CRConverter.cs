@@ -87,7 +87,7 @@ namespace ValteVik.EMC.ClassLib
             Anatr.subjects = new List<EMCSubject>();
             // Weight and height each go into their own subject and value table, told apart by the
             // field name and the unit code.
-            var va = new EMCValTab
+            var weight = new EMCValTab
             {
                 type = 0,
                 row = 0,
@@ -96,7 +96,7 @@ namespace ValteVik.EMC.ClassLib
                 value_1 = Pat.weight,
                 field = "weight"
             };
-            var vg = new EMCValTab
+            var height = new EMCValTab
             {
                 type = 0,
                 row = 0,
@@ -109,13 +109,13 @@ namespace ValteVik.EMC.ClassLib
             {
                 id = 6830044,
                 level = 3004,
-                valueTable = new List<EMCValTab> { va }
+                valueTable = new List<EMCValTab> { weight }
             });
             Anatr.subjects.Add(new EMCSubject
             {
                 id = 503044,
                 level = 3004,
-                valueTable = new List<EMCValTab> { vg }
+                valueTable = new List<EMCValTab> { height }
             });
             Anatr.GenerateId();
             // Every child is attached with "-1" for both arguments, and always in this same order.
@@ -180,7 +180,7 @@ namespace ValteVik.EMC.ClassLib
         /// </summary>
         public static AnswerChecker LoadFromProto(EMCProtoM EMP)
         {
-            var aw = new AnswerChecker
+            var answer = new AnswerChecker
             {
                 checker = new Dictionary<string, PersonalizationItem>(),
                 ClinRec = new Dictionary<string, ClinRecNode>()
@@ -194,7 +194,7 @@ namespace ValteVik.EMC.ClassLib
                     var kv = FucktToPersonalizationItem(fa);
                     // A fact with no value table yields a null item, which is still stored under
                     // its key.
-                    aw.checker.Add(kv.key, kv.val);
+                    answer.checker.Add(kv.key, kv.val);
                 }
             }
             foreach (var su in subs2)
@@ -202,10 +202,10 @@ namespace ValteVik.EMC.ClassLib
                 foreach (var fa in su.facts)
                 {
                     var kv = FucktToClinRecNode(fa);
-                    aw.ClinRec.Add(kv.idee, kv.node);
+                    answer.ClinRec.Add(kv.idee, kv.node);
                 }
             }
-            return aw;
+            return answer;
         }
         /// <summary>
         /// Efficiency, warning and trust go into value_a to value_c, and everything else is stored
@@ -213,28 +213,28 @@ namespace ValteVik.EMC.ClassLib
         /// </summary>
         public static EMCFact ClinRecNodeToFuckt(string ss, ClinRecNode ii)
         {
-            var tComF = new EMCFact
+            var fact = new EMCFact
             {
                 value_a = ii.efficiency,
                 value_b = ii.warning,
                 value_c = ii.trust
             };
-            tComF.AddValue("key", ss);
-            tComF.AddValue("name", ii.name);
-            tComF.AddValue("parents", ii.parents);
+            fact.AddValue("key", ss);
+            fact.AddValue("name", ii.name);
+            fact.AddValue("parents", ii.parents);
             // The child set is copied into a list before storing; it becomes a HashSet again on
             // load, and a missing list leaves childs unset.
-            tComF.AddValue("childs", new List<string>(ii.childs));
-            tComF.AddValue("type", ii.type);
-            tComF.AddValue("comment", ii.comment);
-            tComF.AddValue("schedulepreset", ii.schedulepreset);
-            tComF.AddValue("intervalpreset", ii.intervalpreset);
-            return tComF;
+            fact.AddValue("childs", new List<string>(ii.childs));
+            fact.AddValue("type", ii.type);
+            fact.AddValue("comment", ii.comment);
+            fact.AddValue("schedulepreset", ii.schedulepreset);
+            fact.AddValue("intervalpreset", ii.intervalpreset);
+            return fact;
         }
         public static (string idee, ClinRecNode node) FucktToClinRecNode(EMCFact EF)
         {
-            string iP = EF.GetValue("key");
-            var JsP = new ClinRecNode
+            string key = EF.GetValue("key");
+            var node = new ClinRecNode
             {
                 name = EF.GetValue("name"),
                 parents = EF.GetValue("parents"),
@@ -246,10 +246,10 @@ namespace ValteVik.EMC.ClassLib
                 warning = EF.value_b,
                 trust = EF.value_c
             };
-            var C = EF.GetValues("childs");
-            if (C != null)
-                JsP.childs = new HashSet<string>(C);
-            return (iP, JsP);
+            var childs = EF.GetValues("childs");
+            if (childs != null)
+                node.childs = new HashSet<string>(childs);
+            return (key, node);
         }
         /// <summary>
         /// The item's value and sort are stored twice: in value_a/value_b and again in the value
@@ -257,17 +257,17 @@ namespace ValteVik.EMC.ClassLib
         /// </summary>
         public static EMCFact PersonalizationItemToFuckt(string ss, PersonalizationItem ii)
         {
-            var tComF = new EMCFact
+            var fact = new EMCFact
             {
                 value_a = ii.value,
                 value_b = ii.sort
             };
-            tComF.AddValue("key", ss);
+            fact.AddValue("key", ss);
             if (ii.type != null)
-                tComF.AddValue("type", ii.type);
+                fact.AddValue("type", ii.type);
             if (ii.parent != null)
-                tComF.AddValue("parent", ii.parent);
-            var tComP = new EMCValTab
+                fact.AddValue("parent", ii.parent);
+            var cell = new EMCValTab
             {
                 unit_1 = ii.unitid,
                 value_1 = ii.value,
@@ -275,26 +275,26 @@ namespace ValteVik.EMC.ClassLib
                 row = ii.sort,
                 field = ii.type
             };
-            tComF.valueTable = new List<EMCValTab> { tComP };
-            return tComF;
+            fact.valueTable = new List<EMCValTab> { cell };
+            return fact;
         }
         public static EMCFact ConceptToFkd(Concept cc)
         {
-            var fg = new EMCFact
+            var fact = new EMCFact
             {
                 levelb = cc.level
             };
-            fg.AddValue("id", cc.id);
-            return fg;
+            fact.AddValue("id", cc.id);
+            return fact;
         }
         public static (string key, PersonalizationItem val) FucktToPersonalizationItem(EMCFact EF)
         {
-            string iP = EF.GetValue("key");
+            string key = EF.GetValue("key");
             // Type, unit, page and sort exist only in the first value table entry, so without a
             // table there is nothing to rebuild.
             if (EF.valueTable != null && EF.valueTable.Count >= 1)
             {
-                var JsP = new PersonalizationItem
+                var item = new PersonalizationItem
                 {
                     type = EF.valueTable[0].field,
                     parent = EF.GetValue("parent"),
@@ -303,10 +303,10 @@ namespace ValteVik.EMC.ClassLib
                     page = EF.valueTable[0].column,
                     sort = EF.valueTable[0].row
                 };
-                return (iP, JsP);
+                return (key, item);
             }
             else
-                return (iP, null);
+                return (key, null);
         }
         /// <summary>
         /// The parent argument is never read. A non-numeric concept id gives null rather than
@@ -314,30 +314,30 @@ namespace ValteVik.EMC.ClassLib
         /// </summary>
         public static EMCSubject ConceptToSubj(Concept Hz, uint? parent = null, double? status = null)
         {
-            EMCSubject Rzt = null;
-            ulong gh = 0;
-            if (ulong.TryParse(Hz.id, out gh))
+            EMCSubject subject = null;
+            ulong conceptId = 0;
+            if (ulong.TryParse(Hz.id, out conceptId))
             {
-                Rzt = new EMCSubject
+                subject = new EMCSubject
                 {
-                    id = gh,
+                    id = conceptId,
                     level = Hz.level,
                     status = status
                 };
                 if (Hz.name != null && Hz.name != string.Empty)
                 {
-                    Rzt.AddValue("Disease", Hz.name);
+                    subject.AddValue("Disease", Hz.name);
                 }
                 // A non-numeric fpid makes .Value throw.
                 if (Hz.fpid != null && Hz.fpid != string.Empty)
                 {
-                    Rzt.facts.Add(new EMCFact
+                    subject.facts.Add(new EMCFact
                     {
                         id = CRCConstsLib.GetIdFromS(Hz.fpid).Value,
                         level = 3004
                     });
                 }
-                return Rzt;
+                return subject;
             }
             else
                 return null;
