@@ -51,8 +51,8 @@ namespace ValteVik.EMC {
         public static void Init(string MngConnStr,string keynames="") {
             InitBox(MngConnStr);
             // Entries live 20 minutes, and each Init call replaces NC with a new cache instance.
-            var lifetimeLimitedCache = new ChacheSettings { CheckingInterval = 5000, Lifetime = new TimeSpan(0, 20, 0) };
-            var ehrCache = new LifetimeLimitedCache<UInt64>(lifetimeLimitedCache);
+            var cacheSettings = new ChacheSettings { CheckingInterval = 5000, Lifetime = new TimeSpan(0, 20, 0) };
+            var ehrCache = new LifetimeLimitedCache<UInt64>(cacheSettings);
             NC = new NamesCache(ehrCache, keynames);
 
             MC2PP.InitPatient<Patient>();

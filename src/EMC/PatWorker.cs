@@ -226,12 +226,12 @@ namespace ValteVik.EMC
             // so both must be non-null.
             UMKBCoreAPI.Models.Api.Responses.Umkb.ResponseModeling ModelingResolt = CoreApi.UmkbApi.Umkb.Modeling(Rm);
 
-            Alert rAlert2w = new Alert();
-            rAlert2w.Ok();
+            Alert okAlert = new Alert();
+            okAlert.Ok();
             // The alert is always Ok here. The modelling outcome is reported only through mstat.
             ValteVik.EMC.Responses.ResponseСrObj RCDoc = new ValteVik.EMC.Responses.ResponseСrObj
             {
-                alerts = (UMKBRequests.Alert)(SemanticAlert)rAlert2w,
+                alerts = (UMKBRequests.Alert)(SemanticAlert)okAlert,
                 mstat = ModelingResolt.Result
             };
 

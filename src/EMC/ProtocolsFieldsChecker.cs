@@ -91,16 +91,16 @@ namespace ValteVik.EMC
                             return true;
                         case "ulong":
                             // Values like "-5" or "1.5" fail here.
-                            if (ulong.TryParse(Input.Value, out ulong ln1))
+                            if (ulong.TryParse(Input.Value, out ulong ulongValue))
                             {
-                                ProtoFilter &= Builders<EMCProtoM>.Filter.Eq(real_name.Item1, ln1);
+                                ProtoFilter &= Builders<EMCProtoM>.Filter.Eq(real_name.Item1, ulongValue);
                                 return true;
                             }
                             break;
                         case "double":
-                            if (double.TryParse(Input.Value, out double ln2))
+                            if (double.TryParse(Input.Value, out double doubleValue))
                             {
-                                ProtoFilter &= Builders<EMCProtoM>.Filter.Eq(real_name.Item1, ln2);
+                                ProtoFilter &= Builders<EMCProtoM>.Filter.Eq(real_name.Item1, doubleValue);
                                 return true;
                             }
                             break;

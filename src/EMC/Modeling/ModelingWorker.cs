@@ -514,8 +514,8 @@ namespace ValteVik.EMC.Modeling
 					if (Cr.clinic == null)
                         Cr.clinic = L.Result?.Logs.Find(x => x.Lib == 121)?.Id.ToString();
                    
-                    ComboMis aa = new ComboMis(Cr);
-                    aa.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                    ComboMis combo = new ComboMis(Cr);
+                    combo.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                     var response = JsonConvert.SerializeObject(L);
                     if (L.Result != null)
                     {
@@ -544,7 +544,7 @@ namespace ValteVik.EMC.Modeling
                         }
                         L.Alert.InternalError("ModError", true);
                     }
-                    return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
+                    return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 
                 }
                 else
@@ -592,8 +592,8 @@ namespace ValteVik.EMC.Modeling
                                 Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString(); 
                             if (Cr.clinic == null)
                                 Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
-                            ComboMis aa = new ComboMis(Cr);
-                            aa.id = idpat; 
+                            ComboMis combo = new ComboMis(Cr);
+                            combo.id = idpat; 
 
 
                             if (L.Result != null)
@@ -623,7 +623,7 @@ namespace ValteVik.EMC.Modeling
                                 }
                                 L.Alert.InternalError("ModError", true);
                             }
-							return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
+							return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 						}
                         else if (Cr.clinic != null && GetLibId(Cr.clinic, out cliniId) && Cr.id != null && GetLibId(Cr.id, out var patid))
                         {
@@ -656,8 +656,8 @@ namespace ValteVik.EMC.Modeling
                                 if (Cr.clinic == null)
                                     Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
 
-                                ComboMis aa = new ComboMis(Cr);
-                                aa.id = id; 
+                                ComboMis combo = new ComboMis(Cr);
+                                combo.id = id; 
                                 if (L.Result != null)
                                 {
                                     if (L.Result.TotalError == 0)
@@ -685,7 +685,7 @@ namespace ValteVik.EMC.Modeling
                                     }
                                     L.Alert.InternalError("ModError", true);
                                 }
-								return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
+								return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 							}
                             else return new FavouritesResult<ComboMis> { Alert = new Alert { Code = "500", Message = "Make doctor" }, Result = new ComboMis(Cr) };
                         }

@@ -20,7 +20,7 @@ namespace ValteVik.EMC.ClassLib.CachMethods
         /// <returns>Статус выполнения</returns>
         public static Alert UpdateDictionary(List<string> Val, string Key, string Locale)
         {
-            var o = new Alert();
+            var alert = new Alert();
             //разница между исходным кешем и входящим списком
             var diff = new List<string>();
             //заполнение DIFF
@@ -49,20 +49,20 @@ namespace ValteVik.EMC.ClassLib.CachMethods
                 // Any other code leaves the cache unchanged.
                 if (ConceptM.Alert.Code == "200")
                 {
-                    o.Ok();
+                    alert.Ok();
                     // проработка каждого элемента в выдаче сервера
                     foreach (var item in ConceptM.Result)
                         if (item.Count > 1)
                         {
                             // The sort is ascending, so the candidate with the lowest Chance is
                             // the one cached.
-                            var temp = item.OrderBy(i => i.Chance).ToList();
+                            var sorted = item.OrderBy(i => i.Chance).ToList();
                             // The value packs Id and Lib as Id * 10000 + Lib, so Id 123 with Lib
                             // 81 gives 1230081. A Lib below 10000 keeps both parts separable.
                             // Dictionary.Add throws on an existing key, hence the ContainsKey
                             // guard.
-                            if (!SingleCach.ContainsKey(temp[0].NameSearch))
-                                SingleCach.Add(temp[0].NameSearch, (ulong)(temp[0].Id * 10000u + temp[0].Lib));
+                            if (!SingleCach.ContainsKey(sorted[0].NameSearch))
+                                SingleCach.Add(sorted[0].NameSearch, (ulong)(sorted[0].Id * 10000u + sorted[0].Lib));
                         } else if (item.Count == 1)
                         {
                             if (!SingleCach.ContainsKey(item[0].NameSearch))
@@ -73,14 +73,14 @@ namespace ValteVik.EMC.ClassLib.CachMethods
                     for (var i = 0; i < ConceptM.Result.Count; i++)
                         if (ConceptM.Result[i].Count > 1)
                         {
-                            var k = ConceptM.Result[i].OrderBy(j => j.Chance).ToList();
-                            if (!SingleCach.ContainsKey(k[0].NameSearch))
-                                SingleCach.Add(k[0].NameSearch, (ulong)(k[0].Id * 10000u + k[0].Lib));
+                            var sorted = ConceptM.Result[i].OrderBy(j => j.Chance).ToList();
+                            if (!SingleCach.ContainsKey(sorted[0].NameSearch))
+                                SingleCach.Add(sorted[0].NameSearch, (ulong)(sorted[0].Id * 10000u + sorted[0].Lib));
                             // This assumes Result[i] answers diff[i], so the requested name itself
                             // also maps to the same sorted pick. An empty result list leaves that
                             // name uncached, and the next call requests it again.
                             if (!SingleCach.ContainsKey(diff[i]))
-                                SingleCach.Add(diff[i], (ulong)(k[0].Id * 10000u + k[0].Lib));
+                                SingleCach.Add(diff[i], (ulong)(sorted[0].Id * 10000u + sorted[0].Lib));
                         } else if (ConceptM.Result[i].Count == 1)
                         {
                             if (!SingleCach.ContainsKey(ConceptM.Result[i][0].NameSearch))
@@ -92,10 +92,10 @@ namespace ValteVik.EMC.ClassLib.CachMethods
                 }
             } else //нечего прогревать
             {
-                o.Ok();
+                alert.Ok();
             }
 
-            return o;
+            return alert;
         }
 
         /// <summary>
