@@ -173,8 +173,8 @@ namespace ValteVik.EMC
             {
                 oid = new ObjectId(Prt.header);
             }
-            string ts = EMC_instanse.MC2PP.MakeNameYM(oid.CreationTime, "");
-            if (BulkDict.TryGetValue(ts, out var bulkdict))
+            string collectionName = EMC_instanse.MC2PP.MakeNameYM(oid.CreationTime, "");
+            if (BulkDict.TryGetValue(collectionName, out var bulkdict))
             {
                 var upsert = new ReplaceOneModel<EMCProtoM>(
                          Builders<EMCProtoM>.Filter.Where(x => x._id == Prt._id),
@@ -191,7 +191,7 @@ namespace ValteVik.EMC
                         )
                 { IsUpsert = true };
                 bulkdict.Add(upsert);
-                BulkDict.Add(ts, bulkdict);
+                BulkDict.Add(collectionName, bulkdict);
             }
 
 
