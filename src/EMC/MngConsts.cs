@@ -29,7 +29,6 @@ namespace ValteVik.EMC
             // Guid throws, and the empty catch swallows it, so a serializer that was registered
             // earlier stays in effect.
             try { BsonSerializer.RegisterSerializer(new GuidSerializer(MongoDB.Bson.GuidRepresentation.JavaLegacy)); } catch { }
-;
         }
 
         public static MngCnstUnit TST_Prefs = new MngCnstUnit("mongodb://localhost:27017", "EMC", "EMCTabs", null, new List<string>());
