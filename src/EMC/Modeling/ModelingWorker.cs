@@ -420,11 +420,11 @@ namespace ValteVik.EMC.Modeling
                 // A non-numeric or negative id returns 400 before any request reaches the core.
                 return new FavouritesResult<DoctorModel> { Alert = new Alert {Code="400", Message="Invalid Id" } };
             }
-			var U = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+			var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 			var res = new FavouritesResult<DoctorModel> { Alert = new Alert(), Result = doctor };
-			if (U.Result != null)
+			if (response.Result != null)
 			{
-				if (U.Result.TotalError == 0)
+				if (response.Result.TotalError == 0)
 				{
 					res.Alert.Ok();
 				}
@@ -432,7 +432,7 @@ namespace ValteVik.EMC.Modeling
 					res.Alert.InternalError(null, true);
 				}
 				// The core comment replaces the alert message on both success and error.
-				res.Alert.Message = U.Result.Coment;
+				res.Alert.Message = response.Result.Coment;
 				return res;
 			}
 			else {

@@ -91,9 +91,9 @@ namespace ValteVik.EMC.Requests
             if (values == null)
                 return null;
 
-            values.TryGetValue(valname, out var b);
-            if (b != null && b.Count > 0)
-                return b[0];
+            values.TryGetValue(valname, out var v);
+            if (v != null && v.Count > 0)
+                return v[0];
 
             return null;
         }
