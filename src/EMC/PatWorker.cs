@@ -226,12 +226,12 @@ namespace ValteVik.EMC
             // so both must be non-null.
             UMKBCoreAPI.Models.Api.Responses.Umkb.ResponseModeling ModelingResolt = CoreApi.UmkbApi.Umkb.Modeling(Rm);
 
-            Alert rAlert2w = new Alert();
-            rAlert2w.Ok();
+            Alert okAlert = new Alert();
+            okAlert.Ok();
             // The alert is always Ok here. The modelling outcome is reported only through mstat.
             ValteVik.EMC.Responses.ResponseСrObj RCDoc = new ValteVik.EMC.Responses.ResponseСrObj
             {
-                alerts = (UMKBRequests.Alert)(SemanticAlert)rAlert2w,
+                alerts = (UMKBRequests.Alert)(SemanticAlert)okAlert,
                 mstat = ModelingResolt.Result
             };
 
@@ -376,7 +376,7 @@ namespace ValteVik.EMC
                     Codes = new List<string>() { key },
                     Libs = new List<ushort>() { 905 },
                     Key = KeyidByCode,
-                    ResponseIDType = (UMKBCoreAPI.Models.Enums.ResponseTypeID)2
+                    ResponseIDType = UMKBCoreAPI.Models.Enums.ResponseTypeID.LongId
                 });
                 // Any empty level of the lookup result means the key has no id, and nothing is
                 // written.
@@ -576,7 +576,6 @@ namespace ValteVik.EMC
         /// <returns>Найденный пациент</returns>
         public static List<ECPLib.Common.Patient.Models.Patient> TryFindPat(ValteVik.EMC.ECP.Req.ReqPatientM Req)
         {
-            List<ECPLib.Common.Patient.Models.Patient> Plist = new List<ECPLib.Common.Patient.Models.Patient>();
             var PatM = Req.currentPat;
             // Each non-null field adds an AND condition to an empty filter. If every field is
             // null, the query matches all patients.
@@ -588,8 +587,7 @@ namespace ValteVik.EMC
             // whole address ignoring case.
             if (PatM.email != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Regex(u => u.email, new BsonRegularExpression("/^" + System.Text.RegularExpressions.Regex.Escape(PatM.email) + "$/i"));
             if (PatM.snils != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Eq("snils", PatM.snils);
-            Plist = EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
-            return Plist;
+            return EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
         }
 
         /// <summary>
@@ -599,14 +597,11 @@ namespace ValteVik.EMC
         /// <returns>Найденный пациент</returns>
         public static List<ECPLib.Common.Patient.Models.Patient> CheckPatientsEmail(string Email)
         {
-            List<ECPLib.Common.Patient.Models.Patient> Plist = new List<ECPLib.Common.Patient.Models.Patient>();
-
             var filter = Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Empty;
             // A null Email leaves the filter empty and returns every patient. A non-null one is
             // matched whole and ignoring case.
             if (Email != null) filter &= Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Regex(u => u.email, new BsonRegularExpression("/^" + System.Text.RegularExpressions.Regex.Escape(Email) + "$/i"));
-            Plist = EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
-            return Plist;
+            return EMC_instanse.MC2PP.GetSomePatMonoTable(filter, MngConsts.Patient);
         }
     }
 }

@@ -420,11 +420,11 @@ namespace ValteVik.EMC.Modeling
                 // A non-numeric or negative id returns 400 before any request reaches the core.
                 return new FavouritesResult<DoctorModel> { Alert = new Alert {Code="400", Message="Invalid Id" } };
             }
-			var U = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+			var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 			var res = new FavouritesResult<DoctorModel> { Alert = new Alert(), Result = doctor };
-			if (U.Result != null)
+			if (response.Result != null)
 			{
-				if (U.Result.TotalError == 0)
+				if (response.Result.TotalError == 0)
 				{
 					res.Alert.Ok();
 				}
@@ -432,7 +432,7 @@ namespace ValteVik.EMC.Modeling
 					res.Alert.InternalError(null, true);
 				}
 				// The core comment replaces the alert message on both success and error.
-				res.Alert.Message = U.Result.Coment;
+				res.Alert.Message = response.Result.Coment;
 				return res;
 			}
 			else {
@@ -500,15 +500,11 @@ namespace ValteVik.EMC.Modeling
                     }
                     if (Cr.clinicsName != null)
                     {
-                        var res = ModelingHelper.CrChildName(frclinic, Cr.clinicsName, "name", "ru");
-
-                        UDP.Modeling.Add(res);
+                        UDP.Modeling.Add(ModelingHelper.CrChildName(frclinic, Cr.clinicsName, "name", "ru"));
                     }
                     if (Cr.name != null)
                     {
-                        var res = ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru");
-
-                        UDP.Modeling.Add(res);
+                        UDP.Modeling.Add(ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru"));
                     }
                     var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 
@@ -518,8 +514,8 @@ namespace ValteVik.EMC.Modeling
 					if (Cr.clinic == null)
                         Cr.clinic = L.Result?.Logs.Find(x => x.Lib == 121)?.Id.ToString();
                    
-                    ComboMis aa = new ComboMis(Cr);
-                    aa.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                    ComboMis combo = new ComboMis(Cr);
+                    combo.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                     var response = JsonConvert.SerializeObject(L);
                     if (L.Result != null)
                     {
@@ -548,8 +544,7 @@ namespace ValteVik.EMC.Modeling
                         }
                         L.Alert.InternalError("ModError", true);
                     }
-                    var crt = new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
-                    return crt;
+                    return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 
                 }
                 else
@@ -597,8 +592,8 @@ namespace ValteVik.EMC.Modeling
                                 Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString(); 
                             if (Cr.clinic == null)
                                 Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
-                            ComboMis aa = new ComboMis(Cr);
-                            aa.id = idpat; 
+                            ComboMis combo = new ComboMis(Cr);
+                            combo.id = idpat; 
 
 
                             if (L.Result != null)
@@ -628,7 +623,7 @@ namespace ValteVik.EMC.Modeling
                                 }
                                 L.Alert.InternalError("ModError", true);
                             }
-							return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
+							return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 						}
                         else if (Cr.clinic != null && GetLibId(Cr.clinic, out cliniId) && Cr.id != null && GetLibId(Cr.id, out var patid))
                         {
@@ -661,8 +656,8 @@ namespace ValteVik.EMC.Modeling
                                 if (Cr.clinic == null)
                                     Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
 
-                                ComboMis aa = new ComboMis(Cr);
-                                aa.id = id; 
+                                ComboMis combo = new ComboMis(Cr);
+                                combo.id = id; 
                                 if (L.Result != null)
                                 {
                                     if (L.Result.TotalError == 0)
@@ -690,7 +685,7 @@ namespace ValteVik.EMC.Modeling
                                     }
                                     L.Alert.InternalError("ModError", true);
                                 }
-								return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = aa };
+								return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
 							}
                             else return new FavouritesResult<ComboMis> { Alert = new Alert { Code = "500", Message = "Make doctor" }, Result = new ComboMis(Cr) };
                         }
@@ -946,8 +941,7 @@ namespace ValteVik.EMC.Modeling
                     }
                     L.Alert.InternalError("ModError", true);
                 }
-                var crt = new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
-                return crt;
+                return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
             }
             else
             {
