@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using UMKBCoreAPI.Models.Api.Responses;
 using UMKBCryptography;
+using ValteVik.EMC.ECP.ECPConstants.Enums;
 
 /// <summary>
 /// Кеширование журнала доз медикаментов
@@ -179,7 +180,7 @@ namespace ValteVik.EMC.ECP.Methods
                         // The group is the leading digits of the id by integer division, for
                         // example 560000387 / 10000000 = 56, and it alone decides which
                         // dictionaries an item goes into.
-                        uint Group = item.IdB / 10000000;
+                        uint Group = item.IdB / (uint)Libs._Base;
                         switch (Group)
                         {
                             case 69:
@@ -198,14 +199,14 @@ namespace ValteVik.EMC.ECP.Methods
                                 // Units and messages are keyed by the remainder, for example
                                 // 560000387 % 10000000 = 387, so GetUnit and GetMess take this
                                 // short id, while GetLF and GetDrugMethods take the full id.
-                                bigId = item.IdB % 10000000;
+                                bigId = item.IdB % (uint)Libs._Base;
                                 // The full id is kept here because the short-name request below
                                 // needs full ids.
                                 units.Add(item.IdB);
                                 break;
                             case 71:
                                 dInId = localeItems.IdMessage;
-                                bigId = item.IdB % 10000000;
+                                bigId = item.IdB % (uint)Libs._Base;
                                 break;
                         }
                         // When two ids share a name, the first one seen keeps the name-to-id entry
@@ -252,7 +253,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     {
                                         // This uses the same remainder as IdUnits, so GetUnit
                                         // finds the full name and the short name under one id.
-                                        var key = unitBigIdList[i] % 10000000;
+                                        var key = unitBigIdList[i] % (uint)Libs._Base;
                                         if (!localeItems.UnitsShortId.ContainsKey(nameResult.NamesShort[i]))
                                         {
                                             localeItems.UnitsShortId.Add(nameResult.NamesShort[i], key);

@@ -358,8 +358,8 @@ namespace ValteVik.EMC.ECP.Methods
                     // without the flag the id stays empty.
                     if (CreateLiquidId)
                     {
-                        drugs[i].id = 690001089u.ToString();
-                        drugs[i].name = Cache.GetLF(690001089u, locale).value;
+                        drugs[i].id = ECPConstants.HardCodeConsts.LiquidId.ToString();
+                        drugs[i].name = Cache.GetLF(ECPConstants.HardCodeConsts.LiquidId, locale).value;
                     }
                 }
 

@@ -197,7 +197,7 @@ namespace ValteVik.EMC.ECP.Methods
                                         // BigId puts the lib above the seventh digit: Lib 12 and
                                         // Id 345 give 120000345. Id must stay below 10000000 to
                                         // keep the two parts apart.
-                                        formalizationMaps[keys].id = (concept.Lib * 10000000u + concept.Id).ToString();
+                                        formalizationMaps[keys].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
 
                                         break;
                                     }
@@ -393,7 +393,7 @@ namespace ValteVik.EMC.ECP.Methods
                             {
                                 case TypeId.BigId:
                                     {
-                                        formalizationMaps[keys].id = (concept.Lib * 10000000u + concept.Id).ToString();
+                                        formalizationMaps[keys].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
 
                                         break;
                                     }
