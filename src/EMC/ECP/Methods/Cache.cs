@@ -619,7 +619,7 @@ namespace ValteVik.EMC.ECP.Methods
                         {
                             // The first match in the dictionary's enumeration order wins; null is
                             // returned when nothing matches or an exception occurs.
-                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key.ToString(),
+                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key,
                                                                             kvp.Value.Select(x => x).ToList());
                             break;
                         }
@@ -673,7 +673,7 @@ namespace ValteVik.EMC.ECP.Methods
                         }
                         if (correct)
                         {
-                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key.ToString(),
+                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key,
                                                                                 kvp.Value.Select(x => x).ToList());
                             break;
                         }

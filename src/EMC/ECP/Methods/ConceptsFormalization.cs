@@ -217,7 +217,7 @@ namespace ValteVik.EMC.ECP.Methods
                             // Keeps the text that was searched, since name is replaced by the
                             // matched concept's name.
                             formalizationMaps[keys].namesearch = courtesyMaps.ElementAt(i).Key;
-                            formalizationMaps[keys].level = (uint)concept.Idlevel;
+                            formalizationMaps[keys].level = concept.Idlevel;
 
                             // An enum value with no named member prints as its number, so type is
                             // set only for libs named in Libs; otherwise the item keeps its
@@ -226,7 +226,7 @@ namespace ValteVik.EMC.ECP.Methods
 
                             if (!t.Equals(concept.Lib.ToString()))
                             {
-                                formalizationMaps[keys].type = t.ToString();
+                                formalizationMaps[keys].type = t;
                             }
                         }
                     }
@@ -407,13 +407,13 @@ namespace ValteVik.EMC.ECP.Methods
 
                             formalizationMaps[keys].name = concept.Name;
                             formalizationMaps[keys].namesearch = courtesyMaps.ElementAt(i).Key;
-                            formalizationMaps[keys].level = (uint)concept.Idlevel;
+                            formalizationMaps[keys].level = concept.Idlevel;
 
                             var t = ((Libs)concept.Lib).ToString();
 
                             if (!t.Equals(concept.Lib.ToString()))
                             {
-                                formalizationMaps[keys].type = t.ToString();
+                                formalizationMaps[keys].type = t;
                             }
                         }
                     }

@@ -407,16 +407,16 @@ namespace ValteVik.EMC.ECP.Methods
                 case EcryptPart.Key:
                     foreach (var item in dictionary)
                         if (uint.TryParse(item.Key, out var drugkey))
-                            retVal.Add(service.EncryptBigId(drugkey), item.Value as string);
+                            retVal.Add(service.EncryptBigId(drugkey), item.Value);
                         else
-                            retVal.Add(item.Key, item.Value as string);
+                            retVal.Add(item.Key, item.Value);
                     return retVal;
                 case EcryptPart.Value:
                     foreach (var item in dictionary)
-                        if (uint.TryParse(item.Value as string, out var subjectid))
+                        if (uint.TryParse(item.Value, out var subjectid))
                             retVal.Add(item.Key, service.EncryptBigId(subjectid));
                         else
-                            retVal.Add(item.Key, (string)item.Value);
+                            retVal.Add(item.Key, item.Value);
                     return retVal;
                 case EcryptPart.KeyValue:
                     string key = null, value = null;
@@ -426,10 +426,10 @@ namespace ValteVik.EMC.ECP.Methods
                             key = service.EncryptBigId(drugkeyKV);
                         else
                             key = item.Key;
-                        if (uint.TryParse(item.Value as string, out var subjectidKV))
+                        if (uint.TryParse(item.Value, out var subjectidKV))
                             value = service.EncryptBigId(subjectidKV);
                         else
-                            value = (string)item.Value;
+                            value = item.Value;
                         retVal.Add(key, value);
                     }
                     return retVal;
@@ -450,9 +450,9 @@ namespace ValteVik.EMC.ECP.Methods
                 case EcryptPart.Key:
                     foreach (var item in dictionary)
                         if (uint.TryParse(item.Key, out var drugkey))
-                            retVal.Add(service.EncryptBigId(drugkey), (List<string>)item.Value);
+                            retVal.Add(service.EncryptBigId(drugkey), item.Value);
                         else
-                            retVal.Add(item.Key, (List<string>)item.Value);
+                            retVal.Add(item.Key, item.Value);
                     return retVal;
                 case EcryptPart.Value:
                     foreach (var item in dictionary)
@@ -460,7 +460,7 @@ namespace ValteVik.EMC.ECP.Methods
                         if (item.Value != null)
                         {
                             temp = new List<string>();
-                            foreach (var item1 in item.Value as List<string>)
+                            foreach (var item1 in item.Value)
                                 if (uint.TryParse(item1, out var subjectid))
                                     temp.Add(service.EncryptBigId(subjectid));
                                 else
@@ -482,7 +482,7 @@ namespace ValteVik.EMC.ECP.Methods
                         if (item.Value != null)
                         {
                             temp = new List<string>();
-                            foreach (var item1 in item.Value as List<string>)
+                            foreach (var item1 in item.Value)
                                 if (uint.TryParse(item1, out var subjectidKV))
                                     temp.Add(service.EncryptBigId(subjectidKV));
                                 else
