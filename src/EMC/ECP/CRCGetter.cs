@@ -265,9 +265,7 @@ namespace ValteVik.EMC.ECP
 
         public static EMCProtoM DoConvertationV2(CheckLog MS)
         { 
-            EMCProtoM Inner = new EMCProtoM();
-
-            return Inner;
+            return new EMCProtoM();
 
         }
 
@@ -330,8 +328,7 @@ namespace ValteVik.EMC.ECP
             if (ulong.TryParse(val, out sss))
             {
                 // Keeps the last seven digits, so 123456789 gives 3456789.
-                ulong pps = sss % 10000000;
-                return pps;
+                return sss % 10000000;
             }
             return null;
         }
@@ -343,8 +340,7 @@ namespace ValteVik.EMC.ECP
                 // Drops the last four digits, so 12345678 gives 1234. Empty, negative, non-numeric
                 // or overflowing input gives null.
                 ulong Rem = sss % 10000;
-                ulong farr = (sss - Rem) / 10000;
-                return farr;
+                return (sss - Rem) / 10000;
             }
             return null;
         }

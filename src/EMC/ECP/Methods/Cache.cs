@@ -724,7 +724,7 @@ namespace ValteVik.EMC.ECP.Methods
                     }
 
                     // Перемещение имен в кэш
-                    Alert alert = SetCacheNames(responseUMKB.Names, "ru");
+                    SetCacheNames(responseUMKB.Names, "ru");
 
                     // Удаление головного элемента - класса
                     responseUMKB.Graph.RemoveAt(0);
@@ -942,7 +942,7 @@ namespace ValteVik.EMC.ECP.Methods
                 responseUMKB.Graph.RemoveAt(0);
 
                 // Перемещение имен в кэш
-                Alert alert = SetCacheNames(responseUMKB.Names, locale);
+                SetCacheNames(responseUMKB.Names, locale);
 
                 // Сбор данных по графу
                 HashSet<uint> bigIds = new HashSet<uint>();

@@ -28,7 +28,7 @@ namespace ValteVik.EMC.ECP.Methods
         {
             // Reading DB runs the lazy setup; on failure DB returns null and the cause is kept in
             // Exception.
-            var d = DB;
+            _ = DB;
         }
 
         private static MongoClient _client;

@@ -1025,7 +1025,7 @@ namespace ValteVik.EMC.ECP.Methods.Patients
             /// </summary>
             public static void Initialization()
             {
-                var db = DB;
+                _ = DB;
             }
 
             private static MongoClient Get()
