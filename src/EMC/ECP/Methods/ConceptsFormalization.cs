@@ -52,10 +52,10 @@ namespace ValteVik.EMC.ECP.Methods
             var formalizationMaps = new System.Collections.Generic.Dictionary<string, Drug>();
             // Groups item keys by name, so each distinct name is searched once and every item with
             // that name gets the same match.
-            var courtesyMaps = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
+            var keysByName = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
 
             int count = 0;
-            var flag = false;
+            var searchByName = false;
 
             // 1. Проверка корректности ключей и расшифровка идентификаторов
             for (var i = 0; i < concepts.Count; i++)
@@ -78,13 +78,13 @@ namespace ValteVik.EMC.ECP.Methods
 
                 formalizationMaps.Add(concepts[i].key, concepts[i]);
 
-                flag = false;
+                searchByName = false;
 
                 // An item goes to the name search when it has no id, when typeId is None, or when
                 // decryption throws; a failed decryption leaves the original id in place.
                 if (string.IsNullOrEmpty(concepts[i].id) || typeId == TypeId.None)
                 {
-                    flag = true;
+                    searchByName = true;
                 }
                 else
                 {
@@ -98,7 +98,7 @@ namespace ValteVik.EMC.ECP.Methods
                                 }
                                 catch
                                 {
-                                    flag = true;
+                                    searchByName = true;
                                 }
                                 break;
                             }
@@ -110,29 +110,29 @@ namespace ValteVik.EMC.ECP.Methods
                                 }
                                 catch
                                 {
-                                    flag = true;
+                                    searchByName = true;
                                 }
                                 break;
                             }
                     }
                 }
 
-                if (flag)
+                if (searchByName)
                 {
                     // Names of items sent to the search must not be null, because Dictionary
                     // rejects a null key.
-                    if (courtesyMaps.ContainsKey(concepts[i].name))
+                    if (keysByName.ContainsKey(concepts[i].name))
                     {
-                        courtesyMaps[concepts[i].name].Add(concepts[i].key);
+                        keysByName[concepts[i].name].Add(concepts[i].key);
                     }
                     else
                     {
-                        courtesyMaps.Add(concepts[i].name, new System.Collections.Generic.List<string>() { concepts[i].key });
+                        keysByName.Add(concepts[i].name, new System.Collections.Generic.List<string>() { concepts[i].key });
                     }
                 }
             }
 
-            if (courtesyMaps.Count > 0)
+            if (keysByName.Count > 0)
             {
                 // Deep is fixed at 1 here, whereas Formalization takes it as a parameter.
                 var request = new RequestSearchConceptList()
@@ -143,7 +143,7 @@ namespace ValteVik.EMC.ECP.Methods
                     Locale = locale,
                     Linguistics = 0,
                     Libs = new System.Collections.Generic.HashSet<ushort>(libs),
-                    Texts = courtesyMaps.Keys.ToList()
+                    Texts = keysByName.Keys.ToList()
                 };
 
                 var response = CoreApi.UmkbApi.Anj.SearchConceptList(request);
@@ -188,7 +188,7 @@ namespace ValteVik.EMC.ECP.Methods
                             }
                         }
 
-                        foreach (var keys in courtesyMaps.ElementAt(i).Value)
+                        foreach (var key in keysByName.ElementAt(i).Value)
                         {
                             switch (typeId)
                             {
@@ -197,7 +197,7 @@ namespace ValteVik.EMC.ECP.Methods
                                         // BigId puts the lib above the seventh digit: Lib 12 and
                                         // Id 345 give 120000345. Id must stay below 10000000 to
                                         // keep the two parts apart.
-                                        formalizationMaps[keys].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
+                                        formalizationMaps[key].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
 
                                         break;
                                     }
@@ -207,26 +207,26 @@ namespace ValteVik.EMC.ECP.Methods
                                         // and Lib 12 give 3450012, which separates cleanly only
                                         // while Lib is below 10000. These ids are plain, like the
                                         // decrypted ones.
-                                        formalizationMaps[keys].id = (concept.Id * 10000ul + concept.Lib).ToString();
+                                        formalizationMaps[key].id = (concept.Id * 10000ul + concept.Lib).ToString();
 
                                         break;
                                     }
                             }
 
-                            formalizationMaps[keys].name = concept.Name;
+                            formalizationMaps[key].name = concept.Name;
                             // Keeps the text that was searched, since name is replaced by the
                             // matched concept's name.
-                            formalizationMaps[keys].namesearch = courtesyMaps.ElementAt(i).Key;
-                            formalizationMaps[keys].level = concept.Idlevel;
+                            formalizationMaps[key].namesearch = keysByName.ElementAt(i).Key;
+                            formalizationMaps[key].level = concept.Idlevel;
 
                             // An enum value with no named member prints as its number, so type is
                             // set only for libs named in Libs; otherwise the item keeps its
                             // previous type.
-                            var t = ((Libs)concept.Lib).ToString();
+                            var typeName = ((Libs)concept.Lib).ToString();
 
-                            if (!t.Equals(concept.Lib.ToString()))
+                            if (!typeName.Equals(concept.Lib.ToString()))
                             {
-                                formalizationMaps[keys].type = t;
+                                formalizationMaps[key].type = typeName;
                             }
                         }
                     }
@@ -270,7 +270,7 @@ namespace ValteVik.EMC.ECP.Methods
         {
             var answer = new AnswerConcept();
             var formalizationMaps = new System.Collections.Generic.Dictionary<string, Concept>();
-            var courtesyMaps = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
+            var keysByName = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
 
             int count = 0;
 
@@ -291,11 +291,11 @@ namespace ValteVik.EMC.ECP.Methods
 
                 formalizationMaps.Add(concepts[i].key, concepts[i]);
 
-                var flag = false;
+                var searchByName = false;
 
                 if (string.IsNullOrEmpty(concepts[i].id) || typeId == TypeId.None)
                 {
-                    flag = true;
+                    searchByName = true;
                 }
                 else
                 {
@@ -309,7 +309,7 @@ namespace ValteVik.EMC.ECP.Methods
                                 }
                                 catch
                                 {
-                                    flag = true;
+                                    searchByName = true;
                                 }
                                 break;
                             }
@@ -321,27 +321,27 @@ namespace ValteVik.EMC.ECP.Methods
                                 }
                                 catch
                                 {
-                                    flag = true;
+                                    searchByName = true;
                                 }
                                 break;
                             }
                     }
                 }
 
-                if (flag)
+                if (searchByName)
                 {
-                    if (courtesyMaps.ContainsKey(concepts[i].name))
+                    if (keysByName.ContainsKey(concepts[i].name))
                     {
-                        courtesyMaps[concepts[i].name].Add(concepts[i].key);
+                        keysByName[concepts[i].name].Add(concepts[i].key);
                     }
                     else
                     {
-                        courtesyMaps.Add(concepts[i].name, new System.Collections.Generic.List<string>() { concepts[i].key });
+                        keysByName.Add(concepts[i].name, new System.Collections.Generic.List<string>() { concepts[i].key });
                     }
                 }
             }
 
-            if (courtesyMaps.Count > 0)
+            if (keysByName.Count > 0)
             {
                 var request = new RequestSearchConceptList()
                 {
@@ -351,7 +351,7 @@ namespace ValteVik.EMC.ECP.Methods
                     Locale = locale,
                     Linguistics = 0,
                     Libs = new System.Collections.Generic.HashSet<ushort>(libs),
-                    Texts = courtesyMaps.Keys.ToList()
+                    Texts = keysByName.Keys.ToList()
                 };
 
                 var response = CoreApi.UmkbApi.Anj.SearchConceptList(request);
@@ -387,33 +387,33 @@ namespace ValteVik.EMC.ECP.Methods
                             }
                         }
 
-                        foreach (var keys in courtesyMaps.ElementAt(i).Value)
+                        foreach (var key in keysByName.ElementAt(i).Value)
                         {
                             switch (typeId)
                             {
                                 case TypeId.BigId:
                                     {
-                                        formalizationMaps[keys].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
+                                        formalizationMaps[key].id = (concept.Lib * (uint)Libs._Base + concept.Id).ToString();
 
                                         break;
                                     }
                                 default:
                                     {
-                                        formalizationMaps[keys].id = (concept.Id * 10000ul + concept.Lib).ToString();
+                                        formalizationMaps[key].id = (concept.Id * 10000ul + concept.Lib).ToString();
 
                                         break;
                                     }
                             }
 
-                            formalizationMaps[keys].name = concept.Name;
-                            formalizationMaps[keys].namesearch = courtesyMaps.ElementAt(i).Key;
-                            formalizationMaps[keys].level = concept.Idlevel;
+                            formalizationMaps[key].name = concept.Name;
+                            formalizationMaps[key].namesearch = keysByName.ElementAt(i).Key;
+                            formalizationMaps[key].level = concept.Idlevel;
 
-                            var t = ((Libs)concept.Lib).ToString();
+                            var typeName = ((Libs)concept.Lib).ToString();
 
-                            if (!t.Equals(concept.Lib.ToString()))
+                            if (!typeName.Equals(concept.Lib.ToString()))
                             {
-                                formalizationMaps[keys].type = t;
+                                formalizationMaps[key].type = typeName;
                             }
                         }
                     }
