@@ -889,8 +889,8 @@ namespace ValteVik.EMC.ECP.Methods
                 };
 
                 // The search ignores id, so encrypting it above does not affect the match.
-                var tt = GetByTableData(item);
-                if (tt == null)
+                var cached = GetByTableData(item);
+                if (cached == null)
                 {
                     // When no cached table matches, the key is the plain template id and the built
                     // item is not stored in the cache.
@@ -899,7 +899,7 @@ namespace ValteVik.EMC.ECP.Methods
                 else
                 {
                     // A cached match is returned under its own cached key, not under id.
-                    return tt;
+                    return cached;
                 }
             }
             return null;
@@ -1059,8 +1059,8 @@ namespace ValteVik.EMC.ECP.Methods
                     unit_1 = xx[id].unit_1
                 };
 
-                var tt = GetByTableData(item);
-                if (tt == null)
+                var cached = GetByTableData(item);
+                if (cached == null)
                 {
                     // When no cached table matches, the key is the plain template id and the built
                     // item is not stored in the cache.
@@ -1068,7 +1068,7 @@ namespace ValteVik.EMC.ECP.Methods
                 }
                 else
                 {
-                    return tt;
+                    return cached;
                 }
             }
             return null;
@@ -1396,7 +1396,7 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>BigId, alertcode</returns>
         public static ResponseId GetUnit(string Name, string locale)
         {
-            uint? tmp = null;
+            uint? unitId = null;
             ResponseId alertObj = new ResponseId();
             if (string.IsNullOrEmpty(Name))
             {
@@ -1420,11 +1420,11 @@ namespace ValteVik.EMC.ECP.Methods
                     // resolves to the full-name entry.
                     if (_locales[locale].UnitsId != null && _locales[locale].UnitsId.ContainsKey(Name))
                     {
-                        tmp = _locales[locale].UnitsId[Name];
+                        unitId = _locales[locale].UnitsId[Name];
                     }
                     else if (_locales[locale].UnitsShortId != null && _locales[locale].UnitsShortId.ContainsKey(Name))
                     {
-                        tmp = _locales[locale].UnitsShortId[Name];
+                        unitId = _locales[locale].UnitsShortId[Name];
                     }
                     else
                     {
@@ -1459,9 +1459,9 @@ namespace ValteVik.EMC.ECP.Methods
             }
             // value stays 0 when nothing is found, so callers must check alert and not rely on
             // value.
-            if (tmp.HasValue)
+            if (unitId.HasValue)
             {
-                alertObj.value = tmp.Value;
+                alertObj.value = unitId.Value;
             }
             return alertObj;
         }

@@ -360,9 +360,9 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                 {
                     // The list becomes the deduplicated union of both lists. Its order follows the
                     // HashSet, not the original lists.
-                    HashSet<string> d = new HashSet<string>(Target.labparams);
-                    d.UnionWith(Source.labparams);
-                    Target.labparams = d.ToList();
+                    HashSet<string> merged = new HashSet<string>(Target.labparams);
+                    merged.UnionWith(Source.labparams);
+                    Target.labparams = merged.ToList();
                 }
             }
             Target.lactation = Source.lactation;
@@ -422,9 +422,9 @@ namespace ValteVik.EMC.ECP.Methods.Patients
                                 Target.categories[i.Key] = i.Value;
                             else
                             {
-                                HashSet<string> d = new HashSet<string>(Target.categories[i.Key]);
-                                d.UnionWith(i.Value);
-                                Target.categories[i.Key] = d.ToList();
+                                HashSet<string> merged = new HashSet<string>(Target.categories[i.Key]);
+                                merged.UnionWith(i.Value);
+                                Target.categories[i.Key] = merged.ToList();
                             }
                         }
                         else
