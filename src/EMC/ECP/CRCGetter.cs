@@ -71,24 +71,24 @@ namespace ValteVik.EMC.ECP
                 EMCProtoM Head = new EMCProtoM { id = CRCConstsLib.GetID("StatusLocalis"), author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
                 Head.GenerateId();
                 EMCProtoM Disease = new EMCProtoM { id = CRCConstsLib.GetID("Disease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
-                foreach (var Hz in Pat.disease)
+                foreach (var concept in Pat.disease)
                 {
                     // ConceptToSubj returns null for a non-numeric concept id, and that concept is
                     // left out of subjects.
-                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) Disease.subjects.Add(s);
+                    if (ConceptToSubj(concept, status: 1.0) is EMCSubject s) Disease.subjects.Add(s);
                 }
             Disease.GenerateId();
                 EMCProtoM CoDisease = new EMCProtoM { id = CRCConstsLib.GetID("CoDisease"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
-                foreach (var Hz in Pat.co_disease)
+                foreach (var concept in Pat.co_disease)
                 {
-                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) CoDisease.subjects.Add(s);
+                    if (ConceptToSubj(concept, status: 1.0) is EMCSubject s) CoDisease.subjects.Add(s);
                 }
             CoDisease.GenerateId();
 
                 EMCProtoM Allergy = new EMCProtoM { id = CRCConstsLib.GetID("AllergycStatus"), header = Head._id, author = CRCConstsLib.GetIdFromL(CL.doctor_id).Value, lpu = CRCConstsLib.GetIdFromL(CL.clinic_id), patient = CRCConstsLib.GetIdFromL(Pat.id).Value, time = DateTime.UtcNow };
-                foreach (var Hz in Pat.allergy)
+                foreach (var concept in Pat.allergy)
                 {
-                    if (ConceptToSubj(Hz, status: 1.0) is EMCSubject s) Allergy.subjects.Add(s);
+                    if (ConceptToSubj(concept, status: 1.0) is EMCSubject s) Allergy.subjects.Add(s);
                 }
             Allergy.GenerateId();
 
@@ -167,19 +167,19 @@ namespace ValteVik.EMC.ECP
             return (AC, ActiveCRs);
         }
 
-        public static EMCFact ClinRecNodeToFuckt(string ss, ClinRecNode ii)
+        public static EMCFact ClinRecNodeToFuckt(string key, ClinRecNode node)
         {
-            EMCFact EF = new EMCFact { value_a=ii.efficiency,value_b=ii.warning,value_c=ii.trust};
-                EF.AddValue("key", ss);
-                EF.AddValue("name", ii.name);
-            EF.AddValue("parents", ii.parents );
+            EMCFact EF = new EMCFact { value_a=node.efficiency,value_b=node.warning,value_c=node.trust};
+                EF.AddValue("key", key);
+                EF.AddValue("name", node.name);
+            EF.AddValue("parents", node.parents );
             // childs is copied into a list for storage, and a null set throws here. On load it
             // becomes a HashSet again.
-            EF.AddValue("childs", new List<string>(ii.childs));
-            EF.AddValue("type", ii.type);
-            EF.AddValue("comment", ii.comment);
-            EF.AddValue("schedulepreset", ii.schedulepreset);
-            EF.AddValue("intervalpreset", ii.intervalpreset);
+            EF.AddValue("childs", new List<string>(node.childs));
+            EF.AddValue("type", node.type);
+            EF.AddValue("comment", node.comment);
+            EF.AddValue("schedulepreset", node.schedulepreset);
+            EF.AddValue("intervalpreset", node.intervalpreset);
             return EF;
         }
         public static (string,ClinRecNode) FucktToClinRecNode( EMCFact EF)
@@ -203,18 +203,18 @@ namespace ValteVik.EMC.ECP
                 Vl.childs = new HashSet<string>(CHDS);
             return (key, Vl);
         }
-        public static EMCFact PersonalizationItemToFuckt(string ss, PersonalizationItem ii)
+        public static EMCFact PersonalizationItemToFuckt(string key, PersonalizationItem item)
         {
             // value is written to both value_a and value_1. The reader takes it from value_a.
-            EMCFact EF = new EMCFact { value_a=ii.value,value_b=ii.sort};
-            EF.AddValue("key",ss );
-            if (ii.type != null)
-                EF.AddValue("type", ii.type);
-            if (ii.parent != null)
-                EF.AddValue("parent", ii.parent);
+            EMCFact EF = new EMCFact { value_a=item.value,value_b=item.sort};
+            EF.AddValue("key",key );
+            if (item.type != null)
+                EF.AddValue("type", item.type);
+            if (item.parent != null)
+                EF.AddValue("parent", item.parent);
             // page goes to column, sort to row and type to field. FucktToPersonalizationItem reads
             // type back from field, not from the "type" key.
-            var ValTmp = new EMCValTab { unit_1 = ii.unitid, value_1 = ii.value, column = ii.page, row = ii.sort, field = ii.type };
+            var ValTmp = new EMCValTab { unit_1 = item.unitid, value_1 = item.value, column = item.page, row = item.sort, field = item.type };
             EF.valueTable = new List<EMCValTab>() { ValTmp };
             return EF;
         }
@@ -240,21 +240,21 @@ namespace ValteVik.EMC.ECP
             else
                 return (key, null);
         }
-        public static EMCSubject ConceptToSubj(Concept Hz,uint? parent=null,double? status=null)
+        public static EMCSubject ConceptToSubj(Concept concept,uint? parent=null,double? status=null)
         {
             EMCSubject Cov = null;
             ulong TryIDx = 0;
-            if (ulong.TryParse(Hz.id,out TryIDx))
+            if (ulong.TryParse(concept.id,out TryIDx))
             {
-                Cov = new EMCSubject { id = TryIDx, level = Hz.level, status = status };
-                if (Hz.name != null && Hz.name != string.Empty)
+                Cov = new EMCSubject { id = TryIDx, level = concept.level, status = status };
+                if (concept.name != null && concept.name != string.Empty)
                 {
-                    Cov.AddValue("Disease", Hz.name);
+                    Cov.AddValue("Disease", concept.name);
                 }
-                if (Hz.fpid != null && Hz.fpid != String.Empty)
+                if (concept.fpid != null && concept.fpid != String.Empty)
                 {
                     // A non-empty fpid that isn't numeric throws on .Value.
-                    Cov.facts.Add(new EMCFact { id = CRCConstsLib.GetIdFromS(Hz.fpid).Value, level = 3004 });
+                    Cov.facts.Add(new EMCFact { id = CRCConstsLib.GetIdFromS(concept.fpid).Value, level = 3004 });
                 }
 
                 return Cov;
@@ -309,12 +309,12 @@ namespace ValteVik.EMC.ECP
 
         public static ulong GetID(string Key)
         {
-            ulong ppp = 0;
+            ulong typeId = 0;
             // An unknown key gives 0 instead of throwing, so a misspelt key silently produces type
             // 0.
-            if (HZ.TryGetValue(Key, out ppp))
+            if (HZ.TryGetValue(Key, out typeId))
             {
-                return ppp;
+                return typeId;
 
             }
             else
@@ -323,35 +323,35 @@ namespace ValteVik.EMC.ECP
 
         public static ulong? GetIdFromLold(string val)
         {
-            ulong sss = 0;
+            ulong number = 0;
 
-            if (ulong.TryParse(val, out sss))
+            if (ulong.TryParse(val, out number))
             {
                 // Keeps the last seven digits, so 123456789 gives 3456789.
-                return sss % 10000000;
+                return number % 10000000;
             }
             return null;
         }
         public static ulong? GetIdFromL(string val)
         {
-            ulong sss = 0;
-            if (ulong.TryParse(val, out sss))
+            ulong number = 0;
+            if (ulong.TryParse(val, out number))
             {
                 // Drops the last four digits, so 12345678 gives 1234. Empty, negative, non-numeric
                 // or overflowing input gives null.
-                ulong Rem = sss % 10000;
-                return (sss - Rem) / 10000;
+                ulong Rem = number % 10000;
+                return (number - Rem) / 10000;
             }
             return null;
         }
 
         public static ulong? GetIdFromS(string val)
         {
-            ulong sss = 0;
+            ulong number = 0;
 
-            if (ulong.TryParse(val, out sss))
+            if (ulong.TryParse(val, out number))
             {
-                return sss;
+                return number;
             }
             return null;
         }
