@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using UMKBCoreAPI.Models.Api.Responses;
 using UMKBCryptography;
+using ValteVik.EMC.ECP.ECPConstants.Enums;
 
 /// <summary>
 /// Кеширование журнала доз медикаментов
@@ -179,7 +180,7 @@ namespace ValteVik.EMC.ECP.Methods
                         // The group is the leading digits of the id by integer division, for
                         // example 560000387 / 10000000 = 56, and it alone decides which
                         // dictionaries an item goes into.
-                        uint Group = item.IdB / 10000000;
+                        uint Group = item.IdB / (uint)Libs._Base;
                         switch (Group)
                         {
                             case 69:
@@ -198,14 +199,14 @@ namespace ValteVik.EMC.ECP.Methods
                                 // Units and messages are keyed by the remainder, for example
                                 // 560000387 % 10000000 = 387, so GetUnit and GetMess take this
                                 // short id, while GetLF and GetDrugMethods take the full id.
-                                bigId = item.IdB % 10000000;
+                                bigId = item.IdB % (uint)Libs._Base;
                                 // The full id is kept here because the short-name request below
                                 // needs full ids.
                                 units.Add(item.IdB);
                                 break;
                             case 71:
                                 dInId = localeItems.IdMessage;
-                                bigId = item.IdB % 10000000;
+                                bigId = item.IdB % (uint)Libs._Base;
                                 break;
                         }
                         // When two ids share a name, the first one seen keeps the name-to-id entry
@@ -252,7 +253,7 @@ namespace ValteVik.EMC.ECP.Methods
                                     {
                                         // This uses the same remainder as IdUnits, so GetUnit
                                         // finds the full name and the short name under one id.
-                                        var key = unitBigIdList[i] % 10000000;
+                                        var key = unitBigIdList[i] % (uint)Libs._Base;
                                         if (!localeItems.UnitsShortId.ContainsKey(nameResult.NamesShort[i]))
                                         {
                                             localeItems.UnitsShortId.Add(nameResult.NamesShort[i], key);
@@ -618,7 +619,7 @@ namespace ValteVik.EMC.ECP.Methods
                         {
                             // The first match in the dictionary's enumeration order wins; null is
                             // returned when nothing matches or an exception occurs.
-                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key.ToString(),
+                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key,
                                                                             kvp.Value.Select(x => x).ToList());
                             break;
                         }
@@ -672,7 +673,7 @@ namespace ValteVik.EMC.ECP.Methods
                         }
                         if (correct)
                         {
-                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key.ToString(),
+                            pair = new KeyValuePair<string, List<ScheduleItem>>(kvp.Key,
                                                                                 kvp.Value.Select(x => x).ToList());
                             break;
                         }
@@ -723,7 +724,7 @@ namespace ValteVik.EMC.ECP.Methods
                     }
 
                     // Перемещение имен в кэш
-                    Alert alert = SetCacheNames(responseUMKB.Names, "ru");
+                    SetCacheNames(responseUMKB.Names, "ru");
 
                     // Удаление головного элемента - класса
                     responseUMKB.Graph.RemoveAt(0);
@@ -888,8 +889,8 @@ namespace ValteVik.EMC.ECP.Methods
                 };
 
                 // The search ignores id, so encrypting it above does not affect the match.
-                var tt = GetByTableData(item);
-                if (tt == null)
+                var cached = GetByTableData(item);
+                if (cached == null)
                 {
                     // When no cached table matches, the key is the plain template id and the built
                     // item is not stored in the cache.
@@ -898,7 +899,7 @@ namespace ValteVik.EMC.ECP.Methods
                 else
                 {
                     // A cached match is returned under its own cached key, not under id.
-                    return tt;
+                    return cached;
                 }
             }
             return null;
@@ -941,7 +942,7 @@ namespace ValteVik.EMC.ECP.Methods
                 responseUMKB.Graph.RemoveAt(0);
 
                 // Перемещение имен в кэш
-                Alert alert = SetCacheNames(responseUMKB.Names, locale);
+                SetCacheNames(responseUMKB.Names, locale);
 
                 // Сбор данных по графу
                 HashSet<uint> bigIds = new HashSet<uint>();
@@ -1058,8 +1059,8 @@ namespace ValteVik.EMC.ECP.Methods
                     unit_1 = xx[id].unit_1
                 };
 
-                var tt = GetByTableData(item);
-                if (tt == null)
+                var cached = GetByTableData(item);
+                if (cached == null)
                 {
                     // When no cached table matches, the key is the plain template id and the built
                     // item is not stored in the cache.
@@ -1067,7 +1068,7 @@ namespace ValteVik.EMC.ECP.Methods
                 }
                 else
                 {
-                    return tt;
+                    return cached;
                 }
             }
             return null;
@@ -1395,7 +1396,7 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>BigId, alertcode</returns>
         public static ResponseId GetUnit(string Name, string locale)
         {
-            uint? tmp = null;
+            uint? unitId = null;
             ResponseId alertObj = new ResponseId();
             if (string.IsNullOrEmpty(Name))
             {
@@ -1419,11 +1420,11 @@ namespace ValteVik.EMC.ECP.Methods
                     // resolves to the full-name entry.
                     if (_locales[locale].UnitsId != null && _locales[locale].UnitsId.ContainsKey(Name))
                     {
-                        tmp = _locales[locale].UnitsId[Name];
+                        unitId = _locales[locale].UnitsId[Name];
                     }
                     else if (_locales[locale].UnitsShortId != null && _locales[locale].UnitsShortId.ContainsKey(Name))
                     {
-                        tmp = _locales[locale].UnitsShortId[Name];
+                        unitId = _locales[locale].UnitsShortId[Name];
                     }
                     else
                     {
@@ -1458,9 +1459,9 @@ namespace ValteVik.EMC.ECP.Methods
             }
             // value stays 0 when nothing is found, so callers must check alert and not rely on
             // value.
-            if (tmp.HasValue)
+            if (unitId.HasValue)
             {
-                alertObj.value = tmp.Value;
+                alertObj.value = unitId.Value;
             }
             return alertObj;
         }
