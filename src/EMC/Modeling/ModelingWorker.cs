@@ -506,45 +506,45 @@ namespace ValteVik.EMC.Modeling
                     {
                         UDP.Modeling.Add(ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru"));
                     }
-                    var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+                    var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
 
                     if (Cr.creator == null && !string.IsNullOrEmpty(Cr.creatorsCode))
-						Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
+						Cr.creator = response.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
 
 					if (Cr.clinic == null)
-                        Cr.clinic = L.Result?.Logs.Find(x => x.Lib == 121)?.Id.ToString();
+                        Cr.clinic = response.Result?.Logs.Find(x => x.Lib == 121)?.Id.ToString();
                    
                     ComboMis combo = new ComboMis(Cr);
-                    combo.id =L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
-                    var response = JsonConvert.SerializeObject(L);
-                    if (L.Result != null)
+                    combo.id =response.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                    var json = JsonConvert.SerializeObject(response);
+                    if (response.Result != null)
                     {
-                        if (L.Result.TotalError == 0)
+                        if (response.Result.TotalError == 0)
                         {
-                            if (L.Alert == null)
+                            if (response.Alert == null)
                             {
-                                L.Alert = new Alert();
+                                response.Alert = new Alert();
                             }
-                            L.Alert.Ok();
+                            response.Alert.Ok();
                         }
                         else
                         {
-                            if (L.Alert == null)
+                            if (response.Alert == null)
                             {
-                                L.Alert = new Alert();
+                                response.Alert = new Alert();
                             }
-                            L.Alert.InternalError(null, true);
+                            response.Alert.InternalError(null, true);
                         }
                     }
                     else
                     {
-                        if (L.Alert == null)
+                        if (response.Alert == null)
                         {
-                            L.Alert = new Alert();
+                            response.Alert = new Alert();
                         }
-                        L.Alert.InternalError("ModError", true);
+                        response.Alert.InternalError("ModError", true);
                     }
-                    return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
+                    return new FavouritesResult<ComboMis> { Alert = response.Alert, Result = combo };
 
                 }
                 else
@@ -586,44 +586,44 @@ namespace ValteVik.EMC.Modeling
                                 UDP.Modeling.Add(ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru"));
                             }
 
-                            var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                            var idpat = L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                            var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+                            var idpat = response.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                             if (Cr.creator == null && !string.IsNullOrEmpty(Cr.creatorsCode))
-                                Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString(); 
+                                Cr.creator = response.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString(); 
                             if (Cr.clinic == null)
-                                Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
+                                Cr.clinic = response.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
                             ComboMis combo = new ComboMis(Cr);
                             combo.id = idpat; 
 
 
-                            if (L.Result != null)
+                            if (response.Result != null)
                             {
-                                if (L.Result.TotalError == 0)
+                                if (response.Result.TotalError == 0)
                                 {
-                                    if (L.Alert == null)
+                                    if (response.Alert == null)
                                     {
-                                        L.Alert = new Alert();
+                                        response.Alert = new Alert();
                                     }
-                                    L.Alert.Ok();
+                                    response.Alert.Ok();
                                 }
                                 else
                                 {
-                                    if (L.Alert == null)
+                                    if (response.Alert == null)
                                     {
-                                        L.Alert = new Alert();
+                                        response.Alert = new Alert();
                                     }
-                                    L.Alert.InternalError(null, true);
+                                    response.Alert.InternalError(null, true);
                                 }
                             }
                             else
                             {
-                                if (L.Alert == null)
+                                if (response.Alert == null)
                                 {
-                                    L.Alert = new Alert();
+                                    response.Alert = new Alert();
                                 }
-                                L.Alert.InternalError("ModError", true);
+                                response.Alert.InternalError("ModError", true);
                             }
-							return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
+							return new FavouritesResult<ComboMis> { Alert = response.Alert, Result = combo };
 						}
                         else if (Cr.clinic != null && GetLibId(Cr.clinic, out cliniId) && Cr.id != null && GetLibId(Cr.id, out var patid))
                         {
@@ -646,46 +646,46 @@ namespace ValteVik.EMC.Modeling
                                         UDP.Modeling.Add(ModelingHelper.CrChildName(frcreator, Cr.creatorsName, "name", "ru"));
                                     }
 
-                                var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                                var idpat1 = L.Result?.Logs.Find(x => x != null && x.Lib == 119);
+                                var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+                                var idpat1 = response.Result?.Logs.Find(x => x != null && x.Lib == 119);
                                 // No patient row is sent in this branch, so when the logs hold no
                                 // lib 119 entry, the id falls back to the caller's Cr.id.
                                 string id = idpat1 != null ? idpat1.Id.ToString() : Cr.id;
                                 if (Cr.creator == null && Cr.creatorsCode!=null)
-                                    Cr.creator = L.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
+                                    Cr.creator = response.Result?.Logs.Find(x => x.Lib == 120)?.Id.ToString();
                                 if (Cr.clinic == null)
-                                    Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
+                                    Cr.clinic = response.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
 
                                 ComboMis combo = new ComboMis(Cr);
                                 combo.id = id; 
-                                if (L.Result != null)
+                                if (response.Result != null)
                                 {
-                                    if (L.Result.TotalError == 0)
+                                    if (response.Result.TotalError == 0)
                                     {
-                                        if (L.Alert == null)
+                                        if (response.Alert == null)
                                         {
-                                            L.Alert = new Alert();
+                                            response.Alert = new Alert();
                                         }
-                                        L.Alert.Ok();
+                                        response.Alert.Ok();
                                     }
                                     else
                                     {
-                                        if (L.Alert == null)
+                                        if (response.Alert == null)
                                         {
-                                            L.Alert = new Alert();
+                                            response.Alert = new Alert();
                                         }
-                                        L.Alert.InternalError(null, true);
+                                        response.Alert.InternalError(null, true);
                                     }
                                 }
                                 else
                                 {
-                                    if (L.Alert == null)
+                                    if (response.Alert == null)
                                     {
-                                        L.Alert = new Alert();
+                                        response.Alert = new Alert();
                                     }
-                                    L.Alert.InternalError("ModError", true);
+                                    response.Alert.InternalError("ModError", true);
                                 }
-								return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = combo };
+								return new FavouritesResult<ComboMis> { Alert = response.Alert, Result = combo };
 							}
                             else return new FavouritesResult<ComboMis> { Alert = new Alert { Code = "500", Message = "Make doctor" }, Result = new ComboMis(Cr) };
                         }
@@ -716,40 +716,40 @@ namespace ValteVik.EMC.Modeling
                                 UDP.Modeling.Add(ModelingHelper.CrChildName(frpat, Cr.name, "name", "ru"));
                             }
 
-                            var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
-                            var idpat = L.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
+                            var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+                            var idpat = response.Result?.Logs.Find(x => x.Lib == 119)?.Id.ToString();
                             if (Cr.creator == null && Cr.creatorsCode != null)
-                                Cr.creator = L.Result.Logs.Find(x => x.Lib == 120).Id.ToString();
+                                Cr.creator = response.Result.Logs.Find(x => x.Lib == 120).Id.ToString();
                             if (Cr.clinic == null)
-                                Cr.clinic = L.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
-                            if (L.Result != null)
+                                Cr.clinic = response.Result.Logs.Find(x => x.Lib == 121).Id.ToString();
+                            if (response.Result != null)
                             {
-                                if (L.Result.TotalError == 0)
+                                if (response.Result.TotalError == 0)
                                 {
-                                    if (L.Alert == null)
+                                    if (response.Alert == null)
                                     {
-                                        L.Alert = new Alert();
+                                        response.Alert = new Alert();
                                     }
-                                    L.Alert.Ok();
+                                    response.Alert.Ok();
                                 }
                                 else
                                 {
-                                    if (L.Alert == null)
+                                    if (response.Alert == null)
                                     {
-                                        L.Alert = new Alert();
+                                        response.Alert = new Alert();
                                     }
-                                    L.Alert.InternalError(null, true);
+                                    response.Alert.InternalError(null, true);
                                 }
                             }
                             else
                             {
-                                if (L.Alert == null)
+                                if (response.Alert == null)
                                 {
-                                    L.Alert = new Alert();
+                                    response.Alert = new Alert();
                                 }
-                                L.Alert.InternalError("ModError", true);
+                                response.Alert.InternalError("ModError", true);
                             }
-                            var crt = new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
+                            var crt = new FavouritesResult<ComboMis> { Alert = response.Alert, Result = new ComboMis(Cr) };
                             crt.Result.id = idpat;
                             return crt;
                         }
@@ -892,56 +892,56 @@ namespace ValteVik.EMC.Modeling
                 }
 
                 /*cвязи_конец*/
-                var L = CoreApi.UmkbApi.Umkb.Modeling(UDP);
+                var response = CoreApi.UmkbApi.Umkb.Modeling(UDP);
                
 
                 // New identifiers are combined with their lib number through IdConverter before
                 // being written back into Cr. ComboMis(Cr) therefore returns the ids of existing
                 // and new records in one form.
-                if (createpatient && L.Result?.Logs.Find(x => x.Lib == 119) is LogReport newpat) Cr.id = IdConverter.GetUlongId(119,newpat.Id).ToString();
-                if (createdoctor && L.Result?.Logs.Find(x => x.Lib == 120) is LogReport newdoc) Cr.creator = IdConverter.GetUlongId(120, newdoc.Id).ToString();
-                if (createclinic && L.Result?.Logs.Find(x => x.Lib == 121) is LogReport newclin) Cr.clinic = IdConverter.GetUlongId(121, newclin.Id).ToString();
+                if (createpatient && response.Result?.Logs.Find(x => x.Lib == 119) is LogReport newpat) Cr.id = IdConverter.GetUlongId(119,newpat.Id).ToString();
+                if (createdoctor && response.Result?.Logs.Find(x => x.Lib == 120) is LogReport newdoc) Cr.creator = IdConverter.GetUlongId(120, newdoc.Id).ToString();
+                if (createclinic && response.Result?.Logs.Find(x => x.Lib == 121) is LogReport newclin) Cr.clinic = IdConverter.GetUlongId(121, newclin.Id).ToString();
 
-                if (L.Result != null)
+                if (response.Result != null)
                 {
-                    if (L.Result.TotalError == 0)
+                    if (response.Result.TotalError == 0)
                     {
-                        if (L.Alert == null)
+                        if (response.Alert == null)
                         {
-                            L.Alert = new Alert();
+                            response.Alert = new Alert();
                         }
-                        L.Alert.Ok();
+                        response.Alert.Ok();
                     }
                     else
                     {
-                        if (L.Alert == null)
+                        if (response.Alert == null)
                         {
-                            L.Alert = new Alert();
+                            response.Alert = new Alert();
                         }
-                        L.Alert.InternalError(null, true);
+                        response.Alert.InternalError(null, true);
                         StringBuilder sb = new StringBuilder();
                         // On failure, the alert message lists only the log entries whose Result is
                         // false, one "ERROR:" line each. This replaces any message set by
                         // InternalError.
-                        foreach (var log in L.Result.Logs)
+                        foreach (var log in response.Result.Logs)
                         {
                             if (!log.Result)
                             {
                                 sb.Append("ERROR: "+log.Coment+"; "+Environment.NewLine);
                             }
                         }
-                        L.Alert.Message = sb.ToString();
+                        response.Alert.Message = sb.ToString();
                     }
                 }
                 else
                 {
-                    if (L.Alert == null)
+                    if (response.Alert == null)
                     {
-                        L.Alert = new Alert();
+                        response.Alert = new Alert();
                     }
-                    L.Alert.InternalError("ModError", true);
+                    response.Alert.InternalError("ModError", true);
                 }
-                return new FavouritesResult<ComboMis> { Alert = L.Alert, Result = new ComboMis(Cr) };
+                return new FavouritesResult<ComboMis> { Alert = response.Alert, Result = new ComboMis(Cr) };
             }
             else
             {
