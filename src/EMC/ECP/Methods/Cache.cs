@@ -822,9 +822,9 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>успешность</returns>
         public static bool ContainsXDuration(uint id)
         {
-            var xx = XDuration;
-            if (xx == null) return false;
-            return xx.ContainsKey(id.ToString());
+            var durations = XDuration;
+            if (durations == null) return false;
+            return durations.ContainsKey(id.ToString());
         }
 
         /// <summary>
@@ -834,9 +834,9 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>успешность</returns>
         public static bool ContainsXDuration(string id)
         {
-            var xx = XDuration;
-            if (xx == null) return false;
-            return xx.ContainsKey(id);
+            var durations = XDuration;
+            if (durations == null) return false;
+            return durations.ContainsKey(id);
         }
 
         /// <summary>
@@ -848,19 +848,19 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>данные</returns>
         public static ScheduleItem GetTableXDuration(string id, double value, Encryptor service)
         {
-            var xx = XDuration;
-            if (xx == null) return null;
-            if (xx.ContainsKey(id) && xx[id] != null)
+            var durations = XDuration;
+            if (durations == null) return null;
+            if (durations.ContainsKey(id) && durations[id] != null)
             {
                 // The template value is scaled by the argument, for example value_1 2 with value 3
                 // gives 6. The returned id is encrypted through service, and null is returned for
                 // an unknown id.
                 return new ScheduleItem()
                 {
-                    id = service.EncryptString(xx[id].id),
-                    type = xx[id].type,
-                    value_1 = xx[id].value_1 * value,
-                    unit_1 = xx[id].unit_1
+                    id = service.EncryptString(durations[id].id),
+                    type = durations[id].type,
+                    value_1 = durations[id].value_1 * value,
+                    unit_1 = durations[id].unit_1
                 };
             }
             return null;
@@ -876,16 +876,16 @@ namespace ValteVik.EMC.ECP.Methods
         public static KeyValuePair<string, List<ScheduleItem>>?
         GetTableXDurationCheckPrimitive(string id, double value, Encryptor service)
         {
-            var xx = XDuration;
-            if (xx == null) return null;
-            if (xx.ContainsKey(id) && xx[id] != null)
+            var durations = XDuration;
+            if (durations == null) return null;
+            if (durations.ContainsKey(id) && durations[id] != null)
             {
                 ScheduleItem item = new ScheduleItem()
                 {
-                    id = service.EncryptString(xx[id].id),
-                    type = xx[id].type,
-                    value_1 = xx[id].value_1 * value,
-                    unit_1 = xx[id].unit_1
+                    id = service.EncryptString(durations[id].id),
+                    type = durations[id].type,
+                    value_1 = durations[id].value_1 * value,
+                    unit_1 = durations[id].unit_1
                 };
 
                 // The search ignores id, so encrypting it above does not affect the match.
@@ -994,8 +994,8 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>успешность</returns>
         public static bool ContainsXFreq(uint id, string locale)
         {
-            var xx = XFreq(locale);
-            return xx.ContainsKey(id.ToString());
+            var frequencies = XFreq(locale);
+            return frequencies.ContainsKey(id.ToString());
         }
 
         /// <summary>
@@ -1006,8 +1006,8 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>успешность</returns>
         public static bool ContainsXFreq(string id, string locale)
         {
-            var xx = XFreq(locale);
-            return xx.ContainsKey(id);
+            var frequencies = XFreq(locale);
+            return frequencies.ContainsKey(id);
         }
 
         /// <summary>
@@ -1020,17 +1020,17 @@ namespace ValteVik.EMC.ECP.Methods
         /// <returns>данные</returns>
         public static ScheduleItem GetTableXFreq(string id, double value, Encryptor service, string locale)
         {
-            var xx = XFreq(locale);
-            if (xx.ContainsKey(id) && xx[id] != null)
+            var frequencies = XFreq(locale);
+            if (frequencies.ContainsKey(id) && frequencies[id] != null)
             {
                 // Scaling works as in GetTableXDuration, for example value_1 1 with value 4 gives
                 // 4.
                 return new ScheduleItem()
                 {
-                    id = service.EncryptString(xx[id].id),
-                    type = xx[id].type,
-                    value_1 = xx[id].value_1 * value,
-                    unit_1 = xx[id].unit_1
+                    id = service.EncryptString(frequencies[id].id),
+                    type = frequencies[id].type,
+                    value_1 = frequencies[id].value_1 * value,
+                    unit_1 = frequencies[id].unit_1
                 };
             }
             return null;
@@ -1048,15 +1048,15 @@ namespace ValteVik.EMC.ECP.Methods
         public static KeyValuePair<string, List<ScheduleItem>>?
         GetTableXFreqCheckPrimitive(string id, double value, Encryptor service, string locale)
         {
-            var xx = Cache.XFreq(locale);
-            if (xx.ContainsKey(id) && xx[id] != null)
+            var frequencies = Cache.XFreq(locale);
+            if (frequencies.ContainsKey(id) && frequencies[id] != null)
             {
                 ScheduleItem item = new ScheduleItem()
                 {
-                    id = service.EncryptString(xx[id].id),
-                    type = xx[id].type,
-                    value_1 = xx[id].value_1 * value,
-                    unit_1 = xx[id].unit_1
+                    id = service.EncryptString(frequencies[id].id),
+                    type = frequencies[id].type,
+                    value_1 = frequencies[id].value_1 * value,
+                    unit_1 = frequencies[id].unit_1
                 };
 
                 var cached = GetByTableData(item);
