@@ -25,7 +25,7 @@ namespace ValteVik.EMC
     public class PatWriter
     {
         [Obsolete("This method is obsolete. Call CallNewMethod instead.", true)]
-        public ValteVik.EMC.Responses.ResponseСrObj CreatePatientMod(ValteVik.EMC.Requests.CrObj Oo, string KeyMod, string URL, out string id)
+        public ValteVik.EMC.Responses.ResponseСrObj CreatePatientMod(ValteVik.EMC.Requests.CrObj Cr, string KeyMod, string URL, out string id)
         {
             var Rm = new UMKBCoreAPI.Models.Api.Requests.RequestModeling() { Key = KeyMod, Mode = 1, Cache = true };
             int Key = 0;
@@ -38,17 +38,17 @@ namespace ValteVik.EMC
             UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB newNameObj = null;
             UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB BelCreatorFields = null;
 
-            if (Oo.creator != null)
+            if (Cr.creator != null)
             {
                 // If creator is absent or not a number, creatorLRID stays 0 and the branch that
                 // builds a new name object below runs instead of linking to an existing creator.
-                if (ulong.TryParse(Oo.creator, out creatorLRID))
+                if (ulong.TryParse(Cr.creator, out creatorLRID))
                     libIdU = ValteVik.EMC.ClassLib.CmmnMethods.IdLib.GetLibId(creatorLRID);
             }
 
-            if (Oo.userid != null)
+            if (Cr.userid != null)
             {
-                if (ulong.TryParse(Oo.userid, out UserLRID))
+                if (ulong.TryParse(Cr.userid, out UserLRID))
                     libId = ValteVik.EMC.ClassLib.CmmnMethods.IdLib.GetLibId(UserLRID);
             }
 
@@ -72,7 +72,7 @@ namespace ValteVik.EMC
                     Model = "names",
                     Field = "name",
                     Lang = "ru",
-                    Text = Oo.username,
+                    Text = Cr.username,
                     CsvMasterId = newNameObj.CsvId
                 };
 
@@ -80,22 +80,22 @@ namespace ValteVik.EMC
                 Rm.Modeling.AddRange(new List<UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB>() { newNameObj, BelS, CObjNameChange });
             }
             var ObjCreatorFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Model = "bel", Mode = 0, Lib = 119, Level = "3001", CsvId = (Key++).ToString() };
-            if (Oo.bdate != null)
+            if (Cr.bdate != null)
             {
-                var d1 = (long)Oo.bdate;
+                var d1 = (long)Cr.bdate;
                 var cdate = Int64ToDateTime(d1);
                 var Fbdate = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB { Action = "add", Mode = 3, Model = "date", Value = cdate.ToString("yyyy-MM-dd HH:mm:ss"), Lib = 120, Field = "date_birth" };
                 Rm.Modeling.Add(Fbdate);
                 // The name is fio, birth date and email joined by '|'. For example, fio "A B", a
                 // birth date of 5 March 1990 and email "x@y" give "A B|05_03_1990|x@y". The date
                 // is the local-time value from Int64ToDateTime.
-                Oo.name = Oo.fio + "|" + cdate.ToString("dd_MM_yyyy") + "|" + Oo.email;
+                Cr.name = Cr.fio + "|" + cdate.ToString("dd_MM_yyyy") + "|" + Cr.email;
             }
             else
             {
                 // Without a birth date the empty middle field is kept, so the name still has three
                 // '|'-separated parts: "fio||email".
-                Oo.name = Oo.fio + "||" + Oo.email;
+                Cr.name = Cr.fio + "||" + Cr.email;
             }
 
             //Определение принадлежности объекта
@@ -133,7 +133,7 @@ namespace ValteVik.EMC
                 Mode = 3,
                 Model = "names",
                 Lib = ObjCreatorFields.Lib,
-                Text = Oo.name
+                Text = Cr.name
             };
             // A non-zero Id means the object already exists and is referenced directly. Otherwise
             // the name is tied to the record added in the same request through its CsvId.
@@ -141,14 +141,14 @@ namespace ValteVik.EMC
             Rm.Modeling.AddRange(new List<UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB>() { ObjCreatorFields, BelCreatorFields, CCreateOFields });
 
             //Загрузка ФИО
-            if (Oo.fio != null && Oo.fio != String.Empty)
+            if (Cr.fio != null && Cr.fio != String.Empty)
             {
                 var FioOFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB
                 {
                     Action = "add",
                     Model = "varchar",
                     Mode = 3,
-                    Value = Oo.fio,
+                    Value = Cr.fio,
                     Field = "full_name",
                     Lib = 119
                 };
@@ -157,14 +157,14 @@ namespace ValteVik.EMC
             }
 
             //Загрузка EMail
-            if (Oo.email != null && Oo.email != String.Empty)
+            if (Cr.email != null && Cr.email != String.Empty)
             {
                 var EmailOFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB
                 {
                     Action = "add",
                     Model = "varchar",
                     Mode = 3,
-                    Value = Oo.email,
+                    Value = Cr.email,
                     Field = "email",
                     Lib = 119
                 };
@@ -173,14 +173,14 @@ namespace ValteVik.EMC
             }
 
             //Загрузка СНИЛС
-            if (Oo.snils != null && Oo.snils != String.Empty)
+            if (Cr.snils != null && Cr.snils != String.Empty)
             {
                 var EmailOFields = new UMKBCoreAPI.Models.Api.Requests.Shared.FieldsUMKB
                 {
                     Action = "add",
                     Model = "varchar",
                     Mode = 3,
-                    Value = Oo.snils != null ? Oo.snils : "",
+                    Value = Cr.snils != null ? Cr.snils : "",
                     Field = "snils",
                     Lib = 119
                 };
@@ -190,9 +190,9 @@ namespace ValteVik.EMC
 
             List<ushort> BelongType = new List<ushort> { 121, 120 };
 
-            if (Oo.links != null)
+            if (Cr.links != null)
             {
-                foreach (var linkstr in Oo.links)
+                foreach (var linkstr in Cr.links)
                 {
                     ulong LinkedObject;
                     if (ulong.TryParse(linkstr, out LinkedObject))
