@@ -211,24 +211,24 @@ namespace ValteVik.EMC.ClassLib
         /// Efficiency, warning and trust go into value_a to value_c, and everything else is stored
         /// as named values. FucktToClinRecNode reads both back.
         /// </summary>
-        public static EMCFact ClinRecNodeToFuckt(string ss, ClinRecNode ii)
+        public static EMCFact ClinRecNodeToFuckt(string key, ClinRecNode node)
         {
             var fact = new EMCFact
             {
-                value_a = ii.efficiency,
-                value_b = ii.warning,
-                value_c = ii.trust
+                value_a = node.efficiency,
+                value_b = node.warning,
+                value_c = node.trust
             };
-            fact.AddValue("key", ss);
-            fact.AddValue("name", ii.name);
-            fact.AddValue("parents", ii.parents);
+            fact.AddValue("key", key);
+            fact.AddValue("name", node.name);
+            fact.AddValue("parents", node.parents);
             // The child set is copied into a list before storing; it becomes a HashSet again on
             // load, and a missing list leaves childs unset.
-            fact.AddValue("childs", new List<string>(ii.childs));
-            fact.AddValue("type", ii.type);
-            fact.AddValue("comment", ii.comment);
-            fact.AddValue("schedulepreset", ii.schedulepreset);
-            fact.AddValue("intervalpreset", ii.intervalpreset);
+            fact.AddValue("childs", new List<string>(node.childs));
+            fact.AddValue("type", node.type);
+            fact.AddValue("comment", node.comment);
+            fact.AddValue("schedulepreset", node.schedulepreset);
+            fact.AddValue("intervalpreset", node.intervalpreset);
             return fact;
         }
         public static (string idee, ClinRecNode node) FucktToClinRecNode(EMCFact EF)
@@ -255,25 +255,25 @@ namespace ValteVik.EMC.ClassLib
         /// The item's value and sort are stored twice: in value_a/value_b and again in the value
         /// table. Loading reads value_a, and takes sort from the table row.
         /// </summary>
-        public static EMCFact PersonalizationItemToFuckt(string ss, PersonalizationItem ii)
+        public static EMCFact PersonalizationItemToFuckt(string key, PersonalizationItem item)
         {
             var fact = new EMCFact
             {
-                value_a = ii.value,
-                value_b = ii.sort
+                value_a = item.value,
+                value_b = item.sort
             };
-            fact.AddValue("key", ss);
-            if (ii.type != null)
-                fact.AddValue("type", ii.type);
-            if (ii.parent != null)
-                fact.AddValue("parent", ii.parent);
+            fact.AddValue("key", key);
+            if (item.type != null)
+                fact.AddValue("type", item.type);
+            if (item.parent != null)
+                fact.AddValue("parent", item.parent);
             var cell = new EMCValTab
             {
-                unit_1 = ii.unitid,
-                value_1 = ii.value,
-                column = ii.page,
-                row = ii.sort,
-                field = ii.type
+                unit_1 = item.unitid,
+                value_1 = item.value,
+                column = item.page,
+                row = item.sort,
+                field = item.type
             };
             fact.valueTable = new List<EMCValTab> { cell };
             return fact;
@@ -312,28 +312,28 @@ namespace ValteVik.EMC.ClassLib
         /// The parent argument is never read. A non-numeric concept id gives null rather than
         /// throwing.
         /// </summary>
-        public static EMCSubject ConceptToSubj(Concept Hz, uint? parent = null, double? status = null)
+        public static EMCSubject ConceptToSubj(Concept concept, uint? parent = null, double? status = null)
         {
             EMCSubject subject = null;
             ulong conceptId = 0;
-            if (ulong.TryParse(Hz.id, out conceptId))
+            if (ulong.TryParse(concept.id, out conceptId))
             {
                 subject = new EMCSubject
                 {
                     id = conceptId,
-                    level = Hz.level,
+                    level = concept.level,
                     status = status
                 };
-                if (Hz.name != null && Hz.name != string.Empty)
+                if (concept.name != null && concept.name != string.Empty)
                 {
-                    subject.AddValue("Disease", Hz.name);
+                    subject.AddValue("Disease", concept.name);
                 }
                 // A non-numeric fpid makes .Value throw.
-                if (Hz.fpid != null && Hz.fpid != string.Empty)
+                if (concept.fpid != null && concept.fpid != string.Empty)
                 {
                     subject.facts.Add(new EMCFact
                     {
-                        id = CRCConstsLib.GetIdFromS(Hz.fpid).Value,
+                        id = CRCConstsLib.GetIdFromS(concept.fpid).Value,
                         level = 3004
                     });
                 }
