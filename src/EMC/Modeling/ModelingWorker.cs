@@ -116,7 +116,6 @@ namespace ValteVik.EMC.Modeling
             };
 
             int count = 0;
-            ulong valU = 0;
             uint[] idlibU = new uint[2];
             uint[] idlibD = new uint[2];
             // Both ids are expected in the combined form: [0] is the lib, narrowed to ushort
@@ -470,10 +469,8 @@ namespace ValteVik.EMC.Modeling
                 {
 
                     var frclinic = new FieldsUMKB { Lib = 121, Level = "950", Code = Cr.clinicsCode, CsvId = (count).ToString(), Model = "bel" };
-                    int clid = count;
                     count++;
                     var frpat = new FieldsUMKB { Lib = 119, Level = "3001", Code = Cr.code, CsvId = (count).ToString(), Model = "bel" };
-                    int pid = count;
                     count++;
 
 
@@ -486,7 +483,6 @@ namespace ValteVik.EMC.Modeling
                     if (!string.IsNullOrEmpty(Cr.creatorsCode))
                     {
                         var frcreator = new FieldsUMKB { Lib = 120, Level = "952", Action = "add", Model = "bel", CsvId = (count).ToString() };
-                        int cid = count;
                         count++;
                         frcreator.Code = Cr.creatorsCode;
                         var creator_clinic = ModelingHelper.BelCreateBetween(frclinic, frcreator, "9113", 97, ref count);
@@ -559,7 +555,6 @@ namespace ValteVik.EMC.Modeling
                             var frpat = new FieldsUMKB { Lib = 119, Level = "3001", Action = "add", Model = "bel" };
                             frpat.Code = Cr.code;
                             frpat.CsvId = (count).ToString();
-                            int pid = count;
                             count++;
 
 
@@ -570,7 +565,6 @@ namespace ValteVik.EMC.Modeling
                                 var frcreator = new FieldsUMKB { Lib = 120, Level = "952", Action = "add", Model = "bel" };
                                 frcreator.Code = Cr.creatorsCode;
                                 frcreator.CsvId = (count).ToString();
-                                int cid = count;
                                 count++;
                                 var doctoclinic = ModelingHelper.BelAddInverse(frcreator, cliniId[1], null, (ushort)cliniId[0], 97, 9113, ref count);
                                 var docupat = ModelingHelper.BelCreateBetween(frcreator, frpat, "9113", 97, ref count);
@@ -704,7 +698,6 @@ namespace ValteVik.EMC.Modeling
                             var frpat = new FieldsUMKB { Lib = 119, Level = "3001", Action = "add", Model = "bel" };
                             frpat.Code = Cr.code;
                             frpat.CsvId = (count).ToString();
-                            int pid = count;
                             count++;
 
                             var docatlinic = ModelingHelper.BelAddInverse(frpat, cliniId[1], null, (ushort)cliniId[0], 97, 9113, ref count);
