@@ -26,7 +26,7 @@ namespace Common.Methods
             {
                 // Reading DB forces the connection, class-map registration and collection or index
                 // creation once at start-up.
-                var x = DB;
+                _ = DB;
             }
 
             /// <summary>
