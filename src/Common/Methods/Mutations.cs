@@ -233,8 +233,8 @@ namespace Common.Methods
                             }
                     }
                 }
-                // Returns a null Alert on success. An empty input returns a model with no
-                // Mutations dictionary at all, which is not the same as an empty one.
+                // On success the Alert keeps its default 200. An empty input returns no
+                // ModelMutations at all, which is not the same as an empty dictionary.
                 return new ModelGetMutations { ModelMutations = new ModelMutations { Mutations = mutationFind } };
             }
             catch (Exception ex)
